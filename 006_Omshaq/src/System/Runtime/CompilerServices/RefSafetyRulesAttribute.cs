@@ -1,0 +1,19 @@
+#nullable enable
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+	internal sealed class RefSafetyRulesAttribute : Attribute
+	{
+		/// <summary>
+		/// Allowed once per module. It stores the given integer unchanged.
+		/// </summary>
+		public readonly int Version;
+
+		public RefSafetyRulesAttribute(int A_0)
+		{
+			Version = A_0;
+		}
+	}
+}
