@@ -1,0 +1,17 @@
+// Stand-in for Netcode's RPC attributes.
+using System;
+
+namespace Unity.Netcode
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute
+    {
+        public bool RequireOwnership;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ServerRpcAttribute : Attribute
+    {
+        public bool RequireOwnership = true;
+    }
+}

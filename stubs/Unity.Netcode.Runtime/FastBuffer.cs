@@ -1,0 +1,168 @@
+// Stand-in for Netcode's FastBufferWriter and FastBufferReader: values really are serialised to bytes
+// (little-endian, arrays and strings with their length first) and read back in the same order.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Text;
+using Unity.Collections;
+
+namespace Unity.Netcode
+{
+    public struct FastBufferWriter : IDisposable
+    {
+        private sealed class Buffer
+        {
+            public readonly List<byte> Bytes = new List<byte>();
+            public int MaxCapacity;
+        }
+
+        private readonly Buffer buffer;
+
+        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+        {
+            buffer = new Buffer { MaxCapacity = Math.Max(size, maxSize) };
+        }
+
+        public int Length => buffer.Bytes.Count;
+
+        public int Capacity => Math.Max(buffer.MaxCapacity, Length);
+
+        public int MaxCapacity => buffer.MaxCapacity;
+
+        public bool IsInitialized => buffer != null;
+
+        private void Put(ReadOnlySpan<byte> bytes)
+        {
+            if (buffer.Bytes.Count + bytes.Length > buffer.MaxCapacity)
+            {
+                throw new OverflowException("Writing past the end of the buffer");
+            }
+            foreach (byte b in bytes)
+            {
+                buffer.Bytes.Add(b);
+            }
+        }
+
+        public bool TryBeginWrite(int bytes) => Length + bytes <= buffer.MaxCapacity;
+
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        {
+            T copy = value;
+            Put(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref copy, 1)));
+        }
+
+        public void WriteValueSafe<T>(T[] value) where T : unmanaged
+        {
+            WriteValueSafe(value.Length);
+            Put(MemoryMarshal.AsBytes(value.AsSpan()));
+        }
+
+        public void WriteValueSafe(string s, bool oneByteChars = false)
+        {
+            WriteValueSafe((uint)s.Length);
+            foreach (char c in s)
+            {
+                if (oneByteChars)
+                {
+                    WriteValueSafe((byte)c);
+                }
+                else
+                {
+                    WriteValueSafe(c);
+                }
+            }
+        }
+
+        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
+        {
+            Put(value.AsSpan(offset, size < 0 ? value.Length - offset : size));
+        }
+
+        public byte[] ToArray() => buffer.Bytes.ToArray();
+
+        public void Dispose() { }
+    }
+
+    public struct FastBufferReader : IDisposable
+    {
+        private sealed class Cursor
+        {
+            public byte[] Bytes;
+            public int Position;
+        }
+
+        private readonly Cursor cursor;
+
+        public FastBufferReader(byte[] buffer, Allocator copyAllocator, int length = -1, int offset = 0)
+        {
+            int count = length < 0 ? buffer.Length - offset : length;
+            byte[] copy = new byte[count];
+            Array.Copy(buffer, offset, copy, 0, count);
+            cursor = new Cursor { Bytes = copy };
+        }
+
+        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
+            : this(writer.ToArray(), copyAllocator, length, offset) { }
+
+        public int Length => cursor.Bytes.Length;
+
+        public int Position => cursor.Position;
+
+        public bool IsInitialized => cursor != null;
+
+        private ReadOnlySpan<byte> Take(int count)
+        {
+            if (count < 0 || cursor.Position + count > cursor.Bytes.Length)
+            {
+                throw new OverflowException("Reading past the end of the buffer");
+            }
+            var span = new ReadOnlySpan<byte>(cursor.Bytes, cursor.Position, count);
+            cursor.Position += count;
+            return span;
+        }
+
+        public bool TryBeginRead(int bytes) => cursor.Position + bytes <= cursor.Bytes.Length;
+
+        public void Seek(int where) => cursor.Position = Math.Max(0, Math.Min(where, cursor.Bytes.Length));
+
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        {
+            value = MemoryMarshal.Read<T>(Take(Marshal.SizeOf<T>()));
+        }
+
+        public void ReadValueSafe<T>(out T[] value) where T : unmanaged
+        {
+            ReadValueSafe(out int count);
+            value = MemoryMarshal.Cast<byte, T>(Take(count * Marshal.SizeOf<T>())).ToArray();
+        }
+
+        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        {
+            ReadValueSafe(out uint count);
+            var text = new StringBuilder((int)count);
+            for (int i = 0; i < count; i++)
+            {
+                if (oneByteChars)
+                {
+                    ReadValueSafe(out byte b);
+                    text.Append((char)b);
+                }
+                else
+                {
+                    ReadValueSafe(out char c);
+                    text.Append(c);
+                }
+            }
+            s = text.ToString();
+        }
+
+        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
+        {
+            Take(size).CopyTo(value.AsSpan(offset, size));
+        }
+
+        public byte[] ToArray() => (byte[])cursor.Bytes.Clone();
+
+        public void Dispose() { }
+    }
+}

@@ -1,0 +1,68 @@
+// Stand-in for Netcode's NetworkBehaviour and NetworkObject: one process, started as host.
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
+
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+
+        public bool IsOwner => NetworkObject != null ? NetworkObject.IsOwner : IsServer;
+
+        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
+
+        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
+
+        public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+
+        public virtual void OnNetworkSpawn() { }
+
+        public virtual void OnNetworkDespawn() { }
+
+        public virtual void OnDestroy() { }
+    }
+
+    public sealed class NetworkObject : MonoBehaviour
+    {
+        private static ulong nextId = 1;
+
+        public ulong NetworkObjectId { get; private set; }
+
+        public ulong OwnerClientId { get; private set; }
+
+        public bool IsSpawned { get; private set; }
+
+        public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            NetworkObjectId = nextId++;
+            IsSpawned = true;
+            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
+            {
+                b.OnNetworkSpawn();
+            }
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            IsSpawned = false;
+            foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
+            {
+                b.OnNetworkDespawn();
+            }
+            if (destroy)
+            {
+                Destroy(gameObject);
+            }
+        }
+    }
+}

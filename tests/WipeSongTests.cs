@@ -1,0 +1,141 @@
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using WipeSong;
+using WipeSong.Configuration;
+using Xunit;
+
+namespace Tests
+{
+    public class WipeSongTests
+    {
+        private const string Start = "jalrinia.WipeSong.Start";
+
+        public WipeSongTests()
+        {
+            Host.NewRound();
+        }
+
+        private static AudioSource Song => StartOfRound.Instance.GetComponent<AudioSource>();
+
+        private static void Wipe() => GameNetworkManager.Instance.localPlayerController.KillPlayer(Vector3.up);
+
+        [Fact]
+        public void SongLoadsFromTheFileBesideThePlugin()
+        {
+            Assert.Equal("WipeSong", Plugin.Song.name);
+            Assert.InRange(Plugin.Song.length, 14.9f, 15.1f);
+        }
+
+        [Fact]
+        public void MissingOrUnreadableSongIsLoggedAndThePluginStillLoads()
+        {
+            string missing = Host.RunExample(folder => File.Delete(Path.Combine(folder, "Crazy.ogg")), "1\n");
+            Assert.Contains("Song not found at", missing);
+            Assert.Contains("Plugin jalrinia.WipeSong is loaded!", missing);
+
+            string unreadable = Host.RunExample(folder => File.WriteAllText(Path.Combine(folder, "Crazy.ogg"), "not a song"), "1\n");
+            Assert.Contains("Couldn't load the song", unreadable);
+            Assert.Contains("Plugin jalrinia.WipeSong is loaded!", unreadable);
+        }
+
+        [Fact]
+        public void SettingsAreWrittenToAndReadFromTheirFile()
+        {
+            string cfg = Host.Cfg("jalrinia.WipeSong");
+            Assert.Contains("[Song]", cfg);
+            Assert.Contains("Volume = 0.6", cfg);
+            Assert.Contains("Fade in = 1", cfg);
+            Assert.Contains("Fade out = 1", cfg);
+
+            string path = Path.Combine(Host.ConfigFolder, "read-back.cfg");
+            File.WriteAllText(path, "[Song]\nVolume = 0.25\nFade in = 3\nFade out = 4\n");
+            var read = new PluginConfig(new ConfigFile(path, false));
+            Assert.Equal(0.25f, read.Volume.Value);
+            Assert.Equal(3f, read.FadeInSeconds.Value);
+            Assert.Equal(4f, read.FadeOutSeconds.Value);
+        }
+
+        [Fact]
+        public void WipeStartsTheSongTenSecondsInAndTellsEveryOtherClient()
+        {
+            Unity.Netcode.NetworkManager.Singleton.ConnectClient(1);
+            Wipe();
+
+            Assert.True(StartOfRound.Instance.shipLeftAutomatically);
+            Assert.True(Song.isPlaying);
+            Assert.Equal(10f, Song.time, 2);
+            Assert.Equal(Start, Host.Messages.Outbox(1).Single().Name);
+            Assert.Empty(Host.Messages.Outbox(0));
+
+            Host.RunSeconds(2f);
+            Assert.Equal(0.6f, Song.volume, 3);
+        }
+
+        [Fact]
+        public void ClientStartsTheSongOnlyOnTheServersMessage()
+        {
+            Host.Messages.Receive(Start, 2, new byte[0]);
+            Assert.False(Song.isPlaying);
+
+            Host.Messages.Receive(Start, Unity.Netcode.NetworkManager.ServerClientId, new byte[0]);
+            Assert.True(Song.isPlaying);
+        }
+
+        [Fact]
+        public void MidnightOrAnAlreadyLeavingShipStartsNothing()
+        {
+            StartOfRound.Instance.ShipLeaveAutomatically(true);
+            Assert.True(StartOfRound.Instance.shipLeftAutomatically);
+            Assert.False(Song.isPlaying);
+
+            Host.NewRound();
+            StartOfRound.Instance.ShipLeave();
+            StartOfRound.Instance.ShipLeaveAutomatically();
+            Assert.False(Song.isPlaying);
+        }
+
+        [Fact]
+        public void EndOfDayFadesTheSongOutAtTheConfiguredRates()
+        {
+            Wipe();
+            Host.RunSeconds(0.5f);
+            Assert.Equal(0.3f, Song.volume, 2);
+            Host.RunSeconds(0.5f);
+            Assert.Equal(0.6f, Song.volume, 3);
+
+            StartOfRound.Instance.EndOfGameClientRpc(0, 0, 1, 0);
+            Host.RunSeconds(0.5f);
+            Assert.Equal(0.3f, Song.volume, 2);
+            Host.RunSeconds(0.5f);
+            Assert.False(Song.isPlaying);
+        }
+
+        [Fact]
+        public void SongStopsByItselfAtTheClipsEnd()
+        {
+            Wipe();
+            Host.RunSeconds(4.9f);
+            Assert.True(Song.isPlaying);
+            Host.RunSeconds(0.2f);
+            Assert.False(Song.isPlaying);
+            Assert.False(StartOfRound.Instance.GetComponent<SongPlayer>().enabled);
+        }
+
+        [Fact]
+        public void VolumeZeroKeepsItSilent()
+        {
+            Plugin.BoundConfig.Volume.Value = 0f;
+            try
+            {
+                Wipe();
+                Assert.False(Song.isPlaying);
+            }
+            finally
+            {
+                Plugin.BoundConfig.Volume.Value = 0.6f;
+            }
+        }
+    }
+}
