@@ -1,5 +1,6 @@
 // The host's part and no more: loads every plug-in in this program's folder through the BepInEx
-// stand-in's loader, sets up the game's scene as host with the local player, and runs frames.
+// stand-in's loader (doing the prefab's part of the blank assets they load), sets up the game's scene as
+// host with the local player, and runs frames.
 // Standard input, one command a line: a key name (F5) presses that key for one frame; a number runs
 // that many frames; end of input ends it.
 using System;
@@ -11,6 +12,7 @@ using UnityEngine.InputSystem;
 
 string folder = AppContext.BaseDirectory;
 Paths.ConfigPath = Path.Combine(folder, "BepInEx", "config");
+Prefabs.Register();
 Chainloader.Start(folder);
 GameScene.Host();
 

@@ -26,6 +26,10 @@ namespace Tests
         {
             ManualLogSource.Logged += (level, source, text) => Log.Add($"{level}:{source}: {text}");
             Paths.ConfigPath = ConfigFolder;
+            // The test keys are switched on in the settings, as a tester would before starting.
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllText(Path.Combine(ConfigFolder, "jalrinia.LastWords.cfg"), "[Testing]\nTest keys = true\n[Old]\nGone = 1\n");
+            Prefabs.Register();
             Chainloader.Start(AppContext.BaseDirectory);
         }
 
@@ -38,6 +42,19 @@ namespace Tests
         }
 
         public static CustomMessagingManager Messages => NetworkManager.Singleton.CustomMessagingManager;
+
+        public static void Press(UnityEngine.InputSystem.Key key)
+        {
+            UnityEngine.InputSystem.Keyboard.Press(key);
+            Frames.Run(1);
+        }
+
+        public static byte[] Bytes(Action<FastBufferWriter> write)
+        {
+            using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 1 << 20);
+            write(writer);
+            return writer.ToArray();
+        }
 
         public static void RunSeconds(float seconds) => Frames.Run(Mathf.RoundToInt(seconds / Frames.DeltaTime));
 

@@ -1,5 +1,6 @@
 // Stand-in for the game's StartOfRound: the round's state and the plain vanilla effects the parts rely on.
 using System.Collections;
+using Dissonance;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -19,6 +20,10 @@ public class StartOfRound : NetworkBehaviour
     public bool shipIsLeaving;
     public bool inShipPhase = true;
     public bool shipHasLanded;
+    public DissonanceComms voiceChatModule;
+    public Camera activeCamera;
+    public Camera spectateCamera;
+    public int collidersAndRoomMaskAndDefault = 2305;
 
     private void Awake()
     {
@@ -71,6 +76,27 @@ public class StartOfRound : NetworkBehaviour
         shipLeftAutomatically = false;
         shipHasLanded = false;
         inShipPhase = true;
+    }
+
+    // Sets how each other player's voice reaches the local player: the living don't hear the dead, and
+    // a dead listener hears every voice flat.
+    public void UpdatePlayerVoiceEffects()
+    {
+        PlayerControllerB local = GameNetworkManager.Instance.localPlayerController;
+        if (local == null)
+        {
+            return;
+        }
+        foreach (PlayerControllerB p in allPlayerScripts)
+        {
+            if (p == local || p.voicePlayerState == null || p.currentVoiceChatAudioSource == null)
+            {
+                continue;
+            }
+            p.voicePlayerState.Volume = p.isPlayerDead && !local.isPlayerDead ? 0f : 1f;
+            p.currentVoiceChatIngameSettings.set2D = local.isPlayerDead;
+            p.currentVoiceChatAudioSource.spatialBlend = local.isPlayerDead ? 0f : 1f;
+        }
     }
 
     // A player has died; the last death makes the ship leave on its own.

@@ -1,5 +1,5 @@
 // Stand-in for Netcode's NetworkManager: one process, started as host (server and local client 0).
-// The stand-in's own calls (ConnectClient, DisconnectClient's bookkeeping, TakeClientRole) let the
+// The stand-in's own calls (ConnectClient, PlayAs) let the
 // example and the tests play other clients.
 using System;
 using System.Collections.Generic;
@@ -68,6 +68,13 @@ namespace Unity.Netcode
             {
                 connectedClientsIds.Add(clientId);
             }
+        }
+
+        // The stand-in's own: this process plays the client with this id (the host for the server's id).
+        public void PlayAs(ulong clientId)
+        {
+            LocalClientId = clientId;
+            IsServer = clientId == ServerClientId;
         }
 
         public void DisconnectClient(ulong clientId)

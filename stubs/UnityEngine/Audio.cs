@@ -44,6 +44,21 @@ namespace UnityEngine
 
         public int priority { get; set; } = 128;
 
+        public AudioRolloffMode rolloffMode { get; set; }
+
+        public float minDistance { get; set; } = 1f;
+
+        public float maxDistance { get; set; } = 500f;
+
+        public bool bypassEffects { get; set; }
+
+        private readonly System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve> curves =
+            new System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve>();
+
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => curves.TryGetValue(type, out AnimationCurve c) ? c : new AnimationCurve();
+
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => curves[type] = curve;
+
         // Where playback stands in the clip, on the frame clock.
         public float time
         {
@@ -76,5 +91,104 @@ namespace UnityEngine
             playing = false;
             startOffset = 0f;
         }
+    }
+
+    public enum AudioRolloffMode
+    {
+        Logarithmic,
+        Linear,
+        Custom,
+    }
+
+    public enum AudioSourceCurveType
+    {
+        CustomRolloff,
+        SpatialBlend,
+        ReverbZoneMix,
+        Spread,
+    }
+
+    public struct Keyframe
+    {
+        public Keyframe(float time, float value)
+        {
+            this.time = time;
+            this.value = value;
+        }
+
+        public float time { get; set; }
+
+        public float value { get; set; }
+    }
+
+    public class AnimationCurve
+    {
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+
+        public Keyframe[] keys { get; set; }
+
+        // Straight lines between the keys, held flat beyond the ends.
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 1; i < keys.Length; i++)
+            {
+                if (time <= keys[i].time)
+                {
+                    float t = Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time);
+                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, t);
+                }
+            }
+            return keys[keys.Length - 1].value;
+        }
+    }
+
+    public enum AudioReverbPreset
+    {
+        Off,
+        Generic,
+        User = 27,
+    }
+
+    public sealed class AudioReverbFilter : Behaviour
+    {
+        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
+        public float dryLevel { get; set; }
+        public float room { get; set; } = -1000f;
+        public float roomHF { get; set; } = -100f;
+        public float roomLF { get; set; }
+        public float decayTime { get; set; } = 1.49f;
+        public float decayHFRatio { get; set; } = 0.83f;
+        public float reflectionsLevel { get; set; } = -2602f;
+        public float reflectionsDelay { get; set; }
+        public float reverbLevel { get; set; } = 200f;
+        public float reverbDelay { get; set; } = 0.011f;
+        public float hfReference { get; set; } = 5000f;
+        public float lfReference { get; set; } = 250f;
+        public float diffusion { get; set; } = 100f;
+        public float density { get; set; } = 100f;
+    }
+
+    public sealed class AudioHighPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float highpassResonanceQ { get; set; } = 1f;
+    }
+
+    public sealed class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+    }
+
+    public sealed class AudioChorusFilter : Behaviour
+    {
+        public float dryMix { get; set; } = 0.5f;
+        public float wetMix1 { get; set; } = 0.5f;
+        public float wetMix2 { get; set; } = 0.5f;
+        public float wetMix3 { get; set; } = 0.5f;
+        public float delay { get; set; } = 40f;
+        public float rate { get; set; } = 0.8f;
+        public float depth { get; set; } = 0.03f;
     }
 }

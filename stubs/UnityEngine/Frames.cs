@@ -115,7 +115,7 @@ namespace UnityEngine
         // The end of a scene: every object that isn't kept on load is destroyed.
         internal static void ClearScene()
         {
-            foreach (GameObject go in GameObject.Live.Where(g => g.transform.parent == null && !g.keptOnLoad).ToList())
+            foreach (GameObject go in GameObject.Live.Where(g => g.transform.parent == null && !g.keptOnLoad && !g.asset).ToList())
             {
                 Object.DestroyNow(go);
             }

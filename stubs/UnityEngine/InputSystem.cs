@@ -56,3 +56,60 @@ namespace UnityEngine.InputSystem
         }
     }
 }
+
+namespace UnityEngine.InputSystem
+{
+    public enum InputActionType
+    {
+        Value,
+        Button,
+        PassThrough,
+    }
+
+    // An action bound by path; a keyboard path (<Keyboard>/r) fires from the host's presses of that key.
+    public class InputAction
+    {
+        private readonly string binding;
+        private bool enabled;
+
+        public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null, string interactions = null,
+            string processors = null, string expectedControlType = null)
+        {
+            this.name = name;
+            this.type = type;
+            this.binding = binding ?? "";
+        }
+
+        public string name { get; }
+
+        public InputActionType type { get; }
+
+        internal string Binding => binding;
+
+        public void Enable() => enabled = true;
+
+        public void Disable() => enabled = false;
+
+        public bool WasPressedThisFrame() => enabled && BoundKey(binding) is Key key && Keyboard.pressed.Contains(key);
+
+        // "<Keyboard>/r" is the R key; a path on another device, or no device, is no key.
+        internal static Key? BoundKey(string path)
+        {
+            const string device = "<Keyboard>/";
+            if (!path.StartsWith(device, System.StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+            return System.Enum.TryParse(path.Substring(device.Length), true, out Key key) && key != Key.None ? key : (Key?)null;
+        }
+    }
+
+    public static class InputActionRebindingExtensions
+    {
+        public static string GetBindingDisplayString(this InputAction action)
+        {
+            string control = action.Binding.Substring(action.Binding.LastIndexOf('/') + 1);
+            return control.Length == 0 ? "" : char.ToUpperInvariant(control[0]) + control.Substring(1);
+        }
+    }
+}

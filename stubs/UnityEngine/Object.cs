@@ -169,7 +169,7 @@ namespace UnityEngine
             var found = new List<Object>();
             foreach (GameObject go in GameObject.Live.ToList())
             {
-                if (!includeInactive && !go.activeInHierarchy)
+                if (!includeInactive && !go.activeInHierarchy || go.transform.root.gameObject.asset)
                 {
                     continue;
                 }
@@ -196,6 +196,9 @@ namespace UnityEngine
 
         internal readonly List<Component> components = new List<Component>();
         internal bool keptOnLoad;
+        // A prefab asset: its tree stays out of the scene (never active, never found, never destroyed
+        // with the scene); Instantiate makes live copies of it.
+        internal bool asset;
         private bool activeSelfValue = true;
 
         public GameObject() : this("New Game Object") { }
@@ -232,7 +235,7 @@ namespace UnityEngine
             {
                 if (destroyed) return false;
                 Transform parent = transform.parent;
-                return activeSelfValue && (parent == null || parent.gameObject.activeInHierarchy);
+                return activeSelfValue && (parent == null ? !asset : parent.gameObject.activeInHierarchy);
             }
         }
 

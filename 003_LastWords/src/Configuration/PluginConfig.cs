@@ -5,7 +5,7 @@ namespace LastWords.Configuration;
 /// <summary>
 /// Settings in BepInEx/config/jalrinia.LastWords.cfg.
 /// </summary>
-internal class PluginConfig
+internal partial class PluginConfig
 {
     internal readonly ConfigEntry<float> MinSeconds;
     internal readonly ConfigEntry<float> MaxSeconds;
@@ -33,8 +33,8 @@ internal class PluginConfig
                 new AcceptableValueRange<float>(0f, 300f)));
 
         // Read once at startup by SpiritView.CreateKey, so a change needs a restart.
-        SpeakKey = file.Bind("Controls", "Speak key", "l",
-            "A key name the new Input System understands (l, space, enter, ctrl, alt…)");
+        SpeakKey = file.Bind("Controls", "Speak key", "<Keyboard>/l",
+            "An Input System binding path (<Keyboard>/l, <Keyboard>/space, <Keyboard>/enter…)");
 
         ShowFeed = file.Bind("Display", "Show the feed of spoken words", true,
             "The last few lines ('Name: words') at the top left of the screen");
@@ -42,5 +42,7 @@ internal class PluginConfig
         TestKeys = file.Bind("Testing", "Test keys", false,
             "Adds F6 for local testing: it drops your own alive player dead so you can hold the " +
             "speech button right away. Leave this off for normal play.");
+
+        BindVoice(file);
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's player controller: the members the parts use, with their plain vanilla effects.
+using Dissonance;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -13,6 +14,13 @@ namespace GameNetcodeStuff
         public bool isPlayerDead;
         public int health = 100;
         public CauseOfDeath causeOfDeath;
+        public DeadBodyInfo deadBody;
+        public bool isTypingChat;
+        public QuickMenuManager quickMenuManager;
+        public Transform spectateCameraPivot;
+        public VoicePlayerState voicePlayerState;
+        public PlayerVoiceIngameSettings currentVoiceChatIngameSettings;
+        public AudioSource currentVoiceChatAudioSource;
 
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0,
             Vector3 positionOffset = default, bool setOverrideDropItems = false)
@@ -25,7 +33,37 @@ namespace GameNetcodeStuff
             isPlayerControlled = false;
             health = 0;
             this.causeOfDeath = causeOfDeath;
+            if (spawnBody)
+            {
+                SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, null, positionOffset);
+            }
             StartOfRound.Instance.PlayerDied();
+            StartOfRound.Instance.UpdatePlayerVoiceEffects();
+        }
+
+        // Heights of the ragdoll's parts above its spawn point: head, arms, legs, chest (5), hips (6).
+        private static readonly float[] BodyPartHeights = { 1.8f, 1.4f, 1.4f, 0.5f, 0.5f, 1.5f, 1.32f, 1.1f, 1.1f, 0.1f, 0.1f };
+
+        public void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0,
+            Transform overridePosition = null, Transform spawnPoint = null, Vector3 positionOffset = default)
+        {
+            Transform at = spawnPoint != null ? spawnPoint : overridePosition != null ? overridePosition : transform;
+            Vector3 root = at.position + positionOffset;
+            var body = new GameObject("PlayerRagdoll").AddComponent<DeadBodyInfo>();
+            body.transform.position = root;
+            body.playerScript = deadPlayerController;
+            body.playerObjectId = playerId;
+            body.causeOfDeath = (CauseOfDeath)causeOfDeath;
+            body.bodyParts = new Rigidbody[BodyPartHeights.Length];
+            for (int i = 0; i < BodyPartHeights.Length; i++)
+            {
+                var part = new GameObject($"BodyPart{i}").AddComponent<Rigidbody>();
+                part.transform.SetParent(body.transform, false);
+                part.transform.localPosition = Vector3.up * BodyPartHeights[i];
+                part.velocity = bodyVelocity;
+                body.bodyParts[i] = part;
+            }
+            deadPlayerController.deadBody = body;
         }
     }
 }

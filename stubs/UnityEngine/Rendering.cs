@@ -1,0 +1,91 @@
+// Stand-in for the engine's renderers, materials, cameras and lights: data holders; nothing is drawn.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Shader : Object
+    {
+        private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+
+        public static int PropertyToID(string name)
+        {
+            if (!ids.TryGetValue(name, out int id))
+            {
+                ids[name] = id = ids.Count + 1;
+            }
+            return id;
+        }
+
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
+
+        public Material(Shader shader) { this.shader = shader; }
+
+        public Shader shader { get; set; }
+
+        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
+
+        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+
+        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
+
+        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+
+        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
+
+        internal MaterialPropertyBlock Copy()
+        {
+            var copy = new MaterialPropertyBlock();
+            foreach (var pair in colors)
+            {
+                copy.colors[pair.Key] = pair.Value;
+            }
+            return copy;
+        }
+    }
+
+    public class Renderer : Component
+    {
+        private MaterialPropertyBlock block = new MaterialPropertyBlock();
+
+        public bool enabled { get; set; } = true;
+
+        public Material sharedMaterial { get; set; }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties.Copy();
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public class SpriteRenderer : Renderer { }
+
+    public class Camera : Behaviour
+    {
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
+    }
+
+    public class Light : Behaviour
+    {
+        public float intensity { get; set; } = 1f;
+    }
+}
+
+namespace UnityEngine.Rendering.HighDefinition
+{
+    public class HDAdditionalLightData : MonoBehaviour
+    {
+        public float intensity { get; set; }
+    }
+}
