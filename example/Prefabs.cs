@@ -1,16 +1,164 @@
 // The prefab's part. The bundles here are blank placeholders, so the host fills in each prefab, as it is
 // loaded, with the child objects and components that the parts' code looks up in the real art.
+using System.Collections.Generic;
+using System.Linq;
+using Omshaq;
+using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Rendering.HighDefinition;
 
 internal static class Prefabs
 {
     private static readonly int Emission = Shader.PropertyToID("_EmissiveColor");
+    private static readonly int Unlit = Shader.PropertyToID("_UnlitColor");
 
     public static void Register()
     {
         AssetBundle.OnLoad("LastWordsSpirit", asset => Spirit((GameObject)asset));
+        AssetBundle.OnLoad("Omshaq", asset => OmshaqEnemy((EnemyType)asset));
     }
+
+    // Omshaq: the enemy with its rig, voices, blood and the nuke he bursts into.
+    private static void OmshaqEnemy(EnemyType type)
+    {
+        type.enemyName = "Omshaq";
+        GameObject root = AssetBundle.NewPrefab("Omshaq");
+        type.enemyPrefab = root;
+        root.AddComponent<NetworkObject>();
+        var ai = root.AddComponent<OmshaqAI>();
+        ai.enemyType = type;
+        ai.agent = root.AddComponent<NavMeshAgent>();
+        ai.agent.speed = 0f;
+        ai.creatureVoice = Child(root, "CreatureVoice").AddComponent<AudioSource>();
+        ai.creatureSFX = Child(root, "CreatureSFX").AddComponent<AudioSource>();
+
+        GameObject model = Child(root, "OmshaqModel");
+        ai.creatureAnimator = model.AddComponent<Animator>();
+        model.AddComponent<OmshaqAnimationEvents>().mainScript = ai;
+        Transform hips = Bone(model.transform, "Hips", 1.1f);
+        Transform spine = Bone(hips, "Spine02", 0.5f);
+        Transform chest = Bone(spine, "Chest", 0.4f);
+        ai.holdPoint = Bone(chest, "HoldPoint", 0f, 0.6f);
+        ai.facePoint = Bone(chest, "Face", 0.6f, 0.3f);
+        ai.leftHand = Bone(chest, "LeftHand", 0.1f, 0.5f, -0.3f);
+        ai.rightHand = Bone(chest, "RightHand", 0.1f, 0.5f, 0.3f);
+        ai.eye = Bone(chest, "Eye", 0.7f, 0.2f);
+        var bones = new List<Transform> { hips };
+        foreach (string side in new[] { "Left", "Right" })
+        {
+            Transform upLeg = Bone(hips, side + "UpLeg", -0.1f, 0f, side == "Left" ? -0.25f : 0.25f);
+            Transform leg = Bone(upLeg, side + "Leg", -0.5f);
+            Transform foot = Bone(leg, side + "Foot", -0.45f);
+            bones.AddRange(new[] { upLeg, leg, foot, Bone(foot, side + "ToeBase", 0f, 0.15f) });
+        }
+        var body = Child(model, "Body").AddComponent<SkinnedMeshRenderer>();
+        body.bones = bones.ToArray();
+        body.sharedMesh = LegsMesh();
+        body.sharedMaterials = new[] { Glowing(Emission) };
+        ai.skinnedMeshRenderers = new[] { body };
+        ai.mouthRenderers = new Renderer[] { Child(model, "Teeth").AddComponent<MeshRenderer>() };
+        ai.bloodBurst = Child(model, "BloodBurst").AddComponent<ParticleSystem>();
+        ai.bloodDrip = Child(model, "BloodDrip").AddComponent<ParticleSystem>();
+
+        ai.stompClips = Clips("Stomp", 2);
+        ai.chewClips = Clips("Chew", 3);
+        ai.deathLineClips = Clips("LastWords", 3);
+        ai.landClip = Clip("Land");
+        ai.slamClip = Clip("Slam");
+        ai.crunchClip = Clip("Crunch");
+        ai.jumpGruntClip = Clip("JumpGrunt");
+        ai.growlClip = Clip("Growl");
+        ai.whooshClip = Clip("Whoosh");
+        ai.farRumbleClip = Clip("FarRumble");
+        ai.idleWalkingClip = Clip("IdleWalking");
+        ai.giggleClip = Clip("Giggle");
+        ai.caughtClip = Clip("Caught");
+        ai.psshClip = Clip("Pssh");
+        ai.biteClip = Clip("Bite");
+        ai.splatterClip = Clip("Splatter");
+        ai.gulpClip = Clip("Gulp");
+        ai.deathThudClip = Clip("DeathThud");
+        ai.deathSwellClip = Clip("DeathSwell");
+        ai.remainsMaterial = Glowing(Emission);
+        ai.nukePrefab = OmshaqNukePrefab();
+    }
+
+    private static GameObject OmshaqNukePrefab()
+    {
+        GameObject nuke = AssetBundle.NewPrefab("OmshaqNuke");
+        GameObject flash = Child(nuke, "Flash");
+        flash.AddComponent<Light>();
+        flash.AddComponent<HDAdditionalLightData>().intensity = 100000f;
+        string[] parts = { "Core", "Fireball", "Shockwave", "Mist", "SmokeColumn", "SmokeCap" };
+        for (int i = 0; i < parts.Length; i++)
+        {
+            Child(nuke, parts[i]).AddComponent<MeshRenderer>().sharedMaterial = Glowing(i < 3 ? Emission : Unlit);
+        }
+        foreach (string source in new[] { "Boom", "Burst", "Rain", "LegSplat" })
+        {
+            Child(nuke, source).AddComponent<AudioSource>();
+        }
+        GameObject slaps = Child(nuke, "Slaps");
+        foreach (AudioClip slap in Clips("Slap", 3))
+        {
+            Child(slaps, slap.name).AddComponent<AudioSource>().clip = slap;
+        }
+        GameObject gore = Child(nuke, "Gore");
+        Child(gore, "BloodSplat").AddComponent<DecalProjector>().gameObject.SetActive(false);
+        for (int i = 1; i <= 3; i++)
+        {
+            Child(gore, "Chunk" + i).AddComponent<Rigidbody>().gameObject.SetActive(false);
+            var stump = Child(gore, "Stump" + i).AddComponent<MeshFilter>();
+            stump.sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward } };
+            stump.sharedMesh.RecalculateBounds();
+            stump.gameObject.SetActive(false);
+        }
+        Child(nuke, "Meat").AddComponent<ParticleSystem>();
+        return nuke;
+    }
+
+    // Two legs of three stacked quads each, weighted to their side's leg bones (bone 1 + 4 * side).
+    private static Mesh LegsMesh()
+    {
+        var vertices = new List<Vector3>();
+        var weights = new List<BoneWeight>();
+        var triangles = new List<int>();
+        for (int side = 0; side < 2; side++)
+        {
+            float x = side == 0 ? -0.25f : 0.25f;
+            for (int row = 0; row <= 3; row++)
+            {
+                vertices.Add(new Vector3(x - 0.1f, row * 0.3f, 0f));
+                vertices.Add(new Vector3(x + 0.1f, row * 0.3f, 0f));
+                weights.Add(new BoneWeight { boneIndex0 = 1 + 4 * side + (3 - row) / 2 });
+                weights.Add(new BoneWeight { boneIndex0 = 1 + 4 * side + (3 - row) / 2 });
+            }
+            int first = side * 8;
+            for (int row = 0; row < 3; row++)
+            {
+                int a = first + row * 2;
+                triangles.AddRange(new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3 });
+            }
+        }
+        var mesh = new Mesh { vertices = vertices.ToArray(), normals = vertices.Select(v => Vector3.forward).ToArray(), boneWeights = weights.ToArray() };
+        mesh.SetTriangles(triangles, 0);
+        mesh.AddBlendShapeFrame("GrinWide", 100f, null, null, null);
+        mesh.AddBlendShapeFrame("EyesWide", 100f, null, null, null);
+        mesh.RecalculateBounds();
+        return mesh;
+    }
+
+    private static Transform Bone(Transform parent, string name, float up, float forward = 0f, float side = 0f)
+    {
+        Transform bone = Child(parent.gameObject, name).transform;
+        bone.localPosition = new Vector3(side, up, forward);
+        return bone;
+    }
+
+    private static AudioClip Clip(string name) => new AudioClip { name = name };
+
+    private static AudioClip[] Clips(string name, int count) => Enumerable.Range(1, count).Select(i => Clip(name + i)).ToArray();
 
     // LastWords' glow: a light, a soul of sprites, and a thread down to the body.
     private static void Spirit(GameObject spirit)
@@ -31,10 +179,12 @@ internal static class Prefabs
         return child;
     }
 
-    private static void Glowing(GameObject sprite)
+    private static void Glowing(GameObject sprite) => sprite.AddComponent<SpriteRenderer>().sharedMaterial = Glowing(Emission);
+
+    private static Material Glowing(int property)
     {
-        var material = new Material(Shader.Find("HDRP/Unlit"));
-        material.SetColor(Emission, new Color(0.6f, 0.8f, 1f));
-        sprite.AddComponent<SpriteRenderer>().sharedMaterial = material;
+        var material = new Material(Shader.Find("HDRP/Lit"));
+        material.SetColor(property, new Color(0.6f, 0.8f, 1f));
+        return material;
     }
 }

@@ -27,16 +27,26 @@ public static class GameScene
         }
 
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        new GameObject("RoundManager").AddComponent<RoundManager>();
+        round.levels = new[] { NewLevel("ExperimentationLevel", "41 Experimentation", 0), NewLevel("AssuranceLevel", "220 Assurance", 1),
+            NewLevel("VowLevel", "56 Vow", 2) };
+        round.currentLevel = round.levels[0];
+        var shipRoom = new GameObject("ShipInside").AddComponent<BoxCollider>();
+        shipRoom.center = new Vector3(0f, 1.5f, 0f);
+        shipRoom.size = new Vector3(12f, 3f, 6f);
+        round.shipInnerRoomBounds = shipRoom;
         round.voiceChatModule = round.gameObject.AddComponent<DissonanceComms>();
         round.activeCamera = NewCamera("MainCamera", "MainCamera");
         round.spectateCamera = NewCamera("SpectateCamera", "Untagged");
         var menu = new GameObject("QuickMenu").AddComponent<QuickMenuManager>();
         var sound = new GameObject("SoundManager").AddComponent<SoundManager>();
         sound.playerVoicePitchTargets = new float[Players];
+        sound.diageticMixer = new UnityEngine.Audio.AudioMixer("Master", "SFX");
         var canvas = new GameObject("Canvas", typeof(RectTransform));
         var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
         hud.spectatingPlayerText = new GameObject("SpectatingPlayer", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
         hud.spectatingPlayerText.transform.SetParent(canvas.transform, false);
+        hud.playerScreenShakeAnimator = hud.gameObject.AddComponent<Animator>();
 
         round.allPlayerObjects = new GameObject[Players];
         round.allPlayerScripts = new PlayerControllerB[Players];
@@ -46,6 +56,11 @@ public static class GameScene
             player.playerClientId = (ulong)i;
             player.playerUsername = $"Player #{i}";
             player.quickMenuManager = menu;
+            player.transform.position = new Vector3(i * 0.7f - 1f, 0f, 0f);
+            player.gameObject.AddComponent<Collider>();
+            player.gameplayCamera = NewCamera("PlayerCamera", "Untagged");
+            player.gameplayCamera.transform.SetParent(player.transform, false);
+            player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             player.spectateCameraPivot = new GameObject("SpectateCameraPivot").transform;
             player.spectateCameraPivot.SetParent(player.transform, false);
             sound.playerVoicePitchTargets[i] = 1f;
@@ -77,6 +92,25 @@ public static class GameScene
             }
         }
         return null;
+    }
+
+    // The host pulls the lever and waits until the ship has landed on the moon.
+    public static void Land()
+    {
+        StartOfRound.Instance.StartGame();
+        for (int i = 0; i < 3000 && !StartOfRound.Instance.shipHasLanded; i++)
+        {
+            Frames.Run(1);
+        }
+    }
+
+    private static SelectableLevel NewLevel(string name, string planet, int id)
+    {
+        var level = ScriptableObject.CreateInstance<SelectableLevel>();
+        level.name = name;
+        level.PlanetName = planet;
+        level.levelID = id;
+        return level;
     }
 
     private static Camera NewCamera(string name, string tag)

@@ -6,6 +6,7 @@ public class SoundManager : MonoBehaviour
     public static SoundManager Instance { get; private set; }
 
     public float[] playerVoicePitchTargets;
+    public UnityEngine.Audio.AudioMixer diageticMixer;
 
     private void Awake()
     {

@@ -24,6 +24,16 @@ public class StartOfRound : NetworkBehaviour
     public Camera activeCamera;
     public Camera spectateCamera;
     public int collidersAndRoomMaskAndDefault = 2305;
+    public SelectableLevel[] levels = new SelectableLevel[0];
+    public SelectableLevel currentLevel;
+    public int currentLevelID;
+    public int randomMapSeed;
+    public bool shipDoorsEnabled;
+    public Collider shipInnerRoomBounds;
+
+    // How long the ship takes to come down once the facility is built.
+    private const float LandingSeconds = 3f;
+    private GameObject moon;
 
     private void Awake()
     {
@@ -40,6 +50,53 @@ public class StartOfRound : NetworkBehaviour
         {
             Instance = null;
         }
+    }
+
+    // The host pulls the lever: the ship goes down to the current level, built from a new seed.
+    public void StartGame()
+    {
+        if (!IsServer || !inShipPhase)
+        {
+            return;
+        }
+        inShipPhase = false;
+        randomMapSeed = Random.Range(1, 100000000);
+        currentLevel = levels[currentLevelID];
+        LoadMoon();
+        RoundManager.Instance.LoadNewLevel(randomMapSeed, currentLevel);
+    }
+
+    // The moon's own scene: the outside AI nodes, the main entrance's outside door and the container
+    // of the props left on it.
+    private void LoadMoon()
+    {
+        moon = new GameObject(currentLevel.PlanetName);
+        RoundManager.Instance.mapPropsContainer = new GameObject("MapPropsContainer");
+        RoundManager.Instance.mapPropsContainer.transform.SetParent(moon.transform, false);
+        for (int i = 0; i < 8; i++)
+        {
+            var node = new GameObject("OutsideAINode") { tag = "OutsideAINode" };
+            node.transform.SetParent(moon.transform, false);
+            node.transform.position = new Vector3(Mathf.Cos(i * Mathf.PI / 4f) * 30f, 0f, 40f + Mathf.Sin(i * Mathf.PI / 4f) * 30f);
+        }
+        var door = new GameObject("EntranceTeleportA").AddComponent<EntranceTeleport>();
+        door.transform.SetParent(moon.transform, false);
+        door.transform.position = new Vector3(0f, 0f, 60f);
+        door.isEntranceToBuilding = true;
+        door.entrancePoint = door.transform;
+    }
+
+    // Every client has built the facility: the ship lands.
+    internal void LevelBuilt()
+    {
+        StartCoroutine(Landing());
+    }
+
+    private IEnumerator Landing()
+    {
+        yield return new WaitForSeconds(LandingSeconds);
+        shipHasLanded = true;
+        shipDoorsEnabled = true;
     }
 
     // A departure the game starts itself: at midnight, or when the whole crew is dead.
@@ -75,7 +132,13 @@ public class StartOfRound : NetworkBehaviour
         shipIsLeaving = false;
         shipLeftAutomatically = false;
         shipHasLanded = false;
+        shipDoorsEnabled = false;
         inShipPhase = true;
+        if (moon != null)
+        {
+            Destroy(moon);
+        }
+        RoundManager.Instance.dungeonGenerator?.Generator.Clear(true);
     }
 
     // Sets how each other player's voice reaches the local player: the living don't hear the dead, and

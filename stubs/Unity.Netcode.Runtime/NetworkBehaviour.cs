@@ -66,3 +66,25 @@ namespace Unity.Netcode
         }
     }
 }
+
+namespace Unity.Netcode
+{
+    public struct NetworkObjectReference
+    {
+        private readonly NetworkObject networkObject;
+
+        public NetworkObjectReference(NetworkObject networkObject) { this.networkObject = networkObject; }
+
+        public ulong NetworkObjectId => networkObject != null ? networkObject.NetworkObjectId : 0;
+
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            networkObject = this.networkObject;
+            return networkObject != null;
+        }
+
+        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
+
+        public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.networkObject;
+    }
+}

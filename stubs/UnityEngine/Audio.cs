@@ -52,6 +52,17 @@ namespace UnityEngine
 
         public bool bypassEffects { get; set; }
 
+        public float dopplerLevel { get; set; } = 1f;
+
+        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
+
+        // The stand-in's own: the clip last played as a one-shot.
+        public AudioClip lastOneShot { get; private set; }
+
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+
+        public void PlayOneShot(AudioClip clip, float volumeScale) => lastOneShot = clip;
+
         private readonly System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve> curves =
             new System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve>();
 
@@ -190,5 +201,23 @@ namespace UnityEngine
         public float delay { get; set; } = 40f;
         public float rate { get; set; } = 0.8f;
         public float depth { get; set; } = 0.03f;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
+
+    public class AudioMixer : Object
+    {
+        private readonly AudioMixerGroup[] groups;
+
+        // The stand-in's own: a mixer with groups of these names.
+        public AudioMixer(params string[] groupNames)
+        {
+            groups = System.Array.ConvertAll(groupNames, n => new AudioMixerGroup { name = n });
+        }
+
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) => System.Array.FindAll(groups, g => g.name.Contains(subPath));
     }
 }

@@ -78,15 +78,17 @@ namespace UnityEngine
             }
         }
 
-        // Copies serialized state from the original of a clone; references inside the cloned tree
+        // Copies serialized state from the original of a clone, as the engine does: an engine
+        // component's whole state, and a script's public fields; references inside the cloned tree
         // point at their copies.
         internal void CopyFieldsFrom(Component original, Dictionary<Object, Object> map)
         {
             for (Type t = original.GetType(); t != null && t != typeof(Component); t = t.BaseType)
             {
+                bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly && f.DeclaringType.Assembly == typeof(Object).Assembly)
+                    if (f.IsInitOnly || (engine ? f.Name == nameof(MonoBehaviour.started) : !f.IsPublic))
                     {
                         continue;
                     }
@@ -101,7 +103,7 @@ namespace UnityEngine
             {
                 case Object o when map.TryGetValue(o, out Object copy):
                     return copy;
-                case Array array when typeof(Object).IsAssignableFrom(array.GetType().GetElementType()):
+                case Array array:
                     {
                         Array copy = (Array)array.Clone();
                         for (int i = 0; i < copy.Length; i++)
@@ -110,8 +112,7 @@ namespace UnityEngine
                         }
                         return copy;
                     }
-                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>)
-                    && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]):
+                case IList list when value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>):
                     {
                         IList copy = (IList)Activator.CreateInstance(value.GetType());
                         foreach (object item in list)

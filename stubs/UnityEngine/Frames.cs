@@ -49,6 +49,7 @@ namespace UnityEngine
             }
             Each(behaviours, m => m.FixedUpdate);
             Each(behaviours, m => m.Update);
+            AI.NavMeshAgent.StepAll(DeltaTime);
             Resume(behaviours, Coroutine.Wait.Frame);
             Each(behaviours, m => m.LateUpdate);
             Application.RaiseBeforeRender();

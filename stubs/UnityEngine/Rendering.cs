@@ -41,9 +41,21 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
+        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
 
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
+
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
+
+        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
+
+        public void Clear()
+        {
+            colors.Clear();
+            floats.Clear();
+        }
 
         internal MaterialPropertyBlock Copy()
         {
@@ -51,6 +63,10 @@ namespace UnityEngine
             foreach (var pair in colors)
             {
                 copy.colors[pair.Key] = pair.Value;
+            }
+            foreach (var pair in floats)
+            {
+                copy.floats[pair.Key] = pair.Value;
             }
             return copy;
         }
@@ -62,7 +78,13 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public Material sharedMaterial { get; set; }
+        public Material sharedMaterial
+        {
+            get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
+            set => sharedMaterials = new[] { value };
+        }
+
+        public Material[] sharedMaterials { get; set; } = new Material[0];
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties.Copy();
     }

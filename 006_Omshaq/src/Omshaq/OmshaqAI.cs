@@ -1712,7 +1712,7 @@ namespace Omshaq
         private bool TryFollowThroughDoor()
         {
             if (!Plugin.BoundConfig.FollowOutside.Value || targetPlayer == null || targetPlayer.isPlayerDead
-                || targetPlayer.isInsideFactory == isOutside || timeSinceSawTarget > FollowSeenWithin)
+                || targetPlayer.isInsideFactory != isOutside || timeSinceSawTarget > FollowSeenWithin)
             {
                 return false;
             }

@@ -21,6 +21,39 @@ namespace GameNetcodeStuff
         public VoicePlayerState voicePlayerState;
         public PlayerVoiceIngameSettings currentVoiceChatIngameSettings;
         public AudioSource currentVoiceChatAudioSource;
+        public Camera gameplayCamera;
+        public EnemyAI inAnimationWithEnemy;
+        public bool inSpecialInteractAnimation;
+        public bool isInElevator;
+        public bool isInHangarShipRoom;
+        public bool isInsideFactory;
+        public Vector3 externalForceAutoFade;
+
+        public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
+        {
+            transform.position = pos;
+            if (withRotation)
+            {
+                transform.rotation = Quaternion.Euler(0f, rot, 0f);
+            }
+        }
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
+            int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
+        {
+            if (isPlayerDead || !isPlayerControlled)
+            {
+                return;
+            }
+            health = Mathf.Max(0, health - damageNumber);
+            if (health <= 0)
+            {
+                KillPlayer(force, true, causeOfDeath, deathAnimation);
+            }
+        }
+
+        // A blood decal under the player; nothing is drawn.
+        public void DropBlood(Vector3 direction = default, bool leaveBlood = true, bool leaveFootprint = false) { }
 
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0,
             Vector3 positionOffset = default, bool setOverrideDropItems = false)

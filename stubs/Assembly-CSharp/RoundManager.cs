@@ -1,0 +1,108 @@
+// Stand-in for the game's RoundManager: loading a level (the facility generated from the seed), the
+// enemies spawned on it, noises they hear, and positions on the navmesh.
+using System.Collections.Generic;
+using System.Linq;
+using DunGen;
+using Unity.Netcode;
+using UnityEngine;
+
+public class RoundManager : NetworkBehaviour
+{
+    public static RoundManager Instance { get; private set; }
+
+    public SelectableLevel currentLevel;
+    public RuntimeDungeon dungeonGenerator;
+    public GameObject[] insideAINodes = new GameObject[0];
+    public GameObject[] outsideAINodes = new GameObject[0];
+    public GameObject mapPropsContainer;
+    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+
+    private int seed;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public override void OnDestroy()
+    {
+        if (Instance == this)
+        {
+            Instance = null;
+        }
+    }
+
+    // The host starts a landing on this level with this seed; every client then builds it.
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        currentLevel = newLevel;
+        GenerateNewLevelClientRpc(randomSeed, newLevel.levelID);
+    }
+
+    [ClientRpc]
+    public void GenerateNewLevelClientRpc(int randomSeed, int levelID, int moldIterations = 0, int moldStartPosition = -1, int[] syncDestroyedMold = null)
+    {
+        seed = randomSeed;
+        currentLevel = StartOfRound.Instance.levels[levelID];
+        GenerateNewFloor();
+    }
+
+    public void GenerateNewFloor()
+    {
+        if (dungeonGenerator == null)
+        {
+            dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
+            dungeonGenerator.Generator.OnGenerationStatusChanged += (generator, status) =>
+            {
+                if (status == GenerationStatus.Complete)
+                {
+                    FinishGeneratingLevel();
+                }
+            };
+        }
+        dungeonGenerator.Generator.Seed = seed;
+        dungeonGenerator.Generate();
+    }
+
+    public void FinishGeneratingLevel()
+    {
+        insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
+        outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
+        FinishGeneratingNewLevelClientRpc();
+    }
+
+    [ClientRpc]
+    public void FinishGeneratingNewLevelClientRpc()
+    {
+        StartOfRound.Instance.LevelBuilt();
+    }
+
+    public Vector3 GetNavMeshPosition(Vector3 pos, UnityEngine.AI.NavMeshHit navHit = default, float sampleRadius = 5f, int areaMask = -1) => pos;
+
+    // Enemies within the noise's range hear it.
+    public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0,
+        bool noiseIsInsideClosedShip = false, int noiseID = 0)
+    {
+        foreach (EnemyAI enemy in SpawnedEnemies.ToList())
+        {
+            if (enemy != null && Vector3.Distance(enemy.transform.position, noisePosition) < noiseRange)
+            {
+                enemy.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
+            }
+        }
+    }
+
+    // The host spawns an enemy from its type's prefab.
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
+    {
+        EnemyType type = enemyType ?? currentLevel.Enemies[enemyNumber].enemyType;
+        GameObject enemy = Instantiate(type.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
+        networkObject.Spawn(true);
+        EnemyAI ai = enemy.GetComponentInChildren<EnemyAI>();
+        ai.enemyType = type;
+        type.numberSpawned++;
+        SpawnedEnemies.Add(ai);
+        return networkObject;
+    }
+}
