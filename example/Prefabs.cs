@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Omshaq;
+using Zenvatro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -15,8 +16,11 @@ internal static class Prefabs
 
     public static void Register()
     {
-        AssetBundle.OnLoad("LastWordsSpirit", asset => Spirit((GameObject)asset));
-        AssetBundle.OnLoad("Omshaq", asset => OmshaqEnemy((EnemyType)asset));
+        AssetBundle.OnLoad("LastWordsSpirit", (asset, bundle) => Spirit((GameObject)asset));
+        AssetBundle.OnLoad("Omshaq", (asset, bundle) => OmshaqEnemy((EnemyType)asset));
+        AssetBundle.OnLoad("Zenvatro", (asset, bundle) => ZenvatroEnemy((EnemyType)asset, bundle));
+        AssetBundle.OnLoad("RetaSyringe", (asset, bundle) => Syringe((Item)asset));
+        AssetBundle.OnLoad("GhkSyringe", (asset, bundle) => Syringe((Item)asset));
     }
 
     // Omshaq: the enemy with its rig, voices, blood and the nuke he bursts into.
@@ -82,6 +86,100 @@ internal static class Prefabs
         ai.deathSwellClip = Clip("DeathSwell");
         ai.remainsMaterial = Glowing(Emission);
         ai.nukePrefab = OmshaqNukePrefab();
+    }
+
+    // Zenvatro: a head on a tongue rig, with three syringes strung through it and the burst they fly out of.
+    private static void ZenvatroEnemy(EnemyType type, AssetBundle bundle)
+    {
+        type.enemyName = "Zenvatro";
+        GameObject root = AssetBundle.NewPrefab("Zenvatro");
+        type.enemyPrefab = root;
+        root.AddComponent<NetworkObject>();
+        var ai = root.AddComponent<ZenvatroAI>();
+        ai.enemyType = type;
+        ai.agent = root.AddComponent<NavMeshAgent>();
+        ai.agent.speed = 0f;
+        ai.creatureSFX = Child(root, "CreatureSFX").AddComponent<AudioSource>();
+        Child(root, "ScanNode").AddComponent<ScanNodeProperties>().headerText = "Zenvatro";
+
+        GameObject model = Child(root, "ZenvatroModel");
+        ai.modelRoot = model.transform;
+        ai.creatureAnimator = model.AddComponent<Animator>();
+        ai.face = Child(model, "Head").AddComponent<SkinnedMeshRenderer>();
+        ai.face.sharedMesh = new Mesh();
+        ai.face.sharedMesh.AddBlendShapeFrame("Grin", 100f, null, null, null);
+        Material skin = Glowing(Emission);
+        skin.name = "Zenvatro_Skin";
+        ai.face.sharedMaterials = new[] { Glowing(Emission), skin };
+        ai.facePoint = Bone(model.transform, "FacePoint", 0f, 1.2f);
+        ai.eye = ai.facePoint;
+        foreach (string syringe in new[] { "Syringe_RETA_L", "Syringe_GHKCu_Top", "Syringe_RETA_R" })
+        {
+            GameObject part = Child(model, syringe);
+            part.AddComponent<MeshRenderer>();
+            part.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 0f, 0.15f), new Vector3(0.05f, 0.05f, 0.3f)) };
+        }
+
+        GameObject tongue = Child(model, "Tongue");
+        Transform bone = tongue.transform;
+        for (int i = 1; i <= 8; i++)
+        {
+            bone = Bone(bone, $"Tongue_{i:00}", 0f, 0.15f);
+        }
+        Bone(tongue.transform, "TongueOver", 0.1f, 0.6f);
+        ai.tongue = tongue.AddComponent<TongueRig>();
+
+        GameObject voice = Child(model, "Voice");
+        ai.voice = voice.AddComponent<ZenvatroVoice>();
+        ai.voice.clips = System.Enum.GetNames(typeof(ZenvatroVoice.Line)).Select(Clip).ToArray();
+        ai.voice.near = Child(voice, "Near").AddComponent<AudioSource>();
+        ai.voice.far = Child(voice, "Far").AddComponent<AudioSource>();
+        ai.voice.jaw = Bone(model.transform, "Jaw", -0.2f, 0.8f);
+
+        ai.biteClip = Clip("Bite");
+        ai.tongueWrapClip = Clip("TongueWrap");
+        ai.deathThudChin = Clip("DeathThudChin");
+        ai.deathThudSide = Clip("DeathThudSide");
+        ai.burstRumble = Clip("BurstRumble");
+        ai.burstTemplate = ZenvatroBurstPrefab();
+        ai.retaSyringe = bundle.LoadAsset<Item>("RetaSyringe");
+        ai.ghkSyringe = bundle.LoadAsset<Item>("GhkSyringe");
+    }
+
+    private static GameObject ZenvatroBurstPrefab()
+    {
+        GameObject template = AssetBundle.NewPrefab("ZenvatroBurst");
+        template.SetActive(false);
+        var burst = template.AddComponent<ZenvatroBurst>();
+        burst.flash = Child(template, "Flash").AddComponent<Light>();
+        burst.sound = template.AddComponent<AudioSource>();
+        burst.sound.clip = Clip("Burst");
+        burst.splat = Child(template, "Splat");
+        burst.splat.AddComponent<DecalProjector>();
+        burst.splat.SetActive(false);
+        burst.impactVoices = new[] { Child(template, "Slap1").AddComponent<AudioSource>(), Child(template, "Slap2").AddComponent<AudioSource>() };
+        burst.fleshSlaps = Clips("FleshSlap", 2);
+        GameObject spit = Child(template, "Spit");
+        spit.AddComponent<ParticleSystem>();
+        spit.AddComponent<ZenvatroFleshImpacts>().burst = burst;
+        return template;
+    }
+
+    // A syringe dropped by Zenvatro: the item's prefab with its clinks.
+    private static void Syringe(Item item)
+    {
+        item.itemName = item.name;
+        item.isScrap = true;
+        item.verticalOffset = 0.05f;
+        item.restingRotation = new Vector3(0f, 0f, 90f);
+        item.spawnPrefab = AssetBundle.NewPrefab(item.name);
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        item.spawnPrefab.AddComponent<AudioSource>();
+        var syringe = item.spawnPrefab.AddComponent<SyringeItem>();
+        syringe.itemProperties = item;
+        syringe.hardClinks = Clips("HardClink", 3);
+        syringe.softClinks = Clips("SoftClink", 2);
+        Child(item.spawnPrefab, "ScanNode").AddComponent<ScanNodeProperties>().headerText = item.name;
     }
 
     private static GameObject OmshaqNukePrefab()

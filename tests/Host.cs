@@ -29,6 +29,7 @@ namespace Tests
             // The test keys are switched on in the settings, as a tester would before starting.
             Directory.CreateDirectory(ConfigFolder);
             File.WriteAllText(Path.Combine(ConfigFolder, "jalrinia.LastWords.cfg"), "[Testing]\nTest keys = true\n[Old]\nGone = 1\n");
+            File.WriteAllText(Path.Combine(ConfigFolder, "Zenvatro.cfg"), "[Testing]\nTest keys = true\n");
             Prefabs.Register();
             Chainloader.Start(AppContext.BaseDirectory);
         }
@@ -54,6 +55,21 @@ namespace Tests
             using var writer = new FastBufferWriter(64, Unity.Collections.Allocator.Temp, 1 << 20);
             write(writer);
             return writer.ToArray();
+        }
+
+        // Sets a setting for the length of one action, then puts it back.
+        public static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action run)
+        {
+            T was = entry.Value;
+            entry.Value = value;
+            try
+            {
+                run();
+            }
+            finally
+            {
+                entry.Value = was;
+            }
         }
 
         public static void RunSeconds(float seconds) => Frames.Run(Mathf.RoundToInt(seconds / Frames.DeltaTime));

@@ -34,20 +34,6 @@ namespace Tests
             player.TeleportPlayer(omshaq.transform.position + omshaq.transform.forward * ahead);
         }
 
-        private static void Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, System.Action run)
-        {
-            T was = entry.Value;
-            entry.Value = value;
-            try
-            {
-                run();
-            }
-            finally
-            {
-                entry.Value = was;
-            }
-        }
-
         private T Field<T>(string name) => Traverse.Create(omshaq).Field<T>(name).Value;
 
         [Fact]
@@ -116,16 +102,14 @@ namespace Tests
                 Host.RunSeconds(0.2f);
                 return omshaq.agent.speed;
             }
-            var run = Enumerable.Range(0, 70).Select(_ => Speed()).ToList();
-            Assert.Equal(3f, run.Max(), 3);
-            int spent = run.FindIndex(run.IndexOf(3f), s => s < 3f);
-            Assert.InRange(spent * 0.2f, 9f, 11f);
-
-            var panting = Enumerable.Range(0, 35).Select(_ => Speed()).ToList();
-            Assert.Equal(0f, panting[0], 3);
-            int recovered = panting.FindIndex(s => s > 0f);
-            Assert.InRange(recovered * 0.2f, 0.85f * 4f - 1f, 1.25f * 4f + 0.2f);
-            Assert.Contains(3f, panting.Skip(recovered));
+            var speeds = Enumerable.Range(0, 100).Select(_ => Speed()).ToList();
+            int running = speeds.IndexOf(3f);
+            int spent = speeds.FindIndex(running, s => s < 3f);
+            Assert.InRange((spent - running) * 0.2f, 8.5f, 10.5f);
+            int panting = speeds.FindIndex(spent, s => s == 0f);
+            int recovering = speeds.FindIndex(panting, s => s > 0f);
+            Assert.InRange((recovering - panting) * 0.2f, 0.85f * 4f - 0.6f, 1.25f * 4f + 0.2f);
+            Assert.Equal(3f, speeds.Skip(recovering).Max());
         }
 
         [Fact]
@@ -163,7 +147,7 @@ namespace Tests
         public void CatchRollsGroundPoundEatOrHugByTheChances()
         {
             var config = Omshaq.Plugin.BoundConfig;
-            Set(config.GroundPoundChance, 0f, () => Set(config.EatChance, 0f, () =>
+            Host.With(config.GroundPoundChance, 0f, () => Host.With(config.EatChance, 0f, () =>
             {
                 PlayerInside(1f);
                 omshaq.OnCollideWithPlayer(player.GetComponent<Collider>());
@@ -176,7 +160,7 @@ namespace Tests
             }));
 
             Reset();
-            Set(config.GroundPoundChance, 0f, () => Set(config.EatChance, 100f, () =>
+            Host.With(config.GroundPoundChance, 0f, () => Host.With(config.EatChance, 100f, () =>
             {
                 PlayerInside(1f);
                 omshaq.OnCollideWithPlayer(player.GetComponent<Collider>());
@@ -187,7 +171,7 @@ namespace Tests
             }));
 
             Reset();
-            Set(config.GroundPoundChance, 100f, () =>
+            Host.With(config.GroundPoundChance, 100f, () =>
             {
                 PlayerInside(1f);
                 omshaq.OnCollideWithPlayer(player.GetComponent<Collider>());
@@ -210,7 +194,7 @@ namespace Tests
         [Fact]
         public void NoGroundPoundWhileCrouchedInTheShip()
         {
-            Set(Omshaq.Plugin.BoundConfig.GroundPoundChance, 100f, () =>
+            Host.With(Omshaq.Plugin.BoundConfig.GroundPoundChance, 100f, () =>
             {
                 omshaq.SetEnemyOutside(true);
                 omshaq.agent.Warp(StartOfRound.Instance.shipInnerRoomBounds.bounds.center);
@@ -225,7 +209,7 @@ namespace Tests
         public void JumpSlamGrabsInTheAirPinsAndPoundsTwice()
         {
             var config = Omshaq.Plugin.BoundConfig;
-            Set(config.JumpSlamCooldown, 0f, () => Set(config.JumpSlamChancePerSecond, 500f, () =>
+            Host.With(config.JumpSlamCooldown, 0f, () => Host.With(config.JumpSlamChancePerSecond, 500f, () =>
             {
                 omshaq.Start();
                 PlayerInside(8f);

@@ -208,6 +208,46 @@ namespace Zenvatro
 			}
 		}
 
+		private static void __rpc_handler_1428712492(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+		{
+			NetworkManager networkManager = target.NetworkManager;
+			if (networkManager != null && networkManager.IsListening)
+			{
+				ByteUnpacker.ReadValueBitPacked(reader, out int value);
+				((SyringeItem)target).__rpc_exec_stage = __RpcExecStage.Execute;
+				((SyringeItem)target).SetValueClientRpc(value);
+				((SyringeItem)target).__rpc_exec_stage = __RpcExecStage.Send;
+			}
+		}
+
+		private static void __rpc_handler_3218778243(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+		{
+			NetworkManager networkManager = target.NetworkManager;
+			if (networkManager != null && networkManager.IsListening)
+			{
+				reader.ReadValueSafe(out Vector3 velocity);
+				reader.ReadValueSafe(out Vector3 spin);
+				reader.ReadValueSafe(out Vector3 landing);
+				((SyringeItem)target).__rpc_exec_stage = __RpcExecStage.Execute;
+				((SyringeItem)target).TossClientRpc(velocity, spin, landing);
+				((SyringeItem)target).__rpc_exec_stage = __RpcExecStage.Send;
+			}
+		}
+
+		/// <summary>
+		/// Registers the two ClientRpcs' handlers, so that a client receiving one runs it;
+		/// Plugin.InitializeNetworkBehaviours calls this at startup.
+		/// </summary>
+		[RuntimeInitializeOnLoadMethod]
+		internal static void InitializeRPCS_SyringeItem()
+		{
+			__rpc_func_table[typeof(SyringeItem)] = new Dictionary<uint, RpcReceiveHandler>
+			{
+				[1428712492u] = __rpc_handler_1428712492,
+				[3218778243u] = __rpc_handler_3218778243,
+			};
+		}
+
 		private void ApplyToss()
 		{
 			// The fall starts where the item is, in its parent's space, as startFallingPosition is

@@ -15,7 +15,7 @@ namespace Zenvatro;
 /// The creature's brain and body. The host decides and sends its choices by RPC; every machine then
 /// poses the model, the tongue and the held victim.
 /// </summary>
-public class ZenvatroAI : EnemyAI
+public partial class ZenvatroAI : EnemyAI
 {
     // --- Part references ---
 
@@ -1167,7 +1167,7 @@ public class ZenvatroAI : EnemyAI
         if (isEnemyDead) return;
 
         Flinch();
-        if (IsOwner) TakeHit(force, playerWhoHit);
+        if (IsOwner) TakeHit(force, playerWhoHit != null && IsBehindHim(playerWhoHit.transform.position), playerWhoHit);
     }
 
     void Flinch()
@@ -1177,10 +1177,15 @@ public class ZenvatroAI : EnemyAI
         if (victim != null || specialRoutine != null) LetGo();
     }
 
-    void TakeHit(int force, PlayerControllerB hitter)
+    void TakeHit(int force, bool fromBehind, PlayerControllerB hitter)
     {
-        enemyHP -= force;
-        HurtClientRpc();
+        // Only hits to the back of his head take health and flash red; any hit still flinches him
+        // and can turn him on the hitter.
+        if (fromBehind)
+        {
+            enemyHP -= force;
+            HurtClientRpc();
+        }
 
         if (enemyHP <= 0)
         {
@@ -1308,15 +1313,6 @@ public class ZenvatroAI : EnemyAI
     /// Seconds left before the creature may catch anyone again, never below 0.
     /// </summary>
     internal float TestRestLeft => Mathf.Max(0f, catchAllowedAt - Time.time);
-
-    internal void TestHit()
-    {
-        if (IsOwner && !isEnemyDead)
-        {
-            TestFlinchClientRpc();
-            TakeHit(1, null);
-        }
-    }
 
     [ClientRpc]
     public void TestFlinchClientRpc()

@@ -9,7 +9,7 @@ using UnityEngine;
 /// Test-only helpers: host keys to spawn him near the player inside, make him hear you and
 /// remove him, plus further test actions. The mod's actual spawning is left to the game.
 /// </summary>
-internal class ZenvatroTestSpawner : MonoBehaviour
+internal partial class ZenvatroTestSpawner : MonoBehaviour
 {
     const UnityEngine.InputSystem.Key SpawnKey = UnityEngine.InputSystem.Key.F5;
     const UnityEngine.InputSystem.Key DespawnKey = UnityEngine.InputSystem.Key.F6;
@@ -133,15 +133,6 @@ internal class ZenvatroTestSpawner : MonoBehaviour
         var all = Object.FindObjectsOfType<ZenvatroAI>().Where(ai => !ai.isEnemyDead).ToArray();
         foreach (var ai in all) ai.KillEnemyOnOwnerClient();
         Tip(all.Length == 0 ? "No living Zenvatro." : "Killed.");
-    }
-
-    static void Hit()
-    {
-        RoundManager rm = RoundManager.Instance;
-        if (rm == null || !rm.IsServer) return;
-        var all = Object.FindObjectsOfType<ZenvatroAI>().Where(ai => !ai.isEnemyDead).ToArray();
-        foreach (var ai in all) ai.TestHit();
-        Tip(all.Length == 0 ? "No living Zenvatro." : "Hit him.");
     }
 
     static void SayRoam() => Say(ZenvatroVoice.Line.Roam);

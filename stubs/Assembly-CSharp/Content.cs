@@ -18,6 +18,29 @@ public class Item : ScriptableObject
     public bool isScrap;
     public int minValue;
     public int maxValue;
+    public AudioClip dropSFX;
+    public AudioClip pocketSFX;
+    public float verticalOffset;
+    public Vector3 restingRotation;
+    public float floorYOffset;
+    public string[] toolTips = new string[0];
+}
+
+public class AllItemsList : ScriptableObject
+{
+    public List<Item> itemsList = new List<Item>();
+}
+
+// A vent an inside enemy crawls out of.
+public class EnemyVent : MonoBehaviour
+{
+    public bool occupied;
+    public EnemyType enemyType;
+}
+
+public class TimeOfDay : MonoBehaviour
+{
+    public float currentDayTime;
 }
 
 public class TerminalNode : ScriptableObject { }

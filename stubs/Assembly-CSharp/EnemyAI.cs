@@ -35,6 +35,7 @@ public abstract class EnemyAI : NetworkBehaviour
     public float AIIntervalTime = 0.2f;
     public AISearchRoutine currentSearch;
     public GameObject[] allAINodes = new GameObject[0];
+    public bool ventAnimationFinished = true;
 
     private float updateDestinationInterval;
     private Coroutine searchCoroutine;
@@ -74,7 +75,7 @@ public abstract class EnemyAI : NetworkBehaviour
             return;
         }
         updateDestinationInterval -= Time.deltaTime;
-        if (updateDestinationInterval <= 0f)
+        if (updateDestinationInterval <= 1E-04f)
         {
             updateDestinationInterval = AIIntervalTime;
             DoAIInterval();

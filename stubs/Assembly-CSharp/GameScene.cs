@@ -3,6 +3,7 @@
 using Dissonance;
 using GameNetcodeStuff;
 using TMPro;
+using UnityEngine.InputSystem;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -44,8 +45,18 @@ public static class GameScene
         sound.diageticMixer = new UnityEngine.Audio.AudioMixer("Master", "SFX");
         var canvas = new GameObject("Canvas", typeof(RectTransform));
         var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
-        hud.spectatingPlayerText = new GameObject("SpectatingPlayer", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-        hud.spectatingPlayerText.transform.SetParent(canvas.transform, false);
+        hud.spectatingPlayerText = NewText(canvas, "SpectatingPlayer");
+        hud.tipsPanelHeader = NewText(canvas, "TipsHeader");
+        hud.tipsPanelBody = NewText(canvas, "TipsBody");
+        hud.controlTipLines = new[] { NewText(canvas, "ControlTip1"), NewText(canvas, "ControlTip2"), NewText(canvas, "ControlTip3") };
+        var settings = new GameObject("IngamePlayerSettings").AddComponent<IngamePlayerSettings>();
+        settings.playerInput = settings.gameObject.AddComponent<PlayerInput>();
+        settings.playerInput.actions = new InputActionAsset(new InputAction("ActivateItem", InputActionType.Button, "<Mouse>/leftButton"));
+        settings.playerInput.actions.FindAction("ActivateItem").Enable();
+        round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.allItemsList.itemsList.Add(NewShovel());
+        RoundManager.Instance.timeScript = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+        RoundManager.Instance.spawnedScrapContainer = new GameObject("SpawnedScrap").transform;
         hud.playerScreenShakeAnimator = hud.gameObject.AddComponent<Animator>();
 
         round.allPlayerObjects = new GameObject[Players];
@@ -111,6 +122,23 @@ public static class GameScene
         level.PlanetName = planet;
         level.levelID = id;
         return level;
+    }
+
+    private static TextMeshProUGUI NewText(GameObject canvas, string name)
+    {
+        var text = new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        text.transform.SetParent(canvas.transform, false);
+        return text;
+    }
+
+    // The game's shovel, whose hit sounds other code borrows.
+    private static Item NewShovel()
+    {
+        var shovel = ScriptableObject.CreateInstance<Item>();
+        shovel.itemName = "Shovel";
+        shovel.spawnPrefab = AssetBundle.NewPrefab("ShovelItem");
+        shovel.spawnPrefab.AddComponent<Shovel>().hitSFX = new[] { new AudioClip { name = "ShovelHit0" }, new AudioClip { name = "ShovelHit1" } };
+        return shovel;
     }
 
     private static Camera NewCamera(string name, string tag)

@@ -16,6 +16,12 @@ public class RoundManager : NetworkBehaviour
     public GameObject[] outsideAINodes = new GameObject[0];
     public GameObject mapPropsContainer;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
+    public Transform spawnedScrapContainer;
+    public int totalScrapValueInLevel;
+    public EnemyVent[] allEnemyVents = new EnemyVent[0];
+    public float currentMaxInsidePower;
+    public float currentEnemyPower;
+    public TimeOfDay timeScript;
 
     private int seed;
 
@@ -90,6 +96,13 @@ public class RoundManager : NetworkBehaviour
                 enemy.DetectNoise(noisePosition, noiseLoudness, timesPlayedInSameSpot, noiseID);
             }
         }
+    }
+
+    // An enemy comes out of a vent: the vent's type, at the vent.
+    public void SpawnEnemyFromVent(EnemyVent vent)
+    {
+        SpawnEnemyGameObject(vent.transform.position, vent.transform.eulerAngles.y, -1, vent.enemyType);
+        vent.occupied = false;
     }
 
     // The host spawns an enemy from its type's prefab.

@@ -30,6 +30,8 @@ public class StartOfRound : NetworkBehaviour
     public int randomMapSeed;
     public bool shipDoorsEnabled;
     public Collider shipInnerRoomBounds;
+    public bool hangarDoorsClosed = true;
+    public AllItemsList allItemsList;
 
     // How long the ship takes to come down once the facility is built.
     private const float LandingSeconds = 3f;

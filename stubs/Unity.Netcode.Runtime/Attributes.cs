@@ -7,6 +7,8 @@ namespace Unity.Netcode
     public class ClientRpcAttribute : Attribute
     {
         public bool RequireOwnership;
+
+        public RpcDelivery Delivery = RpcDelivery.Reliable;
     }
 
     [AttributeUsage(AttributeTargets.Method)]

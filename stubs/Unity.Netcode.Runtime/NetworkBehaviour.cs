@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public abstract class NetworkBehaviour : MonoBehaviour
+    public abstract partial class NetworkBehaviour : MonoBehaviour
     {
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
@@ -22,6 +22,9 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
 
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
+
+        // Its place among its object's network behaviours.
+        public ushort NetworkBehaviourId => (ushort)System.Array.IndexOf(NetworkObject.GetComponentsInChildren<NetworkBehaviour>(true), this);
 
         public virtual void OnNetworkSpawn() { }
 

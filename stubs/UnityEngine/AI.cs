@@ -13,9 +13,31 @@ namespace UnityEngine.AI
         public bool hit { get; set; }
     }
 
+    public enum NavMeshPathStatus
+    {
+        PathComplete,
+        PathPartial,
+        PathInvalid,
+    }
+
+    public class NavMeshPath
+    {
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+    }
+
     public static class NavMesh
     {
         public const int AllAreas = -1;
+
+        // With no obstacles, the path is the straight line.
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {

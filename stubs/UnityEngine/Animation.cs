@@ -60,6 +60,11 @@ namespace UnityEngine
 
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
 
+        // The state last crossfaded to.
+        public int crossFadedTo { get; private set; }
+
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration) => crossFadedTo = stateHashName;
+
         // The stand-in's own: whether the trigger is set and not yet reset.
         public bool IsTriggered(string name) => triggers.Contains(StringToHash(name));
     }

@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     public class AssetBundle : Object
     {
-        private static readonly Dictionary<string, Action<Object>> builders = new Dictionary<string, Action<Object>>();
+        private static readonly Dictionary<string, Action<Object, AssetBundle>> builders = new Dictionary<string, Action<Object, AssetBundle>>();
         private readonly Dictionary<string, byte[]> entries;
         private readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
@@ -74,9 +74,9 @@ namespace UnityEngine
                 asset.name = name;
             }
             loaded[name] = asset;
-            if (builders.TryGetValue(name, out Action<Object> build))
+            if (builders.TryGetValue(name, out Action<Object, AssetBundle> build))
             {
-                build(asset);
+                build(asset, this);
             }
             return asset;
         }
@@ -85,8 +85,9 @@ namespace UnityEngine
 
         public void Unload(bool unloadAllLoadedObjects) { }
 
-        // The stand-in's own: the host fills in a blank asset of this name when it is loaded.
-        public static void OnLoad(string assetName, Action<Object> build) => builders[assetName] = build;
+        // The stand-in's own: the host fills in a blank asset of this name when it is loaded (the
+        // bundle is at hand for the assets it refers to).
+        public static void OnLoad(string assetName, Action<Object, AssetBundle> build) => builders[assetName] = build;
 
         // The stand-in's own: a blank prefab, kept out of the scene as assets are.
         public static GameObject NewPrefab(string name) => new GameObject(name) { asset = true };

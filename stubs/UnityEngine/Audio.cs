@@ -11,6 +11,21 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
+        internal float[] data = new float[0];
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            for (int i = 0; i < data.Length; i++)
+            {
+                int at = offsetSamples * channels + i;
+                data[i] = at < this.data.Length ? this.data[at] : 0f;
+            }
+            return true;
+        }
+
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public int samples { get; internal set; }

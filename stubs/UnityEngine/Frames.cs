@@ -15,9 +15,6 @@ namespace UnityEngine
         private static readonly List<Component> tracked = new List<Component>();
         private static readonly List<(Object obj, float at)> toDestroy = new List<(Object, float)>();
 
-        // Raised once a frame after LateUpdate, before the end of the frame (the cameras' turn).
-        internal static event Action Rendering;
-
         internal static void Track(Component c) => tracked.Add(c);
 
         internal static void DestroyLater(Object obj, float delay) => toDestroy.Add((obj, Time.time + delay));
@@ -33,7 +30,7 @@ namespace UnityEngine
         private static void Step()
         {
             Time.Advance(DeltaTime);
-            Keyboard.NextFrame();
+            Controls.NextFrame();
             tracked.RemoveAll(c => c.destroyed);
             List<MonoBehaviour> behaviours = tracked.OfType<MonoBehaviour>()
                 .OrderBy(b => Messages.Of(b.GetType()).Order)
@@ -53,7 +50,7 @@ namespace UnityEngine
             Resume(behaviours, Coroutine.Wait.Frame);
             Each(behaviours, m => m.LateUpdate);
             Application.RaiseBeforeRender();
-            Rendering?.Invoke();
+            Rendering.RenderPipelineManager.RenderCameras();
             Resume(behaviours, Coroutine.Wait.EndOfFrame);
             DestroyDue();
         }

@@ -1,5 +1,6 @@
-// Stand-in for the Input System package: the keyboard and actions bound to keyboard paths. The host
-// presses a key with Keyboard.Press (the stand-in's own call); it counts as pressed for the next frame.
+// Stand-in for the Input System package: the keyboard, the mouse's left button and actions bound to
+// their paths. The host presses a control with Keyboard.Press or Mouse.PressLeftButton (the stand-in's
+// own calls); it counts as pressed for the next frame.
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
@@ -16,19 +17,35 @@ namespace UnityEngine.InputSystem
 
     public class KeyControl
     {
-        internal KeyControl(Key key) { keyCode = key; }
+        internal KeyControl(string path) { this.path = path; }
 
-        public Key keyCode { get; }
+        internal readonly string path;
 
-        public bool wasPressedThisFrame => Keyboard.pressed.Contains(keyCode);
+        public bool wasPressedThisFrame => Controls.Pressed(path);
 
-        public bool isPressed => Keyboard.pressed.Contains(keyCode);
+        public bool isPressed => Controls.Pressed(path);
+    }
+
+    // The controls the host pressed, by binding path, for the next frame.
+    internal static class Controls
+    {
+        private static readonly HashSet<string> pending = new HashSet<string>();
+        private static readonly HashSet<string> pressed = new HashSet<string>();
+
+        internal static void Press(string path) => pending.Add(path.ToLowerInvariant());
+
+        internal static bool Pressed(string path) => pressed.Contains(path.ToLowerInvariant());
+
+        internal static void NextFrame()
+        {
+            pressed.Clear();
+            pressed.UnionWith(pending);
+            pending.Clear();
+        }
     }
 
     public class Keyboard
     {
-        private static readonly HashSet<Key> pending = new HashSet<Key>();
-        internal static readonly HashSet<Key> pressed = new HashSet<Key>();
         private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
 
         public static Keyboard current { get; } = new Keyboard();
@@ -39,21 +56,24 @@ namespace UnityEngine.InputSystem
             {
                 if (!keys.TryGetValue(key, out KeyControl control))
                 {
-                    keys[key] = control = new KeyControl(key);
+                    keys[key] = control = new KeyControl("<Keyboard>/" + key);
                 }
                 return control;
             }
         }
 
-        // The stand-in's own call: the host presses this key for the next frame.
-        public static void Press(Key key) => pending.Add(key);
+        // The stand-in's own: the host presses this key for the next frame.
+        public static void Press(Key key) => Controls.Press("<Keyboard>/" + key);
+    }
 
-        internal static void NextFrame()
-        {
-            pressed.Clear();
-            pressed.UnionWith(pending);
-            pending.Clear();
-        }
+    public class Mouse
+    {
+        public static Mouse current { get; } = new Mouse();
+
+        public KeyControl leftButton { get; } = new KeyControl("<Mouse>/leftButton");
+
+        // The stand-in's own: the host clicks the left button for the next frame.
+        public static void PressLeftButton() => Controls.Press("<Mouse>/leftButton");
     }
 }
 
@@ -90,18 +110,9 @@ namespace UnityEngine.InputSystem
 
         public void Disable() => enabled = false;
 
-        public bool WasPressedThisFrame() => enabled && BoundKey(binding) is Key key && Keyboard.pressed.Contains(key);
-
-        // "<Keyboard>/r" is the R key; a path on another device, or no device, is no key.
-        internal static Key? BoundKey(string path)
-        {
-            const string device = "<Keyboard>/";
-            if (!path.StartsWith(device, System.StringComparison.OrdinalIgnoreCase))
-            {
-                return null;
-            }
-            return System.Enum.TryParse(path.Substring(device.Length), true, out Key key) && key != Key.None ? key : (Key?)null;
-        }
+        // Fires from a press of the control its path names ("<Keyboard>/r", "<Mouse>/leftButton");
+        // a path without a device names no control.
+        public bool WasPressedThisFrame() => enabled && Controls.Pressed(binding);
     }
 
     public static class InputActionRebindingExtensions
@@ -111,5 +122,31 @@ namespace UnityEngine.InputSystem
             string control = action.Binding.Substring(action.Binding.LastIndexOf('/') + 1);
             return control.Length == 0 ? "" : char.ToUpperInvariant(control[0]) + control.Substring(1);
         }
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    public class InputActionAsset
+    {
+        private readonly System.Collections.Generic.List<InputAction> actions = new System.Collections.Generic.List<InputAction>();
+
+        // The stand-in's own: an asset holding these actions.
+        public InputActionAsset(params InputAction[] actions) { this.actions.AddRange(actions); }
+
+        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
+        {
+            InputAction found = actions.Find(a => a.name == actionNameOrId);
+            if (found == null && throwIfNotFound)
+            {
+                throw new System.ArgumentException($"No action '{actionNameOrId}'");
+            }
+            return found;
+        }
+    }
+
+    public class PlayerInput : MonoBehaviour
+    {
+        public InputActionAsset actions { get; set; }
     }
 }

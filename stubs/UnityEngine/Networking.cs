@@ -91,13 +91,16 @@ namespace UnityEngine.Networking
             }
             using var reader = new VorbisReader(new MemoryStream(data), true);
             var buffer = new float[4096];
-            long frames = 0;
+            var samples = new System.Collections.Generic.List<float>();
             int read;
             while ((read = reader.ReadSamples(buffer, 0, buffer.Length)) > 0)
             {
-                frames += read / reader.Channels;
+                samples.AddRange(new ArraySegment<float>(buffer, 0, read));
             }
-            clip = new AudioClip { samples = (int)frames, frequency = reader.SampleRate, channels = reader.Channels };
+            clip = new AudioClip
+            {
+                samples = samples.Count / reader.Channels, frequency = reader.SampleRate, channels = reader.Channels, data = samples.ToArray(),
+            };
         }
 
         public static AudioClip GetContent(UnityWebRequest www) => ((DownloadHandlerAudioClip)www.downloadHandler).clip;

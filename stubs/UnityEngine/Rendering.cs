@@ -49,7 +49,9 @@ namespace UnityEngine
 
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
 
-        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
+        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
+
+        public void SetFloat(int nameID, float value) => floats[nameID] = value;
 
         public void Clear()
         {
@@ -60,15 +62,20 @@ namespace UnityEngine
         internal MaterialPropertyBlock Copy()
         {
             var copy = new MaterialPropertyBlock();
-            foreach (var pair in colors)
-            {
-                copy.colors[pair.Key] = pair.Value;
-            }
-            foreach (var pair in floats)
-            {
-                copy.floats[pair.Key] = pair.Value;
-            }
+            copy.CopyFrom(this);
             return copy;
+        }
+
+        internal void CopyFrom(MaterialPropertyBlock other)
+        {
+            foreach (var pair in other.colors)
+            {
+                colors[pair.Key] = pair.Value;
+            }
+            foreach (var pair in other.floats)
+            {
+                floats[pair.Key] = pair.Value;
+            }
         }
     }
 
@@ -86,7 +93,22 @@ namespace UnityEngine
 
         public Material[] sharedMaterials { get; set; } = new Material[0];
 
+        private readonly Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
+
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties.Copy();
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => slotBlocks[materialIndex] = properties.Copy();
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
+        {
+            dest.Clear();
+            if (slotBlocks.TryGetValue(materialIndex, out MaterialPropertyBlock kept))
+            {
+                dest.CopyFrom(kept);
+            }
+        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -95,6 +117,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
+        public float fieldOfView { get; set; } = 60f;
+
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
     }
 
@@ -109,5 +133,27 @@ namespace UnityEngine.Rendering.HighDefinition
     public class HDAdditionalLightData : MonoBehaviour
     {
         public float intensity { get; set; }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public struct ScriptableRenderContext { }
+
+    // Each enabled camera renders once a frame, after LateUpdate: begin, then end.
+    public static class RenderPipelineManager
+    {
+        public static event System.Action<ScriptableRenderContext, Camera> beginCameraRendering;
+
+        public static event System.Action<ScriptableRenderContext, Camera> endCameraRendering;
+
+        internal static void RenderCameras()
+        {
+            foreach (Camera camera in Object.FindObjectsOfType<Camera>())
+            {
+                beginCameraRendering?.Invoke(default, camera);
+                endCameraRendering?.Invoke(default, camera);
+            }
+        }
     }
 }

@@ -17,6 +17,7 @@ public class PluginConfig
     public ConfigEntry<float> RushSpeed;
     public ConfigEntry<float> RushTime;
     public ConfigEntry<float> KillChance;
+    public ConfigEntry<float> GrabReach;
     /// <summary>
     /// This pairs with CarryDistanceMax. A carry's length falls between the two, for example 20–35
     /// m by default.
@@ -24,6 +25,8 @@ public class PluginConfig
     public ConfigEntry<float> CarryDistanceMin;
     public ConfigEntry<float> CarryDistanceMax;
     public ConfigEntry<float> CarrySpeed;
+    public ConfigEntry<float> CarryCooldown;
+    public ConfigEntry<int> WhacksToEscape;
 
     /// <summary>
     /// This pairs with ChatterGapMax. Each wait between mutterings falls between the two, for
@@ -68,12 +71,18 @@ public class PluginConfig
         // catches kill and half become carries.
         KillChance = cfg.Bind("Attack", "Kill chance", 50f,
             "Percent of catches where he chomps the player on the spot. The rest he grabs with his tongue and carries off.");
+        GrabReach = cfg.Bind("Attack", "Grab reach", 1.1f,
+            "How far past his face (metres) he can catch someone he's rushing.");
         CarryDistanceMin = cfg.Bind("Attack", "Carry distance min", 20f,
             "Shortest distance (metres, along his path) he carries a grabbed player before dropping them.");
         CarryDistanceMax = cfg.Bind("Attack", "Carry distance max", 35f,
             "Longest distance (metres, along his path) he carries a grabbed player. He prefers drop spots over a pit or ledge.");
         CarrySpeed = cfg.Bind("Attack", "Carry speed", 6f,
             "How fast he flies while carrying someone (metres per second).");
+        CarryCooldown = cfg.Bind("Attack", "Carry cooldown", 15f,
+            "Seconds he rests after a carry before he catches anyone again.");
+        WhacksToEscape = cfg.Bind("Attack", "Whacks to escape", 3,
+            "How many whacks (the use button) a player he's holding needs to get free.");
 
         ChatterGapMin = cfg.Bind("Voice", "Muttering gap min", 10f,
             "Shortest wait (seconds) between the lines he mutters while drifting around. One of them carries far,\nso you can hear roughly where he is.");

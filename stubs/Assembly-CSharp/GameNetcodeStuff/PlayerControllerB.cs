@@ -28,6 +28,7 @@ namespace GameNetcodeStuff
         public bool isInHangarShipRoom;
         public bool isInsideFactory;
         public Vector3 externalForceAutoFade;
+        public GrabbableObject currentlyHeldObjectServer;
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
         {
