@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Omshaq;
+using Shaqible;
 using Zenvatro;
 using Unity.Netcode;
 using UnityEngine;
@@ -21,6 +22,7 @@ internal static class Prefabs
         AssetBundle.OnLoad("Zenvatro", (asset, bundle) => ZenvatroEnemy((EnemyType)asset, bundle));
         AssetBundle.OnLoad("RetaSyringe", (asset, bundle) => Syringe((Item)asset));
         AssetBundle.OnLoad("GhkSyringe", (asset, bundle) => Syringe((Item)asset));
+        AssetBundle.OnLoad("Shaqible", (asset, bundle) => ShaqibleScrap((Item)asset));
     }
 
     // Omshaq: the enemy with its rig, voices, blood and the nuke he bursts into.
@@ -180,6 +182,18 @@ internal static class Prefabs
         syringe.hardClinks = Clips("HardClink", 3);
         syringe.softClinks = Clips("SoftClink", 2);
         Child(item.spawnPrefab, "ScanNode").AddComponent<ScanNodeProperties>().headerText = item.name;
+    }
+
+    // The Shaqible: the item's prefab with the item's behaviour.
+    private static void ShaqibleScrap(Item item)
+    {
+        item.itemName = "Shaqible";
+        item.isScrap = true;
+        item.spawnPrefab = AssetBundle.NewPrefab("Shaqible");
+        item.spawnPrefab.AddComponent<NetworkObject>();
+        item.spawnPrefab.AddComponent<AudioSource>();
+        item.spawnPrefab.AddComponent<ShaqibleItem>().itemProperties = item;
+        Child(item.spawnPrefab, "ScanNode").AddComponent<ScanNodeProperties>().headerText = "Shaqible";
     }
 
     private static GameObject OmshaqNukePrefab()

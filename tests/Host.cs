@@ -30,6 +30,7 @@ namespace Tests
             Directory.CreateDirectory(ConfigFolder);
             File.WriteAllText(Path.Combine(ConfigFolder, "jalrinia.LastWords.cfg"), "[Testing]\nTest keys = true\n[Old]\nGone = 1\n");
             File.WriteAllText(Path.Combine(ConfigFolder, "Zenvatro.cfg"), "[Testing]\nTest keys = true\n");
+            File.WriteAllText(Path.Combine(ConfigFolder, "jalrinia.Shaqible.cfg"), "[General]\nMin value = 10\nMax value = 5\n[Testing]\nTest keys = true\n");
             Prefabs.Register();
             Chainloader.Start(AppContext.BaseDirectory);
         }
@@ -38,6 +39,8 @@ namespace Tests
         public static void NewRound()
         {
             Log.Clear();
+            // Every test starts from the same random draws, whichever ran before it.
+            UnityEngine.Random.InitState(1);
             GameScene.Host();
             Frames.Run(1);
         }

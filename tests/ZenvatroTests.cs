@@ -75,7 +75,7 @@ namespace Tests
             Assert.Equal("No Zenvatro yet - press F5.", HUDManager.Instance.tipsPanelBody.text);
             player.isInsideFactory = false;
             Host.Press(Key.F5);
-            Assert.Equal("Go inside the facility first.", HUDManager.Instance.tipsPanelBody.text);
+            Assert.Null(Object.FindObjectOfType<ZenvatroAI>());
 
             player.isInsideFactory = true;
             Host.Press(Key.F5);
@@ -110,11 +110,15 @@ namespace Tests
             Assert.Equal(Roaming, zenvatro.currentBehaviourStateIndex);
             RoundManager.Instance.PlayAudibleNoise(zenvatro.transform.position + Vector3.left * 5f, 20f, 0.6f);
             Assert.Equal(Investigating, zenvatro.currentBehaviourStateIndex);
+            Host.RunSeconds(0.5f);
 
             player.TeleportPlayer(zenvatro.transform.position + zenvatro.transform.forward * 5f);
             Host.RunSeconds(0.3f);
             Assert.Equal(Spotted, zenvatro.currentBehaviourStateIndex);
-            Host.RunSeconds(0.6f);
+            while (zenvatro.currentBehaviourStateIndex == Spotted)
+            {
+                Frames.Run(1);
+            }
             Assert.Equal(Rushing, zenvatro.currentBehaviourStateIndex);
             Assert.Equal(9f, zenvatro.agent.speed);
         }

@@ -9,4 +9,20 @@ public class DeadBodyInfo : MonoBehaviour
     public Rigidbody[] bodyParts;
     public bool deactivated;
     public CauseOfDeath causeOfDeath;
+    public bool isInShip;
+    public GrabbableObject grabBodyObject;
+    public Transform attachedTo;
+    public Rigidbody attachedLimb;
+    public bool matchPositionExactly;
+    public bool lerpBeforeMatchingPosition;
+    public bool canBeGrabbedBackByPlayers = true;
+
+    // A body attached by one limb follows what it is attached to.
+    private void LateUpdate()
+    {
+        if (attachedTo != null && attachedLimb != null)
+        {
+            transform.position += attachedTo.position - attachedLimb.position;
+        }
+    }
 }

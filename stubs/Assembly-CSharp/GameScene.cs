@@ -61,21 +61,15 @@ public static class GameScene
 
         round.allPlayerObjects = new GameObject[Players];
         round.allPlayerScripts = new PlayerControllerB[Players];
+        sound.playerVoicePitches = new float[Players];
+        hud.gasHelmetAnimator = new GameObject("GasHelmet").AddComponent<Animator>();
+        hud.gameOverAnimator = new GameObject("GameOverScreen").AddComponent<Animator>();
+        hud.audioListenerLowPass = round.activeCamera.gameObject.AddComponent<AudioLowPassFilter>();
         for (int i = 0; i < Players; i++)
         {
-            var player = new GameObject(i == 0 ? "Player" : $"Player ({i})").AddComponent<PlayerControllerB>();
-            player.playerClientId = (ulong)i;
-            player.playerUsername = $"Player #{i}";
-            player.quickMenuManager = menu;
-            player.transform.position = new Vector3(i * 0.7f - 1f, 0f, 0f);
-            player.gameObject.AddComponent<Collider>();
-            player.gameplayCamera = NewCamera("PlayerCamera", "Untagged");
-            player.gameplayCamera.transform.SetParent(player.transform, false);
-            player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            player.spectateCameraPivot = new GameObject("SpectateCameraPivot").transform;
-            player.spectateCameraPivot.SetParent(player.transform, false);
+            PlayerControllerB player = NewPlayer(i, menu, round.voiceChatModule);
             sound.playerVoicePitchTargets[i] = 1f;
-            AddVoice(player, round.voiceChatModule);
+            sound.playerVoicePitches[i] = 1f;
             round.allPlayerObjects[i] = player.gameObject;
             round.allPlayerScripts[i] = player;
         }
@@ -98,6 +92,7 @@ public static class GameScene
             {
                 player.isPlayerControlled = true;
                 player.actualClientId = clientId;
+                player.NetworkObject.ChangeOwnership(clientId);
                 round.livingPlayers++;
                 return player;
             }
@@ -113,6 +108,53 @@ public static class GameScene
         {
             Frames.Run(1);
         }
+    }
+
+    // A player's body as the game's player prefab has it: the rig the animations pose, the cameras,
+    // lights and the hand items are held in.
+    private static PlayerControllerB NewPlayer(int i, QuickMenuManager menu, DissonanceComms comms)
+    {
+        var root = new GameObject(i == 0 ? "Player" : $"Player ({i})");
+        root.AddComponent<NetworkObject>().Spawn();
+        var player = root.AddComponent<PlayerControllerB>();
+        player.playerClientId = (ulong)i;
+        player.playerUsername = $"Player #{i}";
+        player.quickMenuManager = menu;
+        player.transform.position = new Vector3(i * 0.7f - 1f, 0f, 0f);
+        player.thisController = root.AddComponent<CharacterController>();
+        player.gameplayCamera = NewCamera("PlayerCamera", "Untagged");
+        player.gameplayCamera.transform.SetParent(player.transform, false);
+        player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        player.visorCamera = NewCamera("VisorCamera", "Untagged");
+        player.visorCamera.transform.SetParent(player.gameplayCamera.transform, false);
+        player.localVisor = Part(player.gameplayCamera.transform, "ScavengerHelmet", 0f, 0f);
+        player.localVisor.gameObject.AddComponent<MeshRenderer>();
+        player.spectateCameraPivot = Part(player.transform, "SpectateCameraPivot", 1.5f, 0f);
+        player.nightVisionRadar = Part(player.transform, "NightVision", 1.6f, 0f).gameObject.AddComponent<Light>();
+        player.helmetLight = Part(player.gameplayCamera.transform, "HelmetLight", 0f, 0.2f).gameObject.AddComponent<Light>();
+        player.statusEffectAudio = root.AddComponent<AudioSource>();
+        player.mapRadarDotAnimator = Part(player.transform, "PlayerRadarDot", 0f, 0f).gameObject.AddComponent<Animator>();
+
+        Transform model = Part(player.transform, "ScavengerModel", 0f, 0f);
+        player.playerBodyAnimator = model.gameObject.AddComponent<Animator>();
+        player.thisPlayerModel = Part(model, "LOD1", 0f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>();
+        player.thisPlayerModelArms = Part(player.gameplayCamera.transform, "ScavengerModelArmsOnly", -0.4f, 0f).gameObject.AddComponent<SkinnedMeshRenderer>();
+        Transform bone = model;
+        foreach (string name in new[] { "spine", "spine.001", "spine.002", "spine.003", "shoulder.R", "arm.R_upper", "arm.R_lower", "hand.R" })
+        {
+            bone = Part(bone, name, 0.2f, 0f);
+        }
+        player.serverItemHolder = Part(bone, "ServerItemHolder", 0f, 0.1f);
+        AddVoice(player, comms);
+        return player;
+    }
+
+    private static Transform Part(Transform parent, string name, float up, float forward)
+    {
+        Transform part = new GameObject(name).transform;
+        part.SetParent(parent, false);
+        part.localPosition = new Vector3(0f, up, forward);
+        return part;
     }
 
     private static SelectableLevel NewLevel(string name, string planet, int id)
@@ -159,6 +201,8 @@ public static class GameScene
         voice.AddComponent<AudioHighPassFilter>().enabled = false;
         voice.AddComponent<AudioReverbFilter>().enabled = false;
         player.currentVoiceChatIngameSettings = voice.AddComponent<PlayerVoiceIngameSettings>();
+        player.currentVoiceChatIngameSettings.voiceAudio = player.currentVoiceChatAudioSource;
+        voice.AddComponent<OccludeAudio>();
         player.voicePlayerState = new VoicePlayerState(player.playerUsername);
         comms.players.Add(player.voicePlayerState);
     }

@@ -11,6 +11,7 @@ public abstract class GrabbableObject : NetworkBehaviour
     public bool isHeld;
     public bool isPocketed;
     public PlayerControllerB playerHeldBy;
+    public Transform parentObject;
     public int scrapValue;
     public bool hasHitGround;
     public bool reachedFloorTarget;
@@ -68,6 +69,23 @@ public abstract class GrabbableObject : NetworkBehaviour
             GetComponent<AudioSource>()?.PlayOneShot(itemProperties.dropSFX);
         }
     }
+
+    // A held item is carried at its holder's hand.
+    public virtual void LateUpdate()
+    {
+        if (parentObject != null)
+        {
+            transform.SetPositionAndRotation(parentObject.position, parentObject.rotation);
+        }
+    }
+
+    // The holder uses the item.
+    public void UseItemOnClient(bool buttonDown = true)
+    {
+        ItemActivate(true, buttonDown);
+    }
+
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 
     public virtual void EquipItem() { }
 

@@ -11,6 +11,14 @@ public class HUDManager : MonoBehaviour
     public TextMeshProUGUI tipsPanelHeader;
     public TextMeshProUGUI tipsPanelBody;
     public TextMeshProUGUI[] controlTipLines = new TextMeshProUGUI[0];
+    public Animator gasHelmetAnimator;
+    public Animator gameOverAnimator;
+    public AudioLowPassFilter audioListenerLowPass;
+    public float cadaverFilter;
+    public float visorCracks;
+    public int healthShown = 100;
+    public bool hudHidden;
+    public bool spectateUIShown;
 
     private void Awake()
     {
@@ -47,6 +55,20 @@ public class HUDManager : MonoBehaviour
     }
 
     public void ClearControlTips() => ChangeControlTipMultiple(null);
+
+    public void SetCracksOnVisor(float amount) => visorCracks = amount;
+
+    public void RemoveSpectateUI() => spectateUIShown = false;
+
+    public void HideHUD(bool hide) => hudHidden = hide;
+
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) => healthShown = health;
+
+    // The boxes of the players a dead player can watch: the living ones.
+    public void UpdateBoxesSpectateUI()
+    {
+        spectateUIShown = GameNetworkManager.Instance.localPlayerController.isPlayerDead;
+    }
 
     public void ShakeCamera(ScreenShakeType shakeType)
     {

@@ -7,6 +7,14 @@ public class IngamePlayerSettings : MonoBehaviour
     public static IngamePlayerSettings Instance { get; private set; }
 
     public PlayerInput playerInput;
+    public Settings settings = new Settings();
+    public bool flipCamera;
+
+    public class Settings
+    {
+        public int lookSensitivity = 10;
+        public bool invertYAxis;
+    }
 
     private void Awake()
     {

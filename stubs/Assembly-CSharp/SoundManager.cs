@@ -8,8 +8,15 @@ public class SoundManager : MonoBehaviour
     public float[] playerVoicePitchTargets;
     public UnityEngine.Audio.AudioMixer diageticMixer;
 
+    public float[] playerVoicePitches;
+
     private void Awake()
     {
         Instance = this;
+    }
+
+    public void SetPlayerPitch(float pitch, int playerObjNum)
+    {
+        playerVoicePitches[playerObjNum] = pitch;
     }
 }

@@ -164,6 +164,15 @@ public class StartOfRound : NetworkBehaviour
         }
     }
 
+    // Tells the other clients the local player's carried weight changed; nothing else here keeps it.
+    public void SendChangedWeightEvent() { }
+
+    // Dead players watch the round from the spectate camera; a living one is back in their own.
+    public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer = null)
+    {
+        spectateCamera.enabled = enableGameOver;
+    }
+
     // A player has died; the last death makes the ship leave on its own.
     internal void PlayerDied()
     {

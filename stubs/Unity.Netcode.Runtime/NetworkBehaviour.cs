@@ -39,11 +39,16 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId { get; private set; }
 
+        // A new session numbers its objects from the start.
+        internal static void ResetIds() => nextId = 1;
+
         public ulong OwnerClientId { get; private set; }
 
         public bool IsSpawned { get; private set; }
 
         public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
         public void Spawn(bool destroyWithScene = false)
         {

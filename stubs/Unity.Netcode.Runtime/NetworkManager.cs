@@ -51,6 +51,7 @@ namespace Unity.Netcode
             connectedClientsIds.Clear();
             connectedClientsIds.Add(ServerClientId);
             CustomMessagingManager = new CustomMessagingManager(this);
+            NetworkObject.ResetIds();
             return true;
         }
 

@@ -113,6 +113,9 @@ namespace UnityEngine.InputSystem
         // Fires from a press of the control its path names ("<Keyboard>/r", "<Mouse>/leftButton");
         // a path without a device names no control.
         public bool WasPressedThisFrame() => enabled && Controls.Pressed(binding);
+
+        // A value the host moved; it moves nothing, so the value is at rest.
+        public TValue ReadValue<TValue>() where TValue : struct => default;
     }
 
     public static class InputActionRebindingExtensions

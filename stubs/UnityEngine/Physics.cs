@@ -65,6 +65,8 @@ namespace UnityEngine
         public ContactPoint GetContact(int index) => throw new System.ArgumentOutOfRangeException(nameof(index));
     }
 
+    public class CharacterController : Collider { }
+
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }

@@ -81,6 +81,8 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+
         private MaterialPropertyBlock block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
@@ -138,6 +140,14 @@ namespace UnityEngine.Rendering.HighDefinition
 
 namespace UnityEngine.Rendering
 {
+    public enum ShadowCastingMode
+    {
+        Off,
+        On,
+        TwoSided,
+        ShadowsOnly,
+    }
+
     public struct ScriptableRenderContext { }
 
     // Each enabled camera renders once a frame, after LateUpdate: begin, then end.

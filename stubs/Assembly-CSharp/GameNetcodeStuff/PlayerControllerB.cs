@@ -29,6 +29,109 @@ namespace GameNetcodeStuff
         public bool isInsideFactory;
         public Vector3 externalForceAutoFade;
         public GrabbableObject currentlyHeldObjectServer;
+        public Transform serverItemHolder;
+        public CharacterController thisController;
+        public Animator playerBodyAnimator;
+        public Animator mapRadarDotAnimator;
+        public SkinnedMeshRenderer thisPlayerModel;
+        public SkinnedMeshRenderer thisPlayerModelArms;
+        public Camera visorCamera;
+        public Transform localVisor;
+        public Light nightVisionRadar;
+        public Light helmetLight;
+        public AudioSource statusEffectAudio;
+        public PlayerActions playerActions = new PlayerActions();
+        public bool isClimbingLadder;
+        public bool clampLooking;
+        public bool inVehicleAnimation;
+        public bool overridePoisonValue;
+        public bool disableMoveInput;
+        public bool disableLookInput;
+        public bool disableInteract;
+        public bool hasBeenCriticallyInjured;
+        public bool criticallyInjured;
+        public bool bleedingHeavily;
+        public EnemyAI enemyWaitingForBodyRagdoll;
+        public bool parentedToElevatorLastFrame;
+        public Transform overrideGameOverSpectatePivot;
+        public bool setPositionOfDeadPlayer;
+        public bool activatingItem;
+        public bool twoHanded;
+        public bool inShockingMinigame;
+        public bool freeRotationInInteractAnimation;
+        public bool disableSyncInAnimation;
+        public bool holdingWalkieTalkie;
+        public bool speakingToWalkieTalkie;
+        public bool isSinking;
+        public bool isUnderwater;
+        public float sinkingValue;
+        public float carryWeight = 1f;
+        public bool voiceMuffledByEnemy;
+        public bool hasBegunSpectating;
+        public float hinderedMultiplier = 1f;
+        public int isMovementHindered;
+        public int sourcesCausingSinking;
+        public PlayerControllerB spectatedPlayerScript;
+        public bool isCrouching;
+
+        // The local player uses the item in hand when the use action is pressed.
+        private void Update()
+        {
+            IngamePlayerSettings settings = IngamePlayerSettings.Instance;
+            if (IsOwner && isPlayerControlled && !isPlayerDead && currentlyHeldObjectServer != null && !inSpecialInteractAnimation
+                && settings != null && settings.playerInput.actions.FindAction("ActivateItem").WasPressedThisFrame())
+            {
+                currentlyHeldObjectServer.UseItemOnClient();
+            }
+        }
+
+        // Takes the item into the hand, on every client.
+        public void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            if (!grabValidated || !grabbedObject.TryGet(out NetworkObject networkObject))
+            {
+                return;
+            }
+            GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
+            item.isHeld = true;
+            item.playerHeldBy = this;
+            item.parentObject = serverItemHolder;
+            currentlyHeldObjectServer = item;
+            item.EquipItem();
+        }
+
+        public void ResetPlayerBloodObjects(bool resetBodyBlood = true)
+        {
+            bleedingHeavily = false;
+        }
+
+        public void ResetZAndXRotation()
+        {
+            Vector3 euler = transform.localEulerAngles;
+            transform.localEulerAngles = new Vector3(0f, euler.y, 0f);
+        }
+
+        // Shows or hides the player's body (and, for the local player, the arms).
+        public void DisablePlayerModel(GameObject playerObject, bool enable = false, bool disableLocalArms = false)
+        {
+            foreach (SkinnedMeshRenderer renderer in playerObject.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                renderer.enabled = enable;
+            }
+            if (disableLocalArms && thisPlayerModelArms != null)
+            {
+                thisPlayerModelArms.enabled = false;
+            }
+        }
+
+        public void Crouch(bool crouch)
+        {
+            isCrouching = crouch;
+            playerBodyAnimator?.SetBool("crouching", crouch);
+        }
+
+        // The jetpack's controls; a player without a jetpack has none to turn off.
+        public void DisableJetpackControlsLocally() { }
 
         public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true)
         {
