@@ -60,7 +60,7 @@ namespace Tests
         [Fact]
         public void WipeStartsTheSongTenSecondsInAndTellsEveryOtherClient()
         {
-            Unity.Netcode.NetworkManager.Singleton.ConnectClient(1);
+            GameScene.Join(1).KillPlayer(Vector3.up);
             Wipe();
 
             Assert.True(StartOfRound.Instance.shipLeftAutomatically);

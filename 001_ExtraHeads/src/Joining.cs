@@ -115,7 +115,7 @@ namespace ExtraHeads
         [HarmonyTranspiler]
         static System.Collections.Generic.IEnumerable<CodeInstruction> FullAtLimit(System.Collections.Generic.IEnumerable<CodeInstruction> code)
             => Il.Swap(code, "ConnectionApproval", 1,
-                (c, i) => Il.IsConst(c[i], 4) && i > 0 && Il.Loads(c[i - 1], nameof(StartOfRound.connectedPlayers)),
+                (c, i) => Il.IsConst(c[i], 4) && i > 0 && Il.Loads(c[i - 1], nameof(GameNetworkManager.connectedPlayers)),
                 () => new[]
                 {
                     new CodeInstruction(OpCodes.Call, AccessTools.PropertyGetter(typeof(LobbySize), nameof(LobbySize.Limit))),

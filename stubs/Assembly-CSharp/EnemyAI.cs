@@ -204,6 +204,77 @@ public abstract class EnemyAI : NetworkBehaviour
         return null;
     }
 
+    public float mostOptimalDistance;
+
+    // Targets the nearest targetable player among the seats in play, keeping the old target when the
+    // new one is hardly nearer.
+    public bool TargetClosestPlayer(float bufferDistance = 1.5f, bool requireLineOfSight = false, float viewWidth = 70f)
+    {
+        mostOptimalDistance = 2000f;
+        PlayerControllerB previousTarget = targetPlayer;
+        targetPlayer = null;
+        for (int i = 0; i < StartOfRound.Instance.connectedPlayersAmount + 1; i++)
+        {
+            PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[i];
+            if (PlayerIsTargetable(player) && (!requireLineOfSight || CheckLineOfSightForPosition(player.gameplayCamera.transform.position, viewWidth, 40)))
+            {
+                float distance = Vector3.Distance(transform.position, player.transform.position);
+                if (distance < mostOptimalDistance)
+                {
+                    mostOptimalDistance = distance;
+                    targetPlayer = player;
+                }
+            }
+        }
+        if (targetPlayer != null && previousTarget != null && targetPlayer != previousTarget
+            && Mathf.Abs(mostOptimalDistance - Vector3.Distance(transform.position, previousTarget.transform.position)) < bufferDistance)
+        {
+            targetPlayer = previousTarget;
+        }
+        return targetPlayer != null;
+    }
+
+    public PlayerControllerB GetClosestPlayer(bool requireLineOfSight = false, bool cannotBeInShip = false, bool cannotBeNearShip = false)
+    {
+        PlayerControllerB closest = null;
+        float best = float.MaxValue;
+        for (int i = 0; i < 4; i++)
+        {
+            PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[i];
+            if (!PlayerIsTargetable(player, cannotBeInShip)
+                || requireLineOfSight && !CheckLineOfSightForPosition(player.gameplayCamera.transform.position))
+            {
+                continue;
+            }
+            float distance = Vector3.Distance(transform.position, player.transform.position);
+            if (distance < best)
+            {
+                best = distance;
+                closest = player;
+            }
+        }
+        return closest;
+    }
+
+    // The players in sight; when all of them are, the whole crew.
+    public PlayerControllerB[] GetAllPlayersInLineOfSight(float width = 45f, int range = 60, Transform eyeObject = null, float proximityCheck = -1f,
+        int layerMask = -1)
+    {
+        var seen = new List<PlayerControllerB>();
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+        {
+            if (PlayerIsTargetable(player) && CheckLineOfSightForPosition(player.gameplayCamera.transform.position, width, range, proximityCheck, eyeObject))
+            {
+                seen.Add(player);
+            }
+        }
+        if (seen.Count == 4)
+        {
+            return StartOfRound.Instance.allPlayerScripts;
+        }
+        return seen.Count > 0 ? seen.ToArray() : null;
+    }
+
     // A touch counts for the local player only, while this enemy can hurt them.
     public PlayerControllerB MeetsStandardPlayerCollisionConditions(Collider other, bool inKillAnimation = false, bool overrideIsInsideFactoryCheck = false)
     {

@@ -1,15 +1,155 @@
-// Stand-in for the game's GameNetworkManager: the local player and the session's state.
+// Stand-in for the game's GameNetworkManager: hosting (with its Steam lobby), joining a lobby,
+// connection data and approval, and the local player.
+using System.Linq;
+using System.Text;
 using GameNetcodeStuff;
+using Steamworks;
+using Steamworks.Data;
+using Unity.Netcode;
 using UnityEngine;
 
 public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; private set; }
 
+    public int gameVersionNum = 72;
+    public int maxAllowedPlayers = 4;
+    public bool disableSteam;
+    public bool gameHasStarted;
+    public int connectedPlayers;
+    public string disconnectionReasonMessage = "";
+    public Lobby? currentLobby;
+    public ulong localSteamId;
     public PlayerControllerB localPlayerController;
 
     private void Awake()
     {
         Instance = this;
+        SteamMatchmaking.OnLobbyCreated += SteamMatchmaking_OnLobbyCreated;
+        NetworkManager.Singleton.OnClientConnectedCallback += Singleton_OnClientConnectedCallback;
+        NetworkManager.Singleton.OnClientDisconnectCallback += Singleton_OnClientDisconnectCallback;
     }
+
+    // Hosting: the network starts as host, and, with Steam, a lobby is made for the others to find.
+    public void StartHost()
+    {
+        NetworkManager network = NetworkManager.Singleton;
+        network.ConnectionApprovalCallback = ConnectionApproval;
+        if (!network.StartHost())
+        {
+            return;
+        }
+        gameHasStarted = false;
+        connectedPlayers = 1;
+        currentLobby = null;
+        if (!disableSteam)
+        {
+            currentLobby = SteamMatchmaking.CreateLobbyAsync(maxAllowedPlayers).Result;
+        }
+    }
+
+    public void SteamMatchmaking_OnLobbyCreated(Result result, Lobby lobby)
+    {
+        if (result != Result.OK)
+        {
+            return;
+        }
+        lobby.SetData("vers", gameVersionNum.ToString());
+        lobby.SetData("joinable", "true");
+        currentLobby = lobby;
+    }
+
+    public void SetLobbyJoinable(bool joinable)
+    {
+        if (currentLobby.HasValue)
+        {
+            currentLobby.Value.SetData("joinable", joinable ? "true" : "false");
+            currentLobby.Value.SetJoinable(joinable);
+        }
+    }
+
+    // Whether a lobby found on Steam can be joined; the menu shows why not.
+    public bool LobbyDataIsJoinable(Lobby lobby)
+    {
+        string why = null;
+        if (lobby.GetData("vers") != gameVersionNum.ToString())
+        {
+            why = $"The server host is playing on version {lobby.GetData("vers")} while you are on version {gameVersionNum}.";
+        }
+        else if (lobby.GetData("joinable") == "false")
+        {
+            why = "The server host has already landed their ship, or they are still loading in.";
+        }
+        else if (lobby.MemberCount >= 4 || lobby.MemberCount < 1)
+        {
+            why = "The server is full!";
+        }
+        if (why != null)
+        {
+            FindObjectOfType<MenuManager>()?.SetLoadingScreen(false, RoomEnter.Error, why);
+            return false;
+        }
+        return true;
+    }
+
+    // A joiner's game says which version it is and who it is.
+    public void SetConnectionDataBeforeConnecting()
+    {
+        NetworkManager.Singleton.NetworkConfig.ConnectionData = Encoding.ASCII.GetBytes($"{gameVersionNum},{localSteamId}");
+    }
+
+    // The host lets a joiner in: the same version, a game not yet under way, and room for them.
+    public void ConnectionApproval(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response)
+    {
+        response.CreatePlayerObject = false;
+        if (request.ClientNetworkId == NetworkManager.Singleton.LocalClientId)
+        {
+            response.Approved = true;
+            return;
+        }
+        string[] data = Encoding.ASCII.GetString(request.Payload).Split(',');
+        string reason = "";
+        if (data[0] != gameVersionNum.ToString())
+        {
+            reason = $"Game version mismatch! Their version: {gameVersionNum}. Your version: {data[0]}";
+        }
+        else if (gameHasStarted)
+        {
+            reason = "Game has already started!";
+        }
+        else if (connectedPlayers >= 4)
+        {
+            reason = "Lobby is full!";
+        }
+        response.Approved = reason.Length == 0;
+        response.Reason = reason;
+    }
+
+    // The local client was refused by the host.
+    public void OnLocalClientConnectionDisapproved(ulong clientId)
+    {
+        disconnectionReasonMessage = NetworkManager.Singleton.DisconnectReason;
+    }
+
+    private void Singleton_OnClientConnectedCallback(ulong clientId)
+    {
+        connectedPlayers = NetworkManager.Singleton.ConnectedClientsIds.Count;
+        StartOfRound.Instance?.OnClientConnect(clientId);
+    }
+
+    private void Singleton_OnClientDisconnectCallback(ulong clientId)
+    {
+        connectedPlayers = NetworkManager.Singleton.ConnectedClientsIds.Count;
+        StartOfRound.Instance?.OnClientDisconnect(clientId);
+    }
+
+    // The ship is on its way down: the game no longer takes joiners and the host leaves its lobby.
+    public void LeaveLobbyAtGameStart()
+    {
+        gameHasStarted = true;
+        SetLobbyJoinable(false);
+    }
+
+    // The Steam invite overlay; the stand-in's Steam has none to open.
+    public void InviteFriendsUI() { }
 }

@@ -50,11 +50,7 @@ public class RoundManager : NetworkBehaviour
     {
         seed = randomSeed;
         currentLevel = StartOfRound.Instance.levels[levelID];
-        GenerateNewFloor();
-    }
-
-    public void GenerateNewFloor()
-    {
+        // The level's generator is found before its floor is built.
         if (dungeonGenerator == null)
         {
             dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
@@ -66,6 +62,11 @@ public class RoundManager : NetworkBehaviour
                 }
             };
         }
+        GenerateNewFloor();
+    }
+
+    public void GenerateNewFloor()
+    {
         dungeonGenerator.Generator.Seed = seed;
         dungeonGenerator.Generate();
     }
@@ -81,6 +82,23 @@ public class RoundManager : NetworkBehaviour
     public void FinishGeneratingNewLevelClientRpc()
     {
         StartOfRound.Instance.LevelBuilt();
+    }
+
+    // Where the living players are, on average, among the seats in play.
+    public Vector3 AverageOfLivingGroupedPlayerPositions()
+    {
+        Vector3 sum = Vector3.zero;
+        int living = 0;
+        for (int i = 0; i < StartOfRound.Instance.connectedPlayersAmount + 1; i++)
+        {
+            GameNetcodeStuff.PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[i];
+            if (player.isPlayerControlled && !player.isPlayerDead)
+            {
+                sum += player.transform.position;
+                living++;
+            }
+        }
+        return living > 0 ? sum / living : Vector3.positiveInfinity;
     }
 
     public Vector3 GetNavMeshPosition(Vector3 pos, UnityEngine.AI.NavMeshHit navHit = default, float sampleRadius = 5f, int areaMask = -1) => pos;

@@ -1,5 +1,7 @@
 // Stand-in for the game's StartOfRound: the round's state and the plain vanilla effects the parts rely on.
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using Dissonance;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -32,18 +34,164 @@ public class StartOfRound : NetworkBehaviour
     public Collider shipInnerRoomBounds;
     public bool hangarDoorsClosed = true;
     public AllItemsList allItemsList;
+    public int connectedPlayersAmount;
+    public Dictionary<ulong, int> ClientPlayerList = new Dictionary<ulong, int>();
+    public EndOfGameStats gameStats = new EndOfGameStats();
+    public Transform[] playerSpawnPositions;
+    public Transform notSpawnedPosition;
+    public ManualCameraRenderer mapScreen;
 
     // How long the ship takes to come down once the facility is built.
     private const float LandingSeconds = 3f;
     private GameObject moon;
 
-    private void Awake()
+    public void Awake()
     {
         Instance = this;
     }
 
     private void Start()
     {
+        if (IsServer)
+        {
+            ClientPlayerList[NetworkManager.ServerClientId] = 0;
+        }
+        RefreshPlayerVoicePlaybackObjects();
+    }
+
+    public void Update()
+    {
+    }
+
+    // The host seats a client that has just connected in the first free seat, and tells everyone.
+    public void OnClientConnect(ulong clientId)
+    {
+        if (!IsServer)
+        {
+            return;
+        }
+        int assigned = -1;
+        for (int i = 1; i < 4; i++)
+        {
+            if (!ClientPlayerList.ContainsValue(i))
+            {
+                assigned = i;
+                break;
+            }
+        }
+        if (assigned == -1)
+        {
+            NetworkManager.DisconnectClient(clientId);
+            return;
+        }
+        ClientPlayerList[clientId] = assigned;
+        allPlayerObjects[assigned].GetComponent<NetworkObject>().ChangeOwnership(clientId);
+        connectedPlayersAmount = ClientPlayerList.Count - 1;
+        OnPlayerConnectedClientRpc(clientId, connectedPlayersAmount, ClientPlayerList.Keys.ToArray(), assigned);
+        SyncShipUnlockablesServerRpc();
+    }
+
+    // On every client: the joiner takes their seat.
+    [ClientRpc]
+    public void OnPlayerConnectedClientRpc(ulong clientId, int connectedPlayers, ulong[] connectedPlayerIdsOrdered, int assignedPlayerObjectId)
+    {
+        ClientPlayerList[clientId] = assignedPlayerObjectId;
+        connectedPlayersAmount = connectedPlayers;
+        PlayerControllerB player = allPlayerScripts[assignedPlayerObjectId];
+        player.actualClientId = clientId;
+        player.isPlayerControlled = true;
+        player.isPlayerDead = false;
+        player.health = 100;
+        player.disconnectedMidGame = false;
+        livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled && !p.isPlayerDead);
+        if (clientId == NetworkManager.LocalClientId)
+        {
+            GameNetworkManager.Instance.localPlayerController = player;
+        }
+        RefreshPlayerVoicePlaybackObjects();
+        FindObjectOfType<QuickMenuManager>()?.AddUserToPlayerList(player.playerSteamId, player.playerUsername, assignedPlayerObjectId);
+    }
+
+    // The host frees a leaver's seat.
+    public void OnClientDisconnect(ulong clientId)
+    {
+        if (!ClientPlayerList.TryGetValue(clientId, out int seat))
+        {
+            return;
+        }
+        ClientPlayerList.Remove(clientId);
+        connectedPlayersAmount = ClientPlayerList.Count - 1;
+        PlayerControllerB player = allPlayerScripts[seat];
+        player.disconnectedMidGame = !inShipPhase;
+        player.isPlayerControlled = false;
+        player.isPlayerDead = false;
+        player.TeleportPlayer(notSpawnedPosition.position);
+        livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled && !p.isPlayerDead);
+        FindObjectOfType<QuickMenuManager>()?.RemoveUserFromPlayerList(seat);
+    }
+
+    // Each seat's voice state from the voice chat, found by the player's name.
+    public void RefreshPlayerVoicePlaybackObjects()
+    {
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            player.voicePlayerState = voiceChatModule.FindPlayer(player.playerUsername) ?? voiceChatModule.AddPlayer(player.playerUsername);
+        }
+    }
+
+    public void KickPlayer(int playerObjToKick)
+    {
+        NetworkManager.DisconnectClient(allPlayerScripts[playerObjToKick].actualClientId);
+    }
+
+    // The host sends every seat's suit to everyone.
+    [ServerRpc(RequireOwnership = false)]
+    public void SyncShipUnlockablesServerRpc()
+    {
+        int[] playerSuits = new int[4];
+        for (int i = 0; i < 4; i++)
+        {
+            playerSuits[i] = allPlayerScripts[i].currentSuitID;
+        }
+        SyncShipUnlockablesClientRpc(playerSuits);
+    }
+
+    [ClientRpc]
+    public void SyncShipUnlockablesClientRpc(int[] playerSuitIDs)
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            allPlayerScripts[i].currentSuitID = playerSuitIDs[i];
+        }
+    }
+
+    private Vector3 GetPlayerSpawnPosition(int playerNum, bool simpleTeleport = false)
+    {
+        return playerSpawnPositions[playerNum].position;
+    }
+
+    // A new day: everyone in a seat is back on their feet at their spawn spot, and the dead are cleared.
+    public void ReviveDeadPlayers()
+    {
+        allPlayersDead = false;
+        for (int i = 0; i < allPlayerScripts.Length; i++)
+        {
+            PlayerControllerB player = allPlayerScripts[i];
+            if (player.isPlayerDead && player.deadBody != null)
+            {
+                Destroy(player.deadBody.gameObject);
+                player.deadBody = null;
+            }
+            if (player.isPlayerControlled || player.isPlayerDead)
+            {
+                player.isPlayerDead = false;
+                player.isPlayerControlled = true;
+                player.health = 100;
+                player.TeleportPlayer(GetPlayerSpawnPosition(i));
+            }
+        }
+        livingPlayers = allPlayerScripts.Count(p => p.isPlayerControlled);
+        UpdatePlayerVoiceEffects();
     }
 
     public override void OnDestroy()
@@ -141,6 +289,15 @@ public class StartOfRound : NetworkBehaviour
             Destroy(moon);
         }
         RoundManager.Instance.dungeonGenerator?.Generator.Clear(true);
+        HUDManager.Instance.FillEndGameStats(gameStats, scrapCollectedOnServer);
+        StartCoroutine(NextDay());
+    }
+
+    // The results show for a while; then the crew is back for the next day.
+    private IEnumerator NextDay()
+    {
+        yield return new WaitForSeconds(5f);
+        ReviveDeadPlayers();
     }
 
     // Sets how each other player's voice reaches the local player: the living don't hear the dead, and
@@ -162,6 +319,7 @@ public class StartOfRound : NetworkBehaviour
             p.currentVoiceChatIngameSettings.set2D = local.isPlayerDead;
             p.currentVoiceChatAudioSource.spatialBlend = local.isPlayerDead ? 0f : 1f;
         }
+        SoundManager.Instance.SetPlayerVoiceFilters();
     }
 
     // Tells the other clients the local player's carried weight changed; nothing else here keeps it.

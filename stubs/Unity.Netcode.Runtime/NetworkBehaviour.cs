@@ -37,6 +37,16 @@ namespace Unity.Netcode
     {
         private static ulong nextId = 1;
 
+        // Which object this is across machines.
+        internal uint GlobalObjectIdHash;
+
+        private static uint nextHash = 1;
+
+        public NetworkObject()
+        {
+            GlobalObjectIdHash = nextHash++;
+        }
+
         public ulong NetworkObjectId { get; private set; }
 
         // A new session numbers its objects from the start.
@@ -54,6 +64,7 @@ namespace Unity.Netcode
         {
             NetworkObjectId = nextId++;
             IsSpawned = true;
+            NetworkManager.Singleton?.SpawnManager.SpawnNetworkObjectLocallyCommon(this, NetworkObjectId, false, false, OwnerClientId, destroyWithScene);
             foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
             {
                 b.OnNetworkSpawn();
@@ -63,6 +74,7 @@ namespace Unity.Netcode
         public void Despawn(bool destroy = true)
         {
             IsSpawned = false;
+            NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true))
             {
                 b.OnNetworkDespawn();

@@ -12,6 +12,34 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
 
         private readonly List<ulong> connectedClientsIds = new List<ulong>();
+        private readonly Dictionary<ulong, string> refusals = new Dictionary<ulong, string>();
+
+        public struct ConnectionApprovalRequest
+        {
+            public ulong ClientNetworkId;
+            public byte[] Payload;
+        }
+
+        public class ConnectionApprovalResponse
+        {
+            public bool Approved;
+            public bool CreatePlayerObject;
+            public string Reason = "";
+            public bool Pending;
+        }
+
+        public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
+
+        public event Action<ulong> OnClientConnectedCallback;
+
+        public event Action<ulong> OnClientDisconnectCallback;
+
+        public NetworkSceneManager SceneManager { get; } = new NetworkSceneManager();
+
+        public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
+
+        // Why this process's client was refused, as the host said.
+        public string DisconnectReason => refusals.TryGetValue(LocalClientId, out string reason) ? reason : "";
 
         public static NetworkManager Singleton { get; private set; }
 
@@ -50,8 +78,18 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             connectedClientsIds.Clear();
             connectedClientsIds.Add(ServerClientId);
+            refusals.Clear();
             CustomMessagingManager = new CustomMessagingManager(this);
             NetworkObject.ResetIds();
+            return true;
+        }
+
+        // A client starts and asks the host to let it in.
+        public bool StartClient()
+        {
+            IsServer = false;
+            IsClient = IsListening = true;
+            CustomMessagingManager = new CustomMessagingManager(this);
             return true;
         }
 
@@ -62,13 +100,25 @@ namespace Unity.Netcode
             CustomMessagingManager = null;
         }
 
-        // The stand-in's own: a client with this id has connected to the host.
-        public void ConnectClient(ulong clientId)
+        // The stand-in's own: a client with this id asks the host to connect, with its connection
+        // data; the host's approval decides, and an approved client is connected.
+        public ConnectionApprovalResponse ConnectClient(ulong clientId, byte[] connectionData = null)
         {
+            var request = new ConnectionApprovalRequest { ClientNetworkId = clientId, Payload = connectionData ?? Array.Empty<byte>() };
+            var response = new ConnectionApprovalResponse { Approved = ConnectionApprovalCallback == null };
+            ConnectionApprovalCallback?.Invoke(request, response);
+            if (!response.Approved)
+            {
+                refusals[clientId] = response.Reason;
+                return response;
+            }
+            refusals.Remove(clientId);
             if (!connectedClientsIds.Contains(clientId))
             {
                 connectedClientsIds.Add(clientId);
+                OnClientConnectedCallback?.Invoke(clientId);
             }
+            return response;
         }
 
         // The stand-in's own: this process plays the client with this id (the host for the server's id).
@@ -80,7 +130,10 @@ namespace Unity.Netcode
 
         public void DisconnectClient(ulong clientId)
         {
-            connectedClientsIds.Remove(clientId);
+            if (connectedClientsIds.Remove(clientId))
+            {
+                OnClientDisconnectCallback?.Invoke(clientId);
+            }
         }
     }
 

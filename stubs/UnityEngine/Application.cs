@@ -34,12 +34,15 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
 
+        public int handle { get; internal set; }
+
         public bool isLoaded => name != null;
     }
 
     public static class SceneManager
     {
         private static Scene active = new Scene { name = "" };
+        private static int handles;
 
         public static Scene GetActiveScene() => active;
 
@@ -47,7 +50,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             Frames.ClearScene();
-            active = new Scene { name = sceneName };
+            active = new Scene { name = sceneName, handle = ++handles };
         }
     }
 }

@@ -588,6 +588,9 @@ namespace UnityEngine
 
         public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
 
+        // Linear to gamma space, per channel.
+        public Color gamma => new Color(Mathf.Pow(r, 1f / 2.2f), Mathf.Pow(g, 1f / 2.2f), Mathf.Pow(b, 1f / 2.2f), a);
+
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);

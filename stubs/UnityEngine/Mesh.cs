@@ -29,6 +29,8 @@ namespace UnityEngine
 
         public void Expand(float amount) => size += new Vector3(amount, amount, amount);
 
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+
         public bool Contains(Vector3 point) =>
             point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
     }
@@ -47,6 +49,11 @@ namespace UnityEngine
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
 
         public Bounds bounds { get; set; }
+
+        public Rendering.IndexFormat indexFormat { get; set; }
+
+        // Hands the mesh to the renderer; no longer readable means nothing here.
+        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public int subMeshCount
         {
@@ -68,6 +75,8 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])triangles[submesh].Clone();
 
         public void SetTriangles(List<int> list, int submesh) => triangles[submesh] = list.ToArray();
+
+        public void SetTriangles(int[] list, int submesh) => triangles[submesh] = (int[])list.Clone();
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
 
@@ -116,6 +125,15 @@ namespace UnityEngine
                 mesh.SetTriangles(sharedMesh.GetTriangles(i).ToList(), i);
             }
         }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat
+    {
+        UInt16,
+        UInt32,
     }
 }
 

@@ -295,6 +295,11 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            if (typeof(UI.Graphic).IsAssignableFrom(componentType) && !(transform is RectTransform))
+            {
+                // A UI component lives on a RectTransform, which takes the plain one's place.
+                ToRectTransform();
+            }
             Component component = (Component)Activator.CreateInstance(componentType, true);
             Attach(component);
             if (activeInHierarchy)
@@ -306,6 +311,16 @@ namespace UnityEngine
                 }
             }
             return component;
+        }
+
+        private void ToRectTransform()
+        {
+            Transform plain = transform;
+            var rect = new RectTransform();
+            rect.owner = this;
+            rect.TakePlace(plain);
+            components[0] = rect;
+            plain.destroyed = true;
         }
 
         private void Attach(Component component)

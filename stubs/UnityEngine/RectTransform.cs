@@ -13,6 +13,43 @@ namespace UnityEngine
 
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
+        // The corners' offsets from their anchors, kept in step with sizeDelta and anchoredPosition.
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set
+            {
+                Vector2 max = offsetMax;
+                sizeDelta = max - value;
+                anchoredPosition = value + Vector2.Scale(sizeDelta, pivot);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set
+            {
+                Vector2 min = offsetMin;
+                sizeDelta = value - min;
+                anchoredPosition = min + Vector2.Scale(sizeDelta, pivot);
+            }
+        }
+
+        // Its own rectangle: the size it is given, plus the stretch of its anchors over its parent's.
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = sizeDelta;
+                if (parent is RectTransform above)
+                {
+                    size += Vector2.Scale(anchorMax - anchorMin, above.rect.size);
+                }
+                return new Rect(-Vector2.Scale(size, pivot), size);
+            }
+        }
+
         internal void CopyRect(RectTransform other)
         {
             anchoredPosition = other.anchoredPosition;

@@ -23,8 +23,35 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
+        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
+        private readonly Dictionary<int, Texture2D> textures = new Dictionary<int, Texture2D>();
+        private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            colors = new Dictionary<int, Color>(source.colors);
+            floats = new Dictionary<int, float>(source.floats);
+            textures = new Dictionary<int, Texture2D>(source.textures);
+            keywords = new HashSet<string>(source.keywords);
+        }
+
+        // Which properties a material has comes from its shader; the stand-in's shaders have every
+        // property asked for.
+        public bool HasProperty(string name) => true;
+
+        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
+
+        public float GetFloat(string name) => floats.TryGetValue(Shader.PropertyToID(name), out float v) ? v : 0f;
+
+        public void SetTexture(string name, Texture2D value) => textures[Shader.PropertyToID(name)] = value;
+
+        public void EnableKeyword(string keyword) => keywords.Add(keyword);
+
+        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
 
         public Shader shader { get; set; }
 

@@ -62,6 +62,24 @@ namespace UnityEngine
 
         private static float Divide(float a, float b) => b == 0f ? a : a / b;
 
+        // Takes another transform's place in the hierarchy, with its position, rotation and scale.
+        internal void TakePlace(Transform other)
+        {
+            parentValue = other.parentValue;
+            if (parentValue != null)
+            {
+                parentValue.children[parentValue.children.IndexOf(other)] = this;
+            }
+            children.AddRange(other.children);
+            foreach (Transform child in children)
+            {
+                child.parentValue = this;
+            }
+            localPositionValue = other.localPositionValue;
+            localRotationValue = other.localRotationValue;
+            localScaleValue = other.localScaleValue;
+        }
+
         public bool IsChildOf(Transform other)
         {
             for (Transform t = this; t != null; t = t.parentValue)
@@ -212,7 +230,19 @@ namespace UnityEngine
 
         public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 
-        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self)
+            {
+                localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+            }
+            else
+            {
+                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+            }
+        }
 
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {

@@ -27,5 +27,13 @@ namespace Dissonance
         public string LocalPlayerName { get; set; }
 
         public VoicePlayerState FindPlayer(string playerId) => players.FirstOrDefault(p => p.Name == playerId);
+
+        // A player the voice chat has found.
+        internal VoicePlayerState AddPlayer(string name)
+        {
+            var player = new VoicePlayerState(name);
+            players.Add(player);
+            return player;
+        }
     }
 }

@@ -73,15 +73,87 @@ namespace GameNetcodeStuff
         public int sourcesCausingSinking;
         public PlayerControllerB spectatedPlayerScript;
         public bool isCrouching;
+        public ulong playerSteamId;
+        public bool disconnectedMidGame;
+        public bool isCameraDisabled;
+        public Renderer thisPlayerModelLOD1;
+        public Renderer thisPlayerModelLOD2;
+        public int currentSuitID;
+        public int playerLevelNumber;
+        private Collider[] nearByPlayers;
+        private int cameraSeat;
+        private bool otherCamerasOff;
 
-        // The local player uses the item in hand when the use action is pressed.
-        private void Update()
+        private void Start()
         {
+            nearByPlayers = new Collider[4];
+        }
+
+        // The local player's game switches off the other seats' cameras, a seat a frame, until it has
+        // been round the four; and the local player uses the item in hand when the use action is
+        // pressed.
+        public void Update()
+        {
+            if (IsOwner && isPlayerControlled && !otherCamerasOff)
+            {
+                int seat = cameraSeat;
+                PlayerControllerB[] players = StartOfRound.Instance.allPlayerScripts;
+                if (seat < players.Length)
+                {
+                    if (players[seat] != this)
+                    {
+                        players[seat].gameplayCamera.enabled = false;
+                        players[seat].isCameraDisabled = true;
+                    }
+                    cameraSeat = seat + 1;
+                }
+                if (seat == 4)
+                {
+                    otherCamerasOff = true;
+                }
+            }
             IngamePlayerSettings settings = IngamePlayerSettings.Instance;
             if (IsOwner && isPlayerControlled && !isPlayerDead && currentlyHeldObjectServer != null && !inSpecialInteractAnimation
                 && settings != null && settings.playerInput.actions.FindAction("ActivateItem").WasPressedThisFrame())
             {
                 currentlyHeldObjectServer.UseItemOnClient();
+            }
+        }
+
+        // The voice comes from the player's head.
+        public void LateUpdate()
+        {
+            if (currentVoiceChatIngameSettings != null && !isPlayerDead)
+            {
+                currentVoiceChatIngameSettings.transform.position = gameplayCamera.transform.position;
+            }
+        }
+
+        // Whether another player is within the radius.
+        public bool NearOtherPlayers(PlayerControllerB playerScript = null, float checkRadius = 10f)
+        {
+            return Physics.OverlapSphereNonAlloc(transform.position, checkRadius, nearByPlayers, 8, QueryTriggerInteraction.Ignore) > 1;
+        }
+
+        // A joiner tells the host its Steam id; the host sends every seat's id to everyone.
+        [ServerRpc(RequireOwnership = false)]
+        public void SendNewPlayerValuesServerRpc(ulong newPlayerSteamId)
+        {
+            playerSteamId = newPlayerSteamId;
+            ulong[] playerSteamIds = new ulong[StartOfRound.Instance.allPlayerScripts.Length];
+            for (int i = 0; i < 4; i++)
+            {
+                playerSteamIds[i] = StartOfRound.Instance.allPlayerScripts[i].playerSteamId;
+            }
+            SendNewPlayerValuesClientRpc(playerSteamIds);
+        }
+
+        [ClientRpc]
+        public void SendNewPlayerValuesClientRpc(ulong[] playerSteamIds)
+        {
+            for (int i = 0; i < playerSteamIds.Length; i++)
+            {
+                StartOfRound.Instance.allPlayerScripts[i].playerSteamId = playerSteamIds[i];
             }
         }
 

@@ -1,0 +1,407 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using ExtraHeads;
+using GameNetcodeStuff;
+using HarmonyLib;
+using Steamworks.Data;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class ExtraHeadsTests
+    {
+        private static ulong nextLobby = 1UL << 40;
+        private static object[] sent;
+
+        public ExtraHeadsTests()
+        {
+            Host.NewRound();
+        }
+
+        private static StartOfRound Round => StartOfRound.Instance;
+
+        private static GameNetworkManager Network => GameNetworkManager.Instance;
+
+        private static BepInEx.Configuration.ConfigEntry<int> Size => ExtraHeads.Plugin.BoundConfig.LobbySize;
+
+        // Clients 1 to n join in turn; the last one's player.
+        private static PlayerControllerB Seat(int clients)
+        {
+            PlayerControllerB last = null;
+            for (ulong id = 1; id <= (ulong)clients; id++)
+            {
+                last = GameScene.Join(id);
+            }
+            return last;
+        }
+
+        private static NetworkManager.ConnectionApprovalResponse Connect(ulong clientId, string data)
+            => NetworkManager.Singleton.ConnectClient(clientId, Encoding.ASCII.GetBytes(data));
+
+        // A lobby on Steam as its host made it, with this many members in it.
+        private static Lobby Found(int maxMembers, int members, string stamp)
+        {
+            var lobby = new Lobby(nextLobby++) { MaxMembers = maxMembers };
+            lobby.SetData("vers", Network.gameVersionNum.ToString());
+            if (stamp != null)
+            {
+                lobby.SetData(Joining.LobbyKey, stamp);
+            }
+            for (int i = 0; i < members; i++)
+            {
+                lobby.Join();
+            }
+            return lobby;
+        }
+
+        // The first argument of the RPC that `send` makes, as it goes out.
+        private static T Sent<T>(Type type, string rpc, Action send)
+        {
+            var harmony = new Harmony("Tests.Sent");
+            harmony.Patch(AccessTools.Method(type, rpc), prefix: new HarmonyMethod(typeof(ExtraHeadsTests), nameof(Record)));
+            try
+            {
+                send();
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+            return (T)sent[0];
+        }
+
+        private static void Record(object[] __args) => sent = __args;
+
+        [Fact]
+        public void HostingTakesTheLobbySizeForTheLimitTheSlotsAndTheStampedSteamLobby()
+        {
+            Assert.Equal(8, Network.maxAllowedPlayers);
+            Assert.Equal(8, Round.allPlayerScripts.Length);
+            Lobby lobby = Network.currentLobby.Value;
+            Assert.Equal(8, lobby.MaxMembers);
+            Assert.Equal("1.0.1", lobby.GetData("extraheads"));
+        }
+
+        [Fact]
+        public void LobbySizeKeepsTheGamesFourBodiesBelowFourAndStopsAtSixteen()
+        {
+            Host.With(Size, 2, () =>
+            {
+                Host.NewRound();
+                Assert.Equal(2, Network.currentLobby.Value.MaxMembers);
+                Assert.Equal(4, Round.allPlayerScripts.Length);
+                Assert.NotNull(GameScene.Join(1));
+                Assert.Equal("Lobby is full!", Connect(2, "72,2,ExtraHeads:1.0.1:4").Reason);
+            });
+            GameScene.Menu();
+            Assert.True(Network.LobbyDataIsJoinable(Found(20, 1, "1.0.1")));
+            Assert.Equal((16, 16), (LobbySize.Limit, LobbySize.Slots));
+        }
+
+        [Fact]
+        public void JoinerTakesAStampedLobbysSizeAndTagsItsConnectionOrIsToldWhyNot()
+        {
+            MenuManager menu = GameScene.Menu();
+            Frames.Run(1);
+            // Five members: full for the game's four, not for a lobby of twelve.
+            Assert.True(Network.LobbyDataIsJoinable(Found(12, 5, "1.0.1")));
+            Assert.Equal(12, LobbySize.Slots);
+            Network.SetConnectionDataBeforeConnecting();
+            Assert.EndsWith(",ExtraHeads:1.0.1:12", Encoding.ASCII.GetString(NetworkManager.Singleton.NetworkConfig.ConnectionData));
+
+            Assert.False(Network.LobbyDataIsJoinable(Found(6, 6, "1.0.1")));
+            Assert.Equal("The server is full!", menu.loadingText.text);
+            Assert.False(Network.LobbyDataIsJoinable(Found(8, 1, null)));
+            Assert.Equal("This lobby uses a different player-count mod, not Extra Heads.", menu.loadingText.text);
+            Assert.False(Network.LobbyDataIsJoinable(Found(8, 1, "1.0.0")));
+            Assert.Equal("The host has Extra Heads 1.0.0; you have 1.0.1.", menu.loadingText.text);
+            Assert.Equal(12, LobbySize.Slots);
+
+            Assert.True(Network.LobbyDataIsJoinable(Found(4, 1, null)));
+            Assert.Equal(4, LobbySize.Slots);
+        }
+
+        [Fact]
+        public void HostLetsJoinersInUpToItsLimit()
+        {
+            Assert.Same(Round.allPlayerScripts[7], Seat(7));
+            Assert.Null(GameScene.Join(8));
+            Assert.Equal("Lobby is full!", Connect(8, "72,8,ExtraHeads:1.0.1:8").Reason);
+        }
+
+        [Fact]
+        public void HostRefusesAnUntaggedMismatchedOrWrongSizedJoinerWithTheReason()
+        {
+            Assert.Equal("This lobby holds 8 players and needs the Extra Heads mod.", Connect(1, "72,1").Reason);
+            Assert.Equal("ExtraCompany version mismatch: the host has 1.0.1, you have 0.9.", Connect(1, "72,1,ExtraHeads:0.9:8").Reason);
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "72,1,ExtraHeads:1.0.1:4").Reason);
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "72,1,ExtraHeads:1.0.1").Reason);
+            // The game's own refusal stands as it gave it.
+            Assert.StartsWith("Game version mismatch!", Connect(1, "71,1,ExtraHeads:1.0.1:8").Reason);
+            Assert.True(Connect(1, "72,1,ExtraHeads:1.0.1:8").Approved);
+
+            // A joiner without the mod is welcome in a lobby of four.
+            Host.With(Size, 4, () =>
+            {
+                Host.NewRound();
+                Assert.True(Connect(1, "72,1").Approved);
+            });
+        }
+
+        [Fact]
+        public void JoinerToldTheHostsSizeTakesItAndJoinsAgainOnLanOrIsAskedToOnSteam()
+        {
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(5, "72,5,ExtraHeads:1.0.1:4").Reason);
+            MenuManager menu = GameScene.Menu();
+            Frames.Run(1);
+            Network.LobbyDataIsJoinable(Found(4, 1, null));
+            NetworkManager.Singleton.PlayAs(5);
+            Network.OnLocalClientConnectionDisapproved(5);
+            Assert.Equal(8, LobbySize.Slots);
+            Assert.Equal("", Network.disconnectionReasonMessage);
+            Assert.Equal("The lobby now holds 8 players. Join again.", menu.loadingText.text);
+
+            Network.disableSteam = true;
+            try
+            {
+                Network.OnLocalClientConnectionDisapproved(5);
+                Host.RunSeconds(0.9f);
+                Assert.False(NetworkManager.Singleton.IsClient);
+                Host.RunSeconds(0.2f);
+                Assert.True(NetworkManager.Singleton.IsClient);
+                Assert.Equal("Connecting to server...", menu.loadingText.text);
+            }
+            finally
+            {
+                Network.disableSteam = false;
+            }
+        }
+
+        [Fact]
+        public void SlotsBeyondFourGetBodiesStatsSpawnSpotsAndRadarTargets()
+        {
+            GameObject body = Round.allPlayerObjects[5];
+            PlayerControllerB sixth = Round.allPlayerScripts[5];
+            Assert.Equal("Player (5)", body.name);
+            Assert.Equal(5UL, sixth.playerClientId);
+            Assert.NotNull(Round.gameStats.allPlayerStats[7]);
+            Assert.Same(body.GetComponentsInChildren<NetworkObject>(true)[0],
+                NetworkManager.Singleton.SceneManager.ScenePlacedObject(0x45480000 + 5 * 32, body.scene.handle));
+            Assert.Contains(Round.mapScreen.radarTargets, target => target.transform == sixth.transform);
+            Assert.Equal(8, Traverse.Create(sixth).Field<Collider[]>("nearByPlayers").Value.Length);
+
+            // Slot 5 stands 0.7 m to the right of slot 1's spot, where it is brought back each day.
+            Transform spot = Round.playerSpawnPositions[5];
+            Assert.Equal("ExtraHeads spawn 5", spot.name);
+            Assert.Equal(0.7f, Vector3.Distance(spot.position, Round.playerSpawnPositions[1].position), 3);
+            Assert.Same(sixth, Seat(5));
+            Round.ReviveDeadPlayers();
+            Assert.Equal(spot.position, sixth.transform.position);
+
+            // A seat with no spot of its own stands above the first.
+            Vector3 fallback = (Vector3)AccessTools.Method(typeof(StartOfRound), "GetPlayerSpawnPosition").Invoke(Round, new object[] { 12, false });
+            Assert.Equal(Round.playerSpawnPositions[0].position + Vector3.up * 0.5f, fallback);
+        }
+
+        [Fact]
+        public void EmptySeatsAreSwitchedOffAndComeBackWhenTaken()
+        {
+            Frames.Run(10);
+            PlayerControllerB seventh = Round.allPlayerScripts[6];
+            Assert.True(seventh.isCameraDisabled);
+            Assert.False(seventh.thisPlayerModel.enabled);
+            Assert.False(seventh.thisController.enabled);
+            Assert.False(seventh.playerBodyAnimator.enabled);
+            Assert.True(seventh.enabled);
+            // Its Update and LateUpdate don't run: its voice stays where it was.
+            Transform voice = seventh.currentVoiceChatIngameSettings.transform;
+            seventh.TeleportPlayer(new Vector3(30f, 0f, 30f));
+            Frames.Run(1);
+            Assert.NotEqual(seventh.gameplayCamera.transform.position, voice.position);
+
+            Seat(6);
+            Frames.Run(1);
+            Assert.Equal(seventh.gameplayCamera.transform.position, voice.position);
+            Assert.True(seventh.thisPlayerModel.enabled);
+            Assert.True(seventh.thisController.enabled);
+            Assert.True(seventh.playerBodyAnimator.enabled);
+
+            NetworkManager.Singleton.DisconnectClient(6);
+            Frames.Run(1);
+            Assert.False(seventh.playerBodyAnimator.enabled);
+        }
+
+        [Fact]
+        public void TheGamesFourSeatLoopsCoverEverySlot()
+        {
+            PlayerControllerB sixth = Seat(5);
+            Assert.Same(Round.allPlayerScripts[5], sixth);
+            Assert.Equal(GameScene.SteamIdOf(5), sixth.playerSteamId);
+            QuickMenuManager menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+            Assert.True(menu.playerListSlots[5].isConnected);
+
+            sixth.currentSuitID = 3;
+            Assert.Equal(3, Sent<int[]>(typeof(StartOfRound), nameof(StartOfRound.SyncShipUnlockablesClientRpc), Round.SyncShipUnlockablesServerRpc)[5]);
+            Round.SyncShipUnlockablesClientRpc(new[] { 0, 0, 0, 0, 0, 2, 0, 0 });
+            Assert.Equal(2, sixth.currentSuitID);
+            sixth.playerLevelNumber = 4;
+            Assert.Equal(4, Sent<int[]>(typeof(HUDManager), nameof(HUDManager.SyncAllPlayerLevelsClientRpc), () => HUDManager.Instance.SyncAllPlayerLevelsServerRpc())[5]);
+
+            HUDManager.Instance.AddChatMessage("[playerNum5] is here");
+            Assert.Contains("Player #5 is here", HUDManager.Instance.chatText.text);
+
+            // The results screen fills the rows it has.
+            HUDManager.Instance.FillEndGameStats(Round.gameStats);
+            Assert.Equal(Round.allPlayerScripts[3].playerUsername, HUDManager.Instance.statsUIElements.playerNamesText[3].text);
+
+            menu.KickUserFromServer(5);
+            menu.ConfirmKickUserFromServer();
+            Assert.False(sixth.isPlayerControlled);
+        }
+
+        [Fact]
+        public void NearnessCountsEveryControlledPlayer()
+        {
+            PlayerControllerB host = Network.localPlayerController;
+            PlayerControllerB sixth = Seat(5);
+            host.TeleportPlayer(new Vector3(50f, 0f, 50f));
+            sixth.TeleportPlayer(host.transform.position + Vector3.right);
+            Assert.True(host.NearOtherPlayers(checkRadius: 1.5f));
+            Assert.False(host.NearOtherPlayers(checkRadius: 1f));
+        }
+
+        [Fact]
+        public void MonstersAndTheTeleporterReachEverySlot()
+        {
+            PlayerControllerB seventh = Seat(6);
+            // Client 1 leaves, so seat 6 lies past the count of connected players.
+            NetworkManager.Singleton.DisconnectClient(1);
+            // Only seat 6 is in the building with the monsters, in front of them.
+            seventh.isInsideFactory = true;
+            seventh.TeleportPlayer(new Vector3(0f, 0f, 10f));
+            T Monster<T>() where T : EnemyAI => new GameObject(typeof(T).Name).AddComponent<T>();
+            var giant = Monster<ForestGiantAI>();
+            var fox = Monster<BushWolfEnemy>();
+            var coil = Monster<SpringManAI>();
+            coil.transform.position = new Vector3(0f, 0f, 20f);
+            var butler = Monster<ButlerEnemyAI>();
+            var blob = Monster<BlobAI>();
+            var crawler = Monster<CrawlerAI>();
+            var girl = Monster<DressGirlAI>();
+            var dweller = Monster<CaveDwellerAI>();
+            Frames.Run(1);
+
+            Assert.Same(seventh, giant.GetClosestPlayer());
+            Assert.True(giant.TargetClosestPlayer());
+            Assert.Same(seventh, giant.targetPlayer);
+            Assert.Same(seventh, fox.GetClosestPlayerToNest());
+            Assert.True(coil.stoppingMovement);
+            Assert.Equal(8, giant.playerStealthMeters.Length);
+            Assert.Equal(new[] { 8, 8, 8 }, new[] { butler.seenPlayers.Length, butler.timeSinceSeeingPlayers.Length, butler.lastSeenPlayerPositions.Length });
+            Assert.Equal(8, blob.playerTouchTimers.Length);
+            Assert.Equal(8, crawler.timeSincePlayerHit.Length);
+            int[] teleporting = Traverse.Create(UnityEngine.Object.FindObjectOfType<ShipTeleporter>()).Field<int[]>("playersBeingTeleported").Value;
+            Assert.Equal(Enumerable.Repeat(-1, 8), teleporting);
+
+            PlayerControllerB[] living = Round.allPlayerScripts.Where(p => p.isPlayerControlled).ToArray();
+            Assert.Equal(living.Aggregate(Vector3.zero, (sum, p) => sum + p.transform.position) / living.Length,
+                RoundManager.Instance.AverageOfLivingGroupedPlayerPositions());
+
+            // Four players in sight of a lobby of eight are those four, not the whole crew.
+            foreach (PlayerControllerB player in Round.allPlayerScripts.Take(4))
+            {
+                player.isInsideFactory = true;
+                player.TeleportPlayer(new Vector3(0f, 0f, 5f));
+            }
+            Round.allPlayerScripts[1].isInsideFactory = false;
+            Assert.Equal(4, giant.GetAllPlayersInLineOfSight().Length);
+            Assert.Equal(4, dweller.GetAllPlayerBodiesInLineOfSight().Length);
+
+            foreach (PlayerControllerB player in Round.allPlayerScripts.Take(6))
+            {
+                player.isPlayerControlled = false;
+            }
+            AccessTools.Method(typeof(DressGirlAI), "ChoosePlayerToHaunt").Invoke(girl, null);
+            Assert.Same(seventh, girl.hauntingPlayer);
+        }
+
+        [Fact]
+        public void VoiceArraysCoverEverySlotWhileFiltersAndPitchStayOnTheFourChannels()
+        {
+            SoundManager sound = SoundManager.Instance;
+            Assert.Equal(new[] { 8, 8, 8, 8 }, new[] { sound.playerVoicePitchLerpSpeed.Length, sound.playerVoicePitchTargets.Length, sound.playerVoicePitches.Length, sound.playerVoiceVolumes.Length });
+            Assert.Equal(0.5f, sound.playerVoiceVolumes[6]);
+            Assert.Same(sound.playerVoiceMixers[2], sound.playerVoiceMixers[6]);
+
+            PlayerControllerB sixth = Seat(5);
+            sixth.currentVoiceChatAudioSource.outputAudioMixerGroup = null;
+            sound.SetPlayerVoiceFilters();
+            Assert.Same(sound.playerVoiceMixers[3], Round.allPlayerScripts[3].currentVoiceChatAudioSource.outputAudioMixerGroup);
+            Assert.Null(sixth.currentVoiceChatAudioSource.outputAudioMixerGroup);
+            sound.SetPlayerPitch(2f, 5);
+            Assert.Equal(1f, sound.playerVoicePitches[5]);
+        }
+
+        [Fact]
+        public void EachTranspilerFindsItsCountOfPlayerNumbers()
+        {
+            var expected = new Dictionary<string, int>
+            {
+                ["GameNetworkManager.LobbyDataIsJoinable"] = 1, ["GameNetworkManager.ConnectionApproval"] = 1,
+                ["StartOfRound.OnClientConnect"] = 1, ["StartOfRound.SyncShipUnlockablesServerRpc"] = 2, ["StartOfRound.SyncShipUnlockablesClientRpc"] = 1,
+                ["HUDManager.SyncAllPlayerLevelsServerRpc"] = 2, ["PlayerControllerB.SendNewPlayerValuesServerRpc"] = 1, ["PlayerControllerB.Update"] = 1,
+                ["EnemyAI.TargetClosestPlayer"] = 1, ["RoundManager.AverageOfLivingGroupedPlayerPositions"] = 1,
+                ["QuickMenuManager.AddUserToPlayerList"] = 1, ["QuickMenuManager.ConfirmKickUserFromServer"] = 1, ["HUDManager.FillEndGameStats"] = 1,
+                ["EnemyAI.GetClosestPlayer"] = 1, ["EnemyAI.GetAllPlayersInLineOfSight"] = 1, ["CaveDwellerAI.GetAllPlayerBodiesInLineOfSight"] = 1,
+                ["BushWolfEnemy.GetClosestPlayerToNest"] = 1, ["SpringManAI.Update"] = 1, ["DressGirlAI.ChoosePlayerToHaunt"] = 3,
+                ["ForestGiantAI.Start"] = 1, ["ButlerEnemyAI.Start"] = 3, ["BlobAI.Start"] = 1, ["CrawlerAI.Start"] = 1,
+                ["SoundManager.SetPlayerVoiceFilters"] = 2,
+            };
+            Assembly plugin = typeof(ExtraHeads.Plugin).Assembly;
+            var found = new Dictionary<string, int>();
+            foreach (MethodBase method in Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Transpilers.Any(p => p.owner == ExtraHeads.Plugin.Guid)))
+            {
+                found[$"{method.DeclaringType.Name}.{method.Name}"] = PatchProcessor.GetCurrentInstructions(method)
+                    .Count(code => code.operand is MethodInfo called && called.DeclaringType.Assembly == plugin);
+            }
+            Assert.Equal(expected, found);
+            Assert.DoesNotContain(Host.Log, line => line.Contains("left unchanged"));
+        }
+
+        [Fact]
+        public void FastLoadingRaisesTheGeneratorsFrameBudgetAndTheBuildTimeIsLogged()
+        {
+            int Frames(string line) => int.Parse(Regex.Match(line, @"over (\d+) frames").Groups[1].Value);
+            GameScene.Land();
+            Assert.Equal(40f, RoundManager.Instance.dungeonGenerator.Generator.MaxAsyncFrameMilliseconds);
+            string fast = Host.Log.Single(line => line.Contains("Facility built in"));
+            Assert.EndsWith("(fast loading on).", fast);
+
+            Host.With(ExtraHeads.Plugin.BoundConfig.FastLoading, false, () =>
+            {
+                Host.NewRound();
+                GameScene.Land();
+            });
+            Assert.Equal(10f, RoundManager.Instance.dungeonGenerator.Generator.MaxAsyncFrameMilliseconds);
+            string slow = Host.Log.Single(line => line.Contains("Facility built in"));
+            Assert.EndsWith("(fast loading off).", slow);
+            Assert.True(Frames(slow) > Frames(fast));
+        }
+
+        [Fact]
+        public void AnotherModPatchingThePlayerSlotMethodMakesExtraHeadsStepAside()
+        {
+            string other = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "OtherExpander").Value;
+            string output = Host.RunExample(folder => File.Copy(other, Path.Combine(folder, "OtherExpander.dll")), "5\n");
+            Assert.Contains("Another mod also adds player slots (OtherExpander): Extra Heads stays off.", output);
+            Assert.DoesNotContain("Player slots 4 -> 8", output);
+        }
+    }
+}
