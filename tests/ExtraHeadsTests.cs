@@ -1,16 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using ExtraHeads;
+using ExtraHeads.Cosmetics;
 using GameNetcodeStuff;
 using HarmonyLib;
+using Steamworks;
 using Steamworks.Data;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
@@ -29,7 +34,11 @@ namespace Tests
 
         private static GameNetworkManager Network => GameNetworkManager.Instance;
 
+        private static HUDManager Hud => HUDManager.Instance;
+
         private static BepInEx.Configuration.ConfigEntry<int> Size => ExtraHeads.Plugin.BoundConfig.LobbySize;
+
+        private static BepInEx.Configuration.ConfigEntry<string> Wearing => ExtraHeads.Plugin.BoundConfig.Wearing;
 
         // Clients 1 to n join in turn; the last one's player.
         private static PlayerControllerB Seat(int clients)
@@ -402,6 +411,235 @@ namespace Tests
             string output = Host.RunExample(folder => File.Copy(other, Path.Combine(folder, "OtherExpander.dll")), "5\n");
             Assert.Contains("Another mod also adds player slots (OtherExpander): Extra Heads stays off.", output);
             Assert.DoesNotContain("Player slots 4 -> 8", output);
+        }
+
+        [Fact]
+        public void HostSettingsGetALobbySizeBoxThatWritesTheSettingClamped()
+        {
+            MenuManager menu = GameScene.Menu();
+            Frames.Run(1);
+            Transform row = menu.HostSettingsScreen.transform.Find("HostSettingsContainer/ExtraHeads LobbySize");
+            Assert.Equal("Lobby size:", row.Find("Label").GetComponent<TextMeshProUGUI>().text);
+            var box = row.Find("Size").GetComponent<TMP_InputField>();
+            Assert.Equal("8", box.text);
+            void Type(string typed)
+            {
+                box.text = typed;
+                box.onEndEdit.Invoke(box.text);
+            }
+            Host.With(Size, 8, () =>
+            {
+                Type("12");
+                Assert.Equal((12, "12"), (Size.Value, box.text));
+                Type("99");
+                Assert.Equal((16, "16"), (Size.Value, box.text));
+                Type("0");
+                Assert.Equal((1, "1"), (Size.Value, box.text));
+                Type("");
+                Assert.Equal((1, "1"), (Size.Value, box.text));
+            });
+        }
+
+        [Fact]
+        public void PauseMenuCrewListHasARowForEverySlotThatScrollsCountsAndActsOnItsPlayer()
+        {
+            var menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+            Assert.Equal(8, menu.playerListSlots.Length);
+            var bay = menu.playerListPanel.transform.Find("Image/ExtraHeads Crew").GetComponent<ScrollRect>();
+            Assert.Same(bay.content, menu.playerListSlots[7].slotContainer.transform.parent);
+            Seat(5);
+            NetworkManager.Singleton.DisconnectClient(3);
+            menu.OpenQuickMenu();
+            Frames.Run(1);
+            Assert.Equal("CREW: 5 / 8", menu.playerListPanel.transform.Find("Image/Header").GetComponent<TextMeshProUGUI>().text);
+            PlayerListSlot row = menu.playerListSlots[5];
+            Assert.Equal("Player #5", row.usernameHeader.text);
+            // Shown rows close up: the fifth one shown.
+            Assert.Equal(-64f - 4 * 64f, ((RectTransform)row.slotContainer.transform).anchoredPosition.y);
+
+            row.slotContainer.transform.Find("KickButton").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(5, menu.playerObjToKick);
+            row.slotContainer.transform.Find("ProfileIcon").GetComponent<Button>().onClick.Invoke();
+            Assert.Equal((GameScene.SteamIdOf(5), "steamid"), ((ulong)SteamFriends.LastOverlay.user, SteamFriends.LastOverlay.page));
+        }
+
+        [Fact]
+        public void ResultsOfMoreThanFourShowAsAGridWithThoseWhoLeftMarked()
+        {
+            Seat(5);
+            GameScene.Land();
+            NetworkManager.Singleton.DisconnectClient(2);
+            Round.EndOfGameClientRpc(0, 0, 5, 0);
+            EndOfGameStatUIElements ui = Hud.statsUIElements;
+            Transform grid = ui.playerNamesText[0].transform.parent.parent.Find("ExtraHeads Results");
+            Assert.Equal(6, grid.Cast<Transform>().Count(cell => cell.name.StartsWith("Cell")));
+            Assert.False(ui.playerNamesText[0].transform.parent.gameObject.activeSelf);
+            Transform left = grid.Find("Cell 2");
+            Assert.Equal("Player #2", left.Find("Name").GetComponent<TextMeshProUGUI>().text);
+            Assert.Equal("* Left the game", left.Find("Note").GetComponent<TextMeshProUGUI>().text);
+            Assert.Same(ui.missingIcon, left.Find("State").GetComponent<Image>().sprite);
+        }
+
+        [Fact]
+        public void ResultsOfFourOrFewerStayInTheGamesRowsWithThoseWhoLeftMarked()
+        {
+            Seat(5);
+            Round.EndOfGameClientRpc(0, 0, 5, 0);
+            Host.RunSeconds(6f);
+            for (ulong id = 3; id <= 5; id++)
+            {
+                NetworkManager.Singleton.DisconnectClient(id);
+            }
+            GameScene.Land();
+            NetworkManager.Singleton.DisconnectClient(2);
+            Round.EndOfGameClientRpc(0, 0, 2, 0);
+            Frames.Run(1);
+            EndOfGameStatUIElements ui = Hud.statsUIElements;
+            Assert.Null(ui.playerNamesText[0].transform.parent.parent.Find("ExtraHeads Results"));
+            Assert.True(ui.playerNamesText[0].transform.parent.gameObject.activeSelf);
+            Assert.Equal("Notes: \n* Left the game\n", ui.playerNotesText[2].text);
+            Assert.Same(ui.missingIcon, ui.playerStates[2].sprite);
+        }
+
+        [Fact]
+        public void SpectatorBoxesWrapIntoColumnsOfFive()
+        {
+            Seat(7);
+            Network.localPlayerController.KillPlayer(Vector3.zero);
+            RectTransform Box(int seat) => Hud.SpectateBoxesContainer.Cast<RectTransform>()
+                .Single(box => box.GetComponentInChildren<TextMeshProUGUI>(true).text == $"Player #{seat}");
+            Assert.Equal(new Vector2(-64f, -280f), Box(5).anchoredPosition);
+            Assert.Equal(new Vector2(106f, 0f), Box(6).anchoredPosition);
+            Assert.Equal(new Vector2(106f, -70f), Box(7).anchoredPosition);
+        }
+
+        [Fact]
+        public void CosmeticsButtonsOpenAPickerWhereAClickTogglesAndTheChoiceIsSaved()
+        {
+            Host.With(Wearing, "", () =>
+            {
+                MenuManager menu = GameScene.Menu();
+                Frames.Run(1);
+                Transform button = menu.menuButtons.transform.Find("ExtraHeads Cosmetics Button");
+                Assert.Equal("> Cosmetics", button.GetComponentInChildren<TMP_Text>().text);
+                button.GetComponent<Button>().onClick.Invoke();
+                Transform picker = menu.transform.root.Find("ExtraHeads Cosmetics");
+                void Click(string name) => picker.Find("Panel/" + name).GetComponent<Button>().onClick.Invoke();
+                Click("pager");
+                Click("propeller");
+                Assert.Equal("propeller,pager", Wearing.Value);
+                Click("pager");
+                Assert.Equal("propeller", Wearing.Value);
+                Click("headlamp");
+                Click("Take all off");
+                Assert.Equal("", Wearing.Value);
+                Click("Done");
+                Frames.Run(1);
+                Assert.Null(menu.transform.root.Find("ExtraHeads Cosmetics"));
+            });
+
+            Host.NewRound();
+            var pause = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
+            pause.OpenQuickMenu();
+            pause.mainButtonsPanel.transform.Find("ExtraHeads Cosmetics Button").GetComponent<Button>().onClick.Invoke();
+            Assert.NotNull(pause.transform.root.Find("ExtraHeads Cosmetics"));
+            pause.CloseQuickMenu();
+            Frames.Run(1);
+            Assert.Null(pause.transform.root.Find("ExtraHeads Cosmetics"));
+        }
+
+        [Fact]
+        public void ChoicesGoThroughTheHostToEveryOtherClientAndANewcomerHearsEveryonesChoice()
+        {
+            (ulong, string) Read(CustomMessagingManager.Sent sent)
+            {
+                using var reader = new FastBufferReader(sent.Payload, Unity.Collections.Allocator.Temp);
+                reader.ReadValueSafe(out ulong about);
+                reader.ReadValueSafe(out string worn);
+                return (about, worn);
+            }
+            List<CustomMessagingManager.Sent> To(ulong client) => Host.Messages.Outbox(client).Where(m => m.Name == "ExtraHeads.Worn").ToList();
+            Host.With(Wearing, "", () =>
+            {
+                Seat(2);
+                Wardrobe.SetLocal("headlamp, unknown");
+                Assert.Equal("headlamp", Wearing.Value);
+                Assert.Equal((0UL, "headlamp"), Read(To(2).Single()));
+                Assert.Empty(Host.Messages.Outbox(0));
+
+                Host.Messages.Receive("ExtraHeads.Wear", 1, Host.Bytes(w => w.WriteValueSafe("pager,propeller")));
+                Assert.Equal(new[] { (0UL, "headlamp"), (0UL, "headlamp"), (1UL, "propeller,pager") }, To(1).Select(Read).OrderBy(m => m).ToArray());
+                Assert.Equal((1UL, "propeller,pager"), Read(To(2).Last()));
+
+                // Its later choices are only passed on.
+                Host.Messages.Receive("ExtraHeads.Wear", 1, Host.Bytes(w => w.WriteValueSafe("pager")));
+                Assert.Equal(4, To(1).Count);
+                Assert.Equal((1UL, "pager"), Read(To(2).Last()));
+            });
+        }
+
+        [Fact]
+        public void WornCosmeticsAreBuiltOnTheBodyTheDeadBodyAndAMaskedMimicAndHiddenWithTheBody()
+        {
+            PlayerControllerB one = Seat(1);
+            Host.Messages.Receive("ExtraHeads.Wear", 1, Host.Bytes(w => w.WriteValueSafe("propeller,headlamp,pager")));
+            Host.RunSeconds(0.6f);
+            Transform Bone(SkinnedMeshRenderer body, string name) => body.bones.Single(bone => bone.name == name);
+            Transform head = Bone(one.thisPlayerModel, "spine.003");
+            Transform cap = head.Find("ExtraHeads propeller");
+            Transform propeller = cap.Find("Holder/Axis");
+            Quaternion turned = propeller.localRotation;
+            Frames.Run(1);
+            Assert.NotEqual(turned, propeller.localRotation);
+            Light lamp = head.Find("ExtraHeads headlamp/Holder/lamp/Headlamp").GetComponent<Light>();
+            Assert.True(lamp.enabled);
+            Assert.Equal(one.helmetLight.intensity * 0.35f, lamp.intensity);
+            // The pager hangs at a hip made below spine.001, showing the ship's clock.
+            Transform pager = Bone(one.thisPlayerModel, "spine.001").Find("ExtraHeads hip/ExtraHeads pager");
+            Assert.Equal("8:00 AM", pager.Find("Holder/screen/Time").GetComponent<TextMeshPro>().text);
+
+            one.thisPlayerModel.enabled = false;
+            Frames.Run(1);
+            Assert.False(cap.gameObject.activeSelf);
+            one.thisPlayerModel.enabled = true;
+            Frames.Run(1);
+            Assert.True(cap.gameObject.activeSelf);
+            Host.With(ExtraHeads.Plugin.BoundConfig.ShowCosmetics, false, () =>
+            {
+                Frames.Run(1);
+                Assert.False(cap.gameObject.activeSelf);
+            });
+
+            var masked = new GameObject("MaskedPlayerEnemy").AddComponent<MaskedPlayerEnemy>();
+            masked.rendererLOD0 = new GameObject("LOD0").AddComponent<SkinnedMeshRenderer>();
+            masked.rendererLOD0.transform.SetParent(masked.transform, false);
+            masked.rendererLOD0.bones = new[] { new GameObject("spine.003").transform };
+            masked.rendererLOD0.bones[0].SetParent(masked.rendererLOD0.transform, false);
+            masked.mimickingPlayer = one;
+            one.KillPlayer(Vector3.zero);
+            Host.RunSeconds(0.6f);
+            Assert.NotNull(Bone(one.deadBody.GetComponentInChildren<SkinnedMeshRenderer>(), "spine.003").Find("ExtraHeads propeller"));
+            Assert.NotNull(Bone(masked.rendererLOD0, "spine.003").Find("ExtraHeads propeller"));
+        }
+
+        [Fact]
+        public void AWrongOrTruncatedCosmeticsFileTurnsCosmeticsOffAndTheRestRuns()
+        {
+            string Run(byte[] file) => Host.RunExample(folder =>
+            {
+                Directory.CreateDirectory(Path.Combine(folder, "Assets"));
+                File.WriteAllBytes(Path.Combine(folder, "Assets", "cosmetics.bin"), file);
+            }, "5\n");
+            var wrong = new MemoryStream();
+            using (var zip = new GZipStream(wrong, CompressionLevel.Optimal))
+            {
+                zip.Write(Encoding.ASCII.GetBytes("EHC1"));
+            }
+            Assert.Contains("Cosmetics file is from another version; cosmetics are off.", Run(wrong.ToArray()));
+            byte[] good = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "cosmetics.bin"));
+            string truncated = Run(good[..(good.Length / 2)]);
+            Assert.Contains("Couldn't read the cosmetics file; cosmetics are off.", truncated);
+            Assert.Contains("Player slots 4 -> 8", truncated);
         }
     }
 }

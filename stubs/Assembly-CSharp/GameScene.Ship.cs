@@ -107,6 +107,7 @@ public static partial class GameScene
 
         hud.SpectateBoxesContainer = UI(canvas, "SpectateBoxes");
         hud.spectatingPlayerBoxPrefab = AssetBundle.NewPrefab("SpectatingPlayerBox");
+        hud.spectatingPlayerBoxPrefab.AddComponent<Image>();
         hud.spectatingPlayerBoxPrefab.AddComponent<Animator>();
         Text(UI(hud.spectatingPlayerBoxPrefab.transform, "Frame"), "PlayerName", "");
         return hud;
@@ -186,7 +187,8 @@ public static partial class GameScene
             bone = Part(bone, name, 0.2f, 0f);
             bones.Add(bone);
         }
-        player.thisPlayerModel.bones = bones.ToArray();
+        // The hips ("spine") carry the rig but are no bone of the skinned body.
+        player.thisPlayerModel.bones = bones.GetRange(1, bones.Count - 1).ToArray();
         player.thisPlayerModel.sharedMaterial = new Material(Shader.Find("HDRP/Lit")) { name = "ScavengerSuit" };
         player.serverItemHolder = Part(bone, "ServerItemHolder", 0f, 0.1f);
         AddVoice(player, comms);

@@ -127,13 +127,20 @@ namespace Unity.Netcode
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            value = MemoryMarshal.Read<T>(Take(Marshal.SizeOf<T>()));
+            value = MemoryMarshal.Read<T>(Take(SizeOf<T>()));
+        }
+
+        // The size a value is written with (Marshal.SizeOf gives char 1 byte and bool 4).
+        private static int SizeOf<T>() where T : unmanaged
+        {
+            T value = default;
+            return MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)).Length;
         }
 
         public void ReadValueSafe<T>(out T[] value) where T : unmanaged
         {
             ReadValueSafe(out int count);
-            value = MemoryMarshal.Cast<byte, T>(Take(count * Marshal.SizeOf<T>())).ToArray();
+            value = MemoryMarshal.Cast<byte, T>(Take(count * SizeOf<T>())).ToArray();
         }
 
         public void ReadValueSafe(out string s, bool oneByteChars = false)

@@ -153,7 +153,12 @@ namespace GameNetcodeStuff
         {
             for (int i = 0; i < playerSteamIds.Length; i++)
             {
-                StartOfRound.Instance.allPlayerScripts[i].playerSteamId = playerSteamIds[i];
+                PlayerControllerB player = StartOfRound.Instance.allPlayerScripts[i];
+                player.playerSteamId = playerSteamIds[i];
+                if (player.isPlayerControlled)
+                {
+                    quickMenuManager.AddUserToPlayerList(player.playerSteamId, player.playerUsername, i);
+                }
             }
         }
 
@@ -248,6 +253,7 @@ namespace GameNetcodeStuff
             }
             StartOfRound.Instance.PlayerDied();
             StartOfRound.Instance.UpdatePlayerVoiceEffects();
+            HUDManager.Instance.UpdateBoxesSpectateUI();
         }
 
         // Heights of the ragdoll's parts above its spawn point: head, arms, legs, chest (5), hips (6).
@@ -271,6 +277,17 @@ namespace GameNetcodeStuff
                 part.transform.localPosition = Vector3.up * BodyPartHeights[i];
                 part.velocity = bodyVelocity;
                 body.bodyParts[i] = part;
+            }
+            // The ragdoll's skinned body, the rig's bones riding its parts: hips, chest, head and right arm.
+            var model = new GameObject("PlayerRagdollModel").AddComponent<SkinnedMeshRenderer>();
+            model.transform.SetParent(body.transform, false);
+            model.sharedMaterial = deadPlayerController.thisPlayerModel.sharedMaterial;
+            (string name, int part)[] rig = { ("spine.001", 6), ("spine.002", 5), ("spine.003", 0), ("hand.R", 1) };
+            model.bones = new Transform[rig.Length];
+            for (int i = 0; i < rig.Length; i++)
+            {
+                model.bones[i] = new GameObject(rig[i].name).transform;
+                model.bones[i].SetParent(body.bodyParts[rig[i].part].transform, false);
             }
             deadPlayerController.deadBody = body;
         }
