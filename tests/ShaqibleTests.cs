@@ -17,9 +17,9 @@ namespace Tests
         public ShaqibleTests()
         {
             Host.NewRound();
+            dead = GameScene.Join(1);
             GameScene.Land();
             reviver = GameNetworkManager.Instance.localPlayerController;
-            dead = GameScene.Join(1);
             dead.isInsideFactory = reviver.isInsideFactory = true;
             Vector3 floor = RoundManager.Instance.insideAINodes[0].transform.position;
             dead.TeleportPlayer(floor + Vector3.forward * 2f);

@@ -53,6 +53,7 @@ namespace LateLanding
             }
             LateJoiner.Tick();
             MonsterCatchUp.Tick();
+            LateNet.AnswerLaterHellos();
             LateNet.Pump();
 
             // The loop runs backwards so RemoveAt doesn't skip the entry that follows.

@@ -74,7 +74,7 @@ using Object = global::UnityEngine.Object;
 			{
 				step = Step.Idle;
 				LateJoiner.GiveUp(
-					$"the moon ({theirs.sceneName}) never loaded on this game (joined while the ship was landing)", plain: true);
+					$"the moon ({theirs.sceneName}) never loaded on this game (joined while the ship was landing)", rejoin: true);
 				return;
 			}
 
@@ -235,7 +235,7 @@ using Object = global::UnityEngine.Object;
 		static void Stop(string why)
 		{
 			step = Step.Idle;
-			LateJoiner.GiveUp(why);
+			LateJoiner.GiveUp(why, false);
 		}
 
 		/// <summary>

@@ -161,7 +161,7 @@ internal class MoonSnapshot
         }
 
         // Enemies, then the spiders' webs.
-        foreach (var enemy in round.SpawnedEnemies.Where(e => e != null && e.NetworkObject != null && e.NetworkObject.IsSpawned))
+        foreach (var enemy in rm.SpawnedEnemies.Where(e => e != null && e.NetworkObject != null && e.NetworkObject.IsSpawned))
         {
             byte[] extra = null;
             // If describing an enemy throws, its extra stays null, and the enemy is still recorded
@@ -385,7 +385,7 @@ internal class MoonSnapshot
 
                 // The type's own state goes in once before the behaviour state is set and once after.
                 if (es.extra != null)
-                    Safely($"catching up {enemy.enemyType?.enemyName}'s set-up", () => MonsterCatchUp.Apply(enemy, es.extra, standThroughInitialise: true));
+                    Safely($"catching up {enemy.enemyType?.enemyName}'s set-up", () => MonsterCatchUp.Apply(enemy, es.extra, early: true));
 
                 if (es.dead && !enemy.isEnemyDead)
                     QuietKill(enemy);
@@ -393,7 +393,7 @@ internal class MoonSnapshot
                     enemy.SwitchToBehaviourStateOnLocalClient(es.state);
 
                 if (es.extra != null && !es.dead)
-                    MonsterCatchUp.Apply(enemy, es.extra, standThroughInitialise: false);
+                    MonsterCatchUp.Apply(enemy, es.extra, early: false);
             });
         }
 

@@ -17,6 +17,17 @@ public class DeadBodyInfo : MonoBehaviour
     public bool lerpBeforeMatchingPosition;
     public bool canBeGrabbedBackByPlayers = true;
 
+    // The body takes another look, as a spider's web wraps it.
+    public void ChangeMesh(Mesh changeMesh, Material changeMaterial = null)
+    {
+        SkinnedMeshRenderer model = GetComponentInChildren<SkinnedMeshRenderer>();
+        model.sharedMesh = changeMesh;
+        if (changeMaterial != null)
+        {
+            model.sharedMaterial = changeMaterial;
+        }
+    }
+
     // A body attached by one limb follows what it is attached to.
     private void LateUpdate()
     {

@@ -35,6 +35,12 @@ public abstract class EnemyAI : NetworkBehaviour
     public float AIIntervalTime = 0.2f;
     public AISearchRoutine currentSearch;
     public GameObject[] allAINodes = new GameObject[0];
+    public GameObject[] nodesTempArray = new GameObject[0];
+    public float syncMovementSpeed = 0.22f;
+    public float addPlayerVelocityToDestination;
+    public float updatePositionThreshold = 1f;
+    private float targetYRotation;
+    private float previousYRotation;
     public bool ventAnimationFinished = true;
 
     private float updateDestinationInterval;
@@ -318,8 +324,35 @@ public abstract class EnemyAI : NetworkBehaviour
     public void SetEnemyOutside(bool outside = false)
     {
         isOutside = outside;
+        GetAINodes();
+    }
+
+    // The nodes of the side (inside or outside) the enemy is on.
+    public void GetAINodes()
+    {
         RoundManager round = RoundManager.Instance;
-        allAINodes = round == null ? new GameObject[0] : outside ? round.outsideAINodes : round.insideAINodes;
+        allAINodes = round == null ? new GameObject[0] : isOutside ? round.outsideAINodes : round.insideAINodes;
+    }
+
+    // The node nearest the position, or the offset-th nearest (farthest first if asked).
+    public Transform ChooseClosestNodeToPosition(Vector3 pos, bool avoidLineOfSight = false, int offset = 0)
+    {
+        nodesTempArray = allAINodes.Where(n => n != null)
+            .OrderBy(n => Vector3.Distance(pos, n.transform.position)).ToArray();
+        return nodesTempArray.Length == 0 ? null : nodesTempArray[Mathf.Clamp(offset, 0, nodesTempArray.Length - 1)].transform;
+    }
+
+    // The enemy runs at the player itself rather than toward a destination.
+    public void SetMovingTowardsTargetPlayer(PlayerControllerB playerScript)
+    {
+        targetPlayer = playerScript;
+        movingTowardsTargetPlayer = true;
+    }
+
+    // Who runs the enemy's AI.
+    public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
+    {
+        NetworkObject.ChangeOwnership(newOwnerClientId);
     }
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }

@@ -143,11 +143,11 @@ public class GameNetworkManager : MonoBehaviour
         StartOfRound.Instance?.OnClientDisconnect(clientId);
     }
 
-    // The ship is on its way down: the game no longer takes joiners and the host leaves its lobby.
+    // The ship is on its way down: the host's lobby closes, and the host leaves it.
     public void LeaveLobbyAtGameStart()
     {
-        gameHasStarted = true;
         SetLobbyJoinable(false);
+        currentLobby = null;
     }
 
     // The Steam invite overlay; the stand-in's Steam has none to open.

@@ -1,5 +1,6 @@
 // The stand-in's own ship scene: the round's managers, the ship with its spawn spots and radar, the
 // HUD and the pause menu, and the four seats' players, named as the game's are.
+using System.Linq;
 using Dissonance;
 using GameNetcodeStuff;
 using TMPro;
@@ -14,8 +15,8 @@ public static partial class GameScene
     {
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
-        round.levels = new[] { NewLevel("ExperimentationLevel", "41 Experimentation", 0), NewLevel("AssuranceLevel", "220 Assurance", 1),
-            NewLevel("VowLevel", "56 Vow", 2) };
+        round.levels = new[] { NewLevel("ExperimentationLevel", "41 Experimentation", 0, "Level1Experimentation"),
+            NewLevel("AssuranceLevel", "220 Assurance", 1, "Level2Assurance"), NewLevel("VowLevel", "56 Vow", 2, "Level3Vow") };
         round.currentLevel = round.levels[0];
         round.voiceChatModule = round.gameObject.AddComponent<DissonanceComms>();
         round.activeCamera = NewCamera("MainCamera", "MainCamera");
@@ -23,6 +24,12 @@ public static partial class GameScene
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
         round.allItemsList.itemsList.Add(NewShovel());
         manager.timeScript = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();
+        manager.timeScript.effects = new[] { "DustClouds", "Rainy", "Stormy", "Foggy", "Flooded", "Eclipsed" }
+            .Select(weather => new WeatherEffect { name = weather, effectPermanentObject = new GameObject(weather + "Effect") }).ToArray();
+        foreach (WeatherEffect effect in manager.timeScript.effects)
+        {
+            effect.effectPermanentObject.SetActive(false);
+        }
         manager.spawnedScrapContainer = new GameObject("SpawnedScrap").transform;
 
         Transform ship = new GameObject("HangarShip").transform;
@@ -37,6 +44,28 @@ public static partial class GameScene
             round.playerSpawnPositions[i].localPosition = new Vector3(i * 0.7f - 1f, 0f, 0f);
         }
         round.notSpawnedPosition = Part(ship, "NotSpawnedPosition", -100f, 0f);
+        round.elevatorTransform = ship;
+        round.shipBounds = shipRoom;
+        round.shipAnimatorObject = ship.gameObject;
+        ship.gameObject.AddComponent<Animator>();
+        round.shipDoorsAnimator = Part(ship, "HangarDoor", 0f, 3f).gameObject.AddComponent<Animator>();
+        round.shipDoorsAnimator.gameObject.AddComponent<HangarShipDoor>();
+        var lever = Part(ship, "StartGameLever", 1f, 2f).gameObject.AddComponent<StartMatchLever>();
+        lever.triggerScript = lever.gameObject.AddComponent<InteractTrigger>();
+        lever.triggerScript.animationString = "SA_PullLever";
+        round.currentPlanetPrefab = new GameObject("Planet");
+        round.outerSpaceSunAnimator = new GameObject("OuterSpaceSun").AddComponent<Animator>();
+        round.itemRadarIconPrefab = AssetBundle.NewPrefab("ItemRadarIcon");
+        round.playerRagdolls.Add(AssetBundle.NewPrefab("PlayerRagdoll"));
+        var terminal = Part(ship, "Terminal", 1f, -2f).gameObject.AddComponent<Terminal>();
+        terminal.itemSalesPercentages = round.allItemsList.itemsList.Select(item => 100).ToArray();
+        foreach (string decor in new[] { "Television", "Record player", "Plushie pajama man", "Romantic table" })
+        {
+            var node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.name = decor + "Node";
+            round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = decor, shopSelectionNode = node });
+        }
+        terminal.ShipDecorSelection.AddRange(round.unlockablesList.unlockables.Take(2).Select(u => u.shopSelectionNode));
         round.mapScreen = Part(ship, "MapScreen", 1.5f, 2f).gameObject.AddComponent<ManualCameraRenderer>();
         new GameObject("ShipTeleporter").AddComponent<ShipTeleporter>();
 
@@ -81,6 +110,8 @@ public static partial class GameScene
         hud.tipsPanelBody = Text(canvas, "TipsBody", "");
         hud.controlTipLines = new[] { Text(canvas, "ControlTip1", ""), Text(canvas, "ControlTip2", ""), Text(canvas, "ControlTip3", "") };
         hud.chatText = Text(canvas, "ChatText", "");
+        hud.LoadingScreen = UI(canvas, "LoadingScreen", typeof(Animator)).GetComponent<Animator>();
+        hud.loadingText = Text(hud.LoadingScreen.transform, "LoadingText", "");
         hud.clockNumber = Text(canvas, "ClockNumber", "8:00\nAM");
         hud.playerScreenShakeAnimator = canvas.gameObject.AddComponent<Animator>();
         hud.gasHelmetAnimator = UI(canvas, "GasHelmet", typeof(Animator)).GetComponent<Animator>();
@@ -211,12 +242,13 @@ public static partial class GameScene
         player.voicePlayerState = comms.AddPlayer(player.playerUsername);
     }
 
-    private static SelectableLevel NewLevel(string name, string planet, int id)
+    private static SelectableLevel NewLevel(string name, string planet, int id, string scene)
     {
         var level = ScriptableObject.CreateInstance<SelectableLevel>();
         level.name = name;
         level.PlanetName = planet;
         level.levelID = id;
+        level.sceneName = scene;
         return level;
     }
 

@@ -22,6 +22,10 @@ public abstract class GrabbableObject : NetworkBehaviour
     public bool isInElevator;
     public bool isInShipRoom;
     public bool isInFactory = true;
+    public bool isHeldByEnemy;
+    public bool grabbableToEnemies = true;
+    public bool scrapPersistedThroughRounds;
+    public Transform radarIcon;
 
     public virtual void Start()
     {
@@ -90,6 +94,15 @@ public abstract class GrabbableObject : NetworkBehaviour
     public virtual void EquipItem() { }
 
     public virtual void OnPlaceObject() { }
+
+    // With physics off the item's colliders are off and nothing can bump it.
+    public void EnablePhysics(bool enable)
+    {
+        foreach (Collider collider in GetComponentsInChildren<Collider>())
+        {
+            collider.enabled = enable;
+        }
+    }
 
     public void SetScrapValue(int setValueTo)
     {

@@ -11,6 +11,8 @@ public class HUDManager : Unity.Netcode.NetworkBehaviour
     public static HUDManager Instance { get; private set; }
 
     public TextMeshProUGUI spectatingPlayerText;
+    public TextMeshProUGUI loadingText;
+    public Animator LoadingScreen;
     public EndOfGameStatUIElements statsUIElements;
     public TextMeshProUGUI chatText;
     public TextMeshProUGUI clockNumber;

@@ -5,6 +5,7 @@ using System.Linq;
 using DunGen;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.Events;
 
 public class RoundManager : NetworkBehaviour
 {
@@ -17,11 +18,18 @@ public class RoundManager : NetworkBehaviour
     public GameObject mapPropsContainer;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public Transform spawnedScrapContainer;
-    public int totalScrapValueInLevel;
+    public float totalScrapValueInLevel;
     public EnemyVent[] allEnemyVents = new EnemyVent[0];
     public float currentMaxInsidePower;
     public float currentEnemyPower;
     public TimeOfDay timeScript;
+    public bool dungeonCompletedGenerating;
+    public bool dungeonIsGenerating;
+    public bool powerOffPermanently;
+    public UnityEvent<bool> onPowerSwitch = new UnityEvent<bool>();
+    public int scrapCollectedInLevel;
+    public int valueOfFoundScrapItems;
+    public List<Light> allPoweredLights = new List<Light>();
 
     private int seed;
 
@@ -48,27 +56,38 @@ public class RoundManager : NetworkBehaviour
     [ClientRpc]
     public void GenerateNewLevelClientRpc(int randomSeed, int levelID, int moldIterations = 0, int moldStartPosition = -1, int[] syncDestroyedMold = null)
     {
+        // Received or sent, the call leaves the stage at Send, as the patched form's body does.
+        __rpc_exec_stage = __RpcExecStage.Send;
         seed = randomSeed;
         currentLevel = StartOfRound.Instance.levels[levelID];
+        currentLevel.moldSpreadIterations = moldIterations;
+        currentLevel.moldStartPosition = moldStartPosition;
         // The level's generator is found before its floor is built.
         if (dungeonGenerator == null)
         {
             dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
-            dungeonGenerator.Generator.OnGenerationStatusChanged += (generator, status) =>
-            {
-                if (status == GenerationStatus.Complete)
-                {
-                    FinishGeneratingLevel();
-                }
-            };
         }
         GenerateNewFloor();
     }
 
     public void GenerateNewFloor()
     {
+        dungeonCompletedGenerating = false;
+        dungeonIsGenerating = true;
         dungeonGenerator.Generator.Seed = seed;
+        dungeonGenerator.Generator.OnGenerationStatusChanged += Generator_OnGenerationStatusChanged;
         dungeonGenerator.Generate();
+    }
+
+    private void Generator_OnGenerationStatusChanged(DungeonGenerator generator, GenerationStatus status)
+    {
+        if (status == GenerationStatus.Complete)
+        {
+            dungeonCompletedGenerating = true;
+            dungeonIsGenerating = false;
+            generator.OnGenerationStatusChanged -= Generator_OnGenerationStatusChanged;
+            FinishGeneratingLevel();
+        }
     }
 
     public void FinishGeneratingLevel()
@@ -82,6 +101,47 @@ public class RoundManager : NetworkBehaviour
     public void FinishGeneratingNewLevelClientRpc()
     {
         StartOfRound.Instance.LevelBuilt();
+    }
+
+    // The lights the breaker powers.
+    public void RefreshLightsList()
+    {
+        allPoweredLights = FindObjectsOfType<Light>().Where(l => l.CompareTag("PoweredLight")).ToList();
+    }
+
+    // The level's objects take their places: each entrance finds its exit.
+    public void SetLevelObjectVariables()
+    {
+        foreach (EntranceTeleport door in FindObjectsOfType<EntranceTeleport>())
+        {
+            door.FindExitPoint();
+        }
+    }
+
+    public void TurnOnAllLights(bool on)
+    {
+        foreach (Light light in allPoweredLights.Where(l => l != null))
+        {
+            light.enabled = on;
+        }
+    }
+
+    // The main entrance (entrance 0) inside the building, or outside; its teleport point if asked.
+    public static Vector3 FindMainEntrancePosition(bool getTeleportPosition = false, bool getOutsideEntrance = false)
+    {
+        EntranceTeleport main = FindObjectsOfType<EntranceTeleport>()
+            .FirstOrDefault(e => e.entranceId == 0 && e.isEntranceToBuilding == getOutsideEntrance);
+        if (main == null)
+        {
+            return Vector3.zero;
+        }
+        return getTeleportPosition && main.entrancePoint != null ? main.entrancePoint.position : main.transform.position;
+    }
+
+    // The enemies on the level now.
+    private void RefreshEnemiesList()
+    {
+        SpawnedEnemies = FindObjectsOfType<EnemyAI>().ToList();
     }
 
     // Where the living players are, on average, among the seats in play.

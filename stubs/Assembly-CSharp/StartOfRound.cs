@@ -6,6 +6,7 @@ using Dissonance;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 public class StartOfRound : NetworkBehaviour
 {
@@ -40,6 +41,21 @@ public class StartOfRound : NetworkBehaviour
     public Transform[] playerSpawnPositions;
     public Transform notSpawnedPosition;
     public ManualCameraRenderer mapScreen;
+    public bool newGameIsLoading;
+    public bool beganLoadingNewLevel;
+    public UnlockablesList unlockablesList = new UnlockablesList();
+    public GameObject currentPlanetPrefab;
+    public Animator outerSpaceSunAnimator;
+    public GameObject shipAnimatorObject;
+    public Animator shipDoorsAnimator;
+    public Collider shipBounds;
+    public Transform elevatorTransform;
+    public List<GameObject> playerRagdolls = new List<GameObject>();
+    public GameObject itemRadarIconPrefab;
+    public List<GameObject> slimeDecals = new List<GameObject>();
+    public bool mapScreenShowsInfo;
+    public bool playerObjectsExtrapolate = true;
+    public GameObject[] footprintsPool = new GameObject[0];
 
     // How long the ship takes to come down once the facility is built.
     private const float LandingSeconds = 3f;
@@ -87,14 +103,18 @@ public class StartOfRound : NetworkBehaviour
         ClientPlayerList[clientId] = assigned;
         allPlayerObjects[assigned].GetComponent<NetworkObject>().ChangeOwnership(clientId);
         connectedPlayersAmount = ClientPlayerList.Count - 1;
-        OnPlayerConnectedClientRpc(clientId, connectedPlayersAmount, ClientPlayerList.Keys.ToArray(), assigned);
+        OnPlayerConnectedClientRpc(clientId, connectedPlayersAmount, ClientPlayerList.Keys.ToArray(), assigned, randomMapSeed);
         SyncShipUnlockablesServerRpc();
     }
 
     // On every client: the joiner takes their seat.
     [ClientRpc]
-    public void OnPlayerConnectedClientRpc(ulong clientId, int connectedPlayers, ulong[] connectedPlayerIdsOrdered, int assignedPlayerObjectId)
+    public void OnPlayerConnectedClientRpc(ulong clientId, int connectedPlayers, ulong[] connectedPlayerIdsOrdered, int assignedPlayerObjectId, int randomSeed)
     {
+        if (!IsServer)
+        {
+            SetTimeAndPlanetToSavedSettings(randomSeed);
+        }
         ClientPlayerList[clientId] = assignedPlayerObjectId;
         connectedPlayersAmount = connectedPlayers;
         PlayerControllerB player = allPlayerScripts[assignedPlayerObjectId];
@@ -110,6 +130,44 @@ public class StartOfRound : NetworkBehaviour
         }
         RefreshPlayerVoicePlaybackObjects();
         FindObjectOfType<QuickMenuManager>()?.AddUserToPlayerList(player.playerSteamId, player.playerUsername, assignedPlayerObjectId);
+    }
+
+    // A client takes the host's saved settings: the day from its start, and each moon's weather, the
+    // store's sales and the ship's decor drawn from the save's seed.
+    private void SetTimeAndPlanetToSavedSettings(int randomSeed)
+    {
+        var random = new System.Random(randomSeed);
+        TimeOfDay.Instance.globalTime = 100f;
+        foreach (SelectableLevel level in levels)
+        {
+            level.currentWeather = (LevelWeatherType)random.Next(-1, 6);
+        }
+        Terminal terminal = FindObjectOfType<Terminal>();
+        for (int i = 0; i < terminal.itemSalesPercentages.Length; i++)
+        {
+            terminal.itemSalesPercentages[i] = random.Next(2) == 0 ? 100 : random.Next(50, 100);
+        }
+        terminal.ShipDecorSelection.Clear();
+        terminal.ShipDecorSelection.AddRange(unlockablesList.unlockables.Select(u => u.shopSelectionNode).OrderBy(n => random.Next()).Take(2));
+    }
+
+    // The map screen shows the radar, or the planet's information in orbit.
+    public void SwitchMapMonitorPurpose(bool displayInfo = false) => mapScreenShowsInfo = displayInfo;
+
+    // Other players' bodies are moved ahead of their last known place between updates.
+    public void SetPlayerObjectExtrapolate(bool enable) => playerObjectsExtrapolate = enable;
+
+    public void SetShipDoorsClosed(bool closed) => hangarDoorsClosed = closed;
+
+    // The snow's footprints come from a pool made as the level is set up.
+    public void InstantiateFootprintsPooledObjects()
+    {
+        footprintsPool = new GameObject[50];
+        for (int i = 0; i < footprintsPool.Length; i++)
+        {
+            footprintsPool[i] = new GameObject("Footprint");
+            footprintsPool[i].SetActive(false);
+        }
     }
 
     // The host frees a leaver's seat.
@@ -210,6 +268,10 @@ public class StartOfRound : NetworkBehaviour
             return;
         }
         inShipPhase = false;
+        beganLoadingNewLevel = true;
+        GameNetworkManager.Instance.gameHasStarted = true;
+        GameNetworkManager.Instance.LeaveLobbyAtGameStart();
+        FindObjectOfType<QuickMenuManager>()?.DisableInviteFriendsButton();
         randomMapSeed = Random.Range(1, 100000000);
         currentLevel = levels[currentLevelID];
         LoadMoon();
@@ -220,6 +282,7 @@ public class StartOfRound : NetworkBehaviour
     // of the props left on it.
     private void LoadMoon()
     {
+        SceneManager.LoadScene(currentLevel.sceneName, LoadSceneMode.Additive);
         moon = new GameObject(currentLevel.PlanetName);
         RoundManager.Instance.mapPropsContainer = new GameObject("MapPropsContainer");
         RoundManager.Instance.mapPropsContainer.transform.SetParent(moon.transform, false);
@@ -284,9 +347,11 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = false;
         shipDoorsEnabled = false;
         inShipPhase = true;
+        beganLoadingNewLevel = false;
         if (moon != null)
         {
             Destroy(moon);
+            SceneManager.UnloadSceneAsync(currentLevel.sceneName);
         }
         RoundManager.Instance.dungeonGenerator?.Generator.Clear(true);
         HUDManager.Instance.FillEndGameStats(gameStats, scrapCollectedOnServer);

@@ -12,4 +12,5 @@ public class PlayerVoiceIngameSettings : MonoBehaviour
 public class OccludeAudio : MonoBehaviour
 {
     public bool overridingLowPass;
+    public float lowPassOverride = 20000f;
 }

@@ -60,6 +60,13 @@ namespace Unity.Netcode
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
+        // The network behaviour at this place among the object's (NetworkBehaviourId).
+        public NetworkBehaviour GetNetworkBehaviourAtOrderIndex(ushort index)
+        {
+            NetworkBehaviour[] behaviours = GetComponentsInChildren<NetworkBehaviour>(true);
+            return index < behaviours.Length ? behaviours[index] : null;
+        }
+
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkObjectId = nextId++;

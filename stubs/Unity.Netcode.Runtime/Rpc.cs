@@ -26,6 +26,49 @@ namespace Unity.Netcode
 
     public struct __RpcParams { }
 
+    // Where a universal RPC goes by default.
+    public enum SendTo
+    {
+        Owner,
+        NotOwner,
+        Server,
+        NotServer,
+        Me,
+        NotMe,
+        Everyone,
+        ClientsAndHost,
+        SpecifiedInParams,
+    }
+
+    // An RPC's explicit target; Netcode's targets are its subclasses, told apart by their class names.
+    public abstract class BaseRpcTarget { }
+
+    public class EveryoneRpcTarget : BaseRpcTarget { }
+
+    public class ServerRpcTarget : BaseRpcTarget { }
+
+    public struct RpcSendParams
+    {
+        public BaseRpcTarget Target;
+    }
+
+    public struct RpcParams
+    {
+        public RpcSendParams Send;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class RpcAttribute : Attribute
+    {
+        public struct RpcAttributeParams
+        {
+            public RpcDelivery Delivery;
+            public bool RequireOwnership;
+        }
+
+        public RpcAttribute(SendTo target) { }
+    }
+
     public delegate void RpcReceiveHandler(NetworkBehaviour behaviour, FastBufferReader reader, __RpcParams parameters);
 
     public abstract partial class NetworkBehaviour
@@ -48,6 +91,19 @@ namespace Unity.Netcode
         protected void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
         {
             if (NetworkManager != null && NetworkManager.IsClient)
+            {
+                Receive(rpcMethodId, bufferWriter.ToArray());
+            }
+        }
+
+        protected FastBufferWriter __beginSendRpc(uint rpcMethodId, RpcParams rpcParams, RpcAttribute.RpcAttributeParams attributeParams, SendTo defaultTarget,
+            RpcDelivery rpcDelivery) => new FastBufferWriter(256, Allocator.Temp, 1 << 20);
+
+        // A universal RPC from the host: every target but the server alone includes the host's own client.
+        protected void __endSendRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, RpcParams rpcParams, RpcAttribute.RpcAttributeParams attributeParams,
+            SendTo defaultTarget, RpcDelivery rpcDelivery)
+        {
+            if (NetworkManager != null && NetworkManager.IsClient && defaultTarget != SendTo.NotMe && defaultTarget != SendTo.NotServer)
             {
                 Receive(rpcMethodId, bufferWriter.ToArray());
             }

@@ -60,6 +60,10 @@ namespace UnityEngine.AI
 
         public float stoppingDistance { get; set; }
 
+        public float acceleration { get; set; } = 8f;
+
+        public float angularSpeed { get; set; } = 120f;
+
         public Vector3 velocity { get; set; }
 
         public bool isOnNavMesh => isActiveAndEnabled;

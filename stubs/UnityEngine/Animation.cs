@@ -16,6 +16,8 @@ namespace UnityEngine
         private static readonly Dictionary<string, int> hashes = new Dictionary<string, int>();
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        private readonly Dictionary<int, int> ints = new Dictionary<int, int>();
+        private readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
         private readonly HashSet<int> triggers = new HashSet<int>();
 
         public AnimatorCullingMode cullingMode { get; set; }
@@ -51,6 +53,19 @@ namespace UnityEngine
         public bool GetBool(int id) => bools.TryGetValue(id, out bool v) && v;
 
         public bool GetBool(string name) => GetBool(StringToHash(name));
+
+        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
+
+        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out int v) ? v : 0;
+
+        public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
+
+        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1f : 0f;
+
+        // The state last played, jumped to at once.
+        public string playing { get; private set; }
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = 0f) => playing = stateName;
 
         public void SetTrigger(int id) => triggers.Add(id);
 

@@ -42,15 +42,41 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         private static Scene active = new Scene { name = "" };
+        private static readonly System.Collections.Generic.List<Scene> added = new System.Collections.Generic.List<Scene>();
         private static int handles;
 
         public static Scene GetActiveScene() => active;
 
-        // Loading a scene ends the one before: every object not kept on load is destroyed.
+        // Loading a scene ends the one before and those added to it: every object not kept on load is
+        // destroyed.
         public static void LoadScene(string sceneName)
         {
             Frames.ClearScene();
+            added.Clear();
             active = new Scene { name = sceneName, handle = ++handles };
         }
+
+        // An added scene loads beside the active one (its objects are the active scene's).
+        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        {
+            if (mode == LoadSceneMode.Single)
+            {
+                LoadScene(sceneName);
+                return;
+            }
+            added.Add(new Scene { name = sceneName, handle = ++handles });
+        }
+
+        public static void UnloadSceneAsync(string sceneName) => added.RemoveAll(s => s.name == sceneName);
+
+        // A scene not loaded is a blank one, not loaded.
+        public static Scene GetSceneByName(string name)
+            => active.name == name ? active : added.Find(s => s.name == name);
+    }
+
+    public enum LoadSceneMode
+    {
+        Single,
+        Additive,
     }
 }

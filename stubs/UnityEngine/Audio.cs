@@ -49,6 +49,8 @@ namespace UnityEngine
 
         public bool loop { get; set; }
 
+        public bool mute { get; set; }
+
         public bool playOnAwake { get; set; } = true;
 
         public float spatialBlend { get; set; }
@@ -205,6 +207,8 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
+
+        public float lowpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class AudioChorusFilter : Behaviour

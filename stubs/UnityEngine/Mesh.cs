@@ -99,6 +99,13 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
+
+        // The filter's own mesh (the stand-in shares it).
+        public Mesh mesh
+        {
+            get => sharedMesh;
+            set => sharedMesh = value;
+        }
     }
 
     public class SkinnedMeshRenderer : Renderer

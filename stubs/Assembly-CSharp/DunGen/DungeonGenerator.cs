@@ -23,7 +23,7 @@ namespace DunGen
     {
         internal readonly List<Tile> tiles = new List<Tile>();
 
-        public IReadOnlyList<Tile> AllTiles => tiles;
+        public System.Collections.ObjectModel.ReadOnlyCollection<Tile> AllTiles => tiles.AsReadOnly();
     }
 
     public class DungeonGenerator

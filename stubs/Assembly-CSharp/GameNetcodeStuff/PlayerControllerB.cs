@@ -80,6 +80,10 @@ namespace GameNetcodeStuff
         public Renderer thisPlayerModelLOD2;
         public int currentSuitID;
         public int playerLevelNumber;
+        public EnemyAI redirectToEnemy;
+        public Vector3 serverPlayerPosition;
+        public Vector3 oldPlayerPosition;
+        private float targetYRot;
         private Collider[] nearByPlayers;
         private int cameraSeat;
         private bool otherCamerasOff;
