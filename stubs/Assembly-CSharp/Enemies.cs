@@ -1,5 +1,5 @@
 // Stand-in for the game's enemies, as far as the parts use them: each with the player loops and
-// arrays the vanilla four-player code has.
+// arrays the vanilla four-player code has, and the state the parts read and set.
 using System.Collections.Generic;
 using System.Linq;
 using DunGen;

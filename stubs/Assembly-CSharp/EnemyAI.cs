@@ -1,6 +1,7 @@
 // Stand-in for the game's enemy base class: the owner thinks every AIIntervalTime, moves its agent to
 // its destination, searches the AI nodes, sees players in a cone (nothing blocks sight: there are no
 // colliders), hears noises, and is hit and killed, with the plain vanilla effects the parts rely on.
+using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -350,6 +351,7 @@ public abstract class EnemyAI : NetworkBehaviour
     }
 
     // Who runs the enemy's AI.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
     {
         NetworkObject.ChangeOwnership(newOwnerClientId);

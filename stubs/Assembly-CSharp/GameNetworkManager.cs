@@ -1,5 +1,6 @@
 // Stand-in for the game's GameNetworkManager: hosting (with its Steam lobby), joining a lobby,
 // connection data and approval, and the local player.
+using System.Runtime.CompilerServices;
 using System.Linq;
 using System.Text;
 using GameNetcodeStuff;
@@ -93,6 +94,7 @@ public class GameNetworkManager : MonoBehaviour
     }
 
     // A joiner's game says which version it is and who it is.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetConnectionDataBeforeConnecting()
     {
         NetworkManager.Singleton.NetworkConfig.ConnectionData = Encoding.ASCII.GetBytes($"{gameVersionNum},{localSteamId}");
@@ -126,6 +128,7 @@ public class GameNetworkManager : MonoBehaviour
     }
 
     // The local client was refused by the host.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLocalClientConnectionDisapproved(ulong clientId)
     {
         disconnectionReasonMessage = NetworkManager.Singleton.DisconnectReason;
@@ -144,6 +147,7 @@ public class GameNetworkManager : MonoBehaviour
     }
 
     // The ship is on its way down: the host's lobby closes, and the host leaves it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LeaveLobbyAtGameStart()
     {
         SetLobbyJoinable(false);

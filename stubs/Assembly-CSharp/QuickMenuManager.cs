@@ -1,5 +1,6 @@
 // Stand-in for the game's pause menu: its crew list (a row a seat, with a kick button for the host), and
 // the invite button.
+using System.Runtime.CompilerServices;
 using Steamworks;
 using TMPro;
 using Unity.Netcode;
@@ -35,6 +36,7 @@ public class QuickMenuManager : MonoBehaviour
         menuContainer.SetActive(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CloseQuickMenu()
     {
         isMenuOpen = false;
@@ -55,6 +57,7 @@ public class QuickMenuManager : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveUserFromPlayerList(int playerObjectId)
     {
         playerListSlots[playerObjectId].slotContainer.SetActive(false);
@@ -75,11 +78,13 @@ public class QuickMenuManager : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisableInviteFriendsButton()
     {
         inviteFriendsButton.SetActive(false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InviteFriendsButton()
     {
         if (!GameNetworkManager.Instance.gameHasStarted)

@@ -1,5 +1,6 @@
 // Stand-in for the game's RoundManager: loading a level (the facility generated from the seed), the
 // enemies spawned on it, noises they hear, and positions on the navmesh.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
 using DunGen;
@@ -70,6 +71,7 @@ public class RoundManager : NetworkBehaviour
         GenerateNewFloor();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GenerateNewFloor()
     {
         dungeonCompletedGenerating = false;
@@ -90,6 +92,7 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishGeneratingLevel()
     {
         insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
@@ -98,6 +101,7 @@ public class RoundManager : NetworkBehaviour
     }
 
     [ClientRpc]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FinishGeneratingNewLevelClientRpc()
     {
         StartOfRound.Instance.LevelBuilt();

@@ -1,4 +1,5 @@
 // Stand-in for the game's sound manager: the players' voice pitch targets.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class SoundManager : MonoBehaviour
@@ -53,6 +54,7 @@ public class SoundManager : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPlayerPitch(float pitch, int playerObjNum)
     {
         playerVoicePitches[playerObjNum] = pitch;

@@ -1,4 +1,5 @@
 // Stand-in for the game's StartOfRound: the round's state and the plain vanilla effects the parts rely on.
+using System.Runtime.CompilerServices;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -114,6 +115,11 @@ public class StartOfRound : NetworkBehaviour
         if (!IsServer)
         {
             SetTimeAndPlanetToSavedSettings(randomSeed);
+            // Every connected player's seat is in play.
+            foreach (ulong id in connectedPlayerIdsOrdered)
+            {
+                allPlayerScripts[ClientPlayerList[id]].isPlayerControlled = true;
+            }
         }
         ClientPlayerList[clientId] = assignedPlayerObjectId;
         connectedPlayersAmount = connectedPlayers;
@@ -223,6 +229,7 @@ public class StartOfRound : NetworkBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 GetPlayerSpawnPosition(int playerNum, bool simpleTeleport = false)
     {
         return playerSpawnPositions[playerNum].position;
@@ -313,6 +320,7 @@ public class StartOfRound : NetworkBehaviour
     }
 
     // A departure the game starts itself: at midnight, or when the whole crew is dead.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeaveAutomatically(bool leavingOnMidnight = false)
     {
         if (shipLeftAutomatically || shipIsLeaving)

@@ -1,6 +1,7 @@
 // Stand-in for Netcode's named messages. A message to the local client is handled at once; one to
 // another client waits in that client's outbox (the stand-in's own), which a test or the example reads
 // and hands to a handler with Receive (also the stand-in's own).
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Unity.Collections;
 
@@ -50,6 +51,7 @@ namespace Unity.Netcode
             Deliver(messageName, clientId, messageStream.ToArray(), networkDelivery);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             byte[] payload = messageStream.ToArray();

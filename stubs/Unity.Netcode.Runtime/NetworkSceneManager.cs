@@ -1,5 +1,6 @@
 // Stand-in for Netcode's scene manager and spawn manager: the objects placed in a loaded scene are
 // registered by their hash and scene, and spawned objects are kept by id.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -43,6 +44,7 @@ namespace Unity.Netcode
     {
         public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal void SpawnNetworkObjectLocallyCommon(NetworkObject networkObject, ulong networkId, bool sceneObject, bool playerObject, ulong ownerClientId, bool destroyWithScene)
         {
             SpawnedObjects[networkId] = networkObject;

@@ -1,6 +1,7 @@
 // Stand-in for the RPC machinery that Netcode's code generation writes into a NetworkBehaviour: the
 // send calls, the execute stage and the table of receive handlers. A ClientRpc sent from the host runs
 // its registered handler here at once, in the Execute stage, as the host is a client too.
+using System.Runtime.CompilerServices;
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -88,6 +89,7 @@ namespace Unity.Netcode
         protected FastBufferWriter __beginSendClientRpc(uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
             => new FastBufferWriter(256, Allocator.Temp, 1 << 20);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
         {
             if (NetworkManager != null && NetworkManager.IsClient)
@@ -100,6 +102,7 @@ namespace Unity.Netcode
             RpcDelivery rpcDelivery) => new FastBufferWriter(256, Allocator.Temp, 1 << 20);
 
         // A universal RPC from the host: every target but the server alone includes the host's own client.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         protected void __endSendRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, RpcParams rpcParams, RpcAttribute.RpcAttributeParams attributeParams,
             SendTo defaultTarget, RpcDelivery rpcDelivery)
         {

@@ -1,4 +1,5 @@
 // Stand-in for the game's player controller: the members the parts use, with their plain vanilla effects.
+using System.Runtime.CompilerServices;
 using Dissonance;
 using Unity.Netcode;
 using UnityEngine;
@@ -134,6 +135,7 @@ namespace GameNetcodeStuff
         }
 
         // Whether another player is within the radius.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool NearOtherPlayers(PlayerControllerB playerScript = null, float checkRadius = 10f)
         {
             return Physics.OverlapSphereNonAlloc(transform.position, checkRadius, nearByPlayers, 8, QueryTriggerInteraction.Ignore) > 1;
@@ -223,6 +225,7 @@ namespace GameNetcodeStuff
             }
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown,
             int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
         {

@@ -1,6 +1,7 @@
 // Stand-in for the Steam client library the game uses (Facepunch.Steamworks): lobbies with their data,
 // kept in this process. No Steam service is reached; it is a plain stand-in for the sign-in and
 // matchmaking service.
+using System.Runtime.CompilerServices;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -39,6 +40,7 @@ namespace Steamworks
         public static event Action<Result, Lobby> OnLobbyCreated;
 
         // Makes a lobby with room for this many members, with the host in it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Task<Lobby?> CreateLobbyAsync(int maxMembers = 100)
         {
             var lobby = new Lobby(nextLobby++) { MaxMembers = maxMembers };
