@@ -7,6 +7,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using Zenvatro;
 
 namespace Tests
 {
@@ -42,6 +43,16 @@ namespace Tests
             other.__rpc_exec_stage = __RpcExecStage.Execute;
             other.PingClientRpc(value);
         }
+    }
+
+    // Another mod's enemy that catches late joiners up itself.
+    public class OtherModEnemy : EnemyAI
+    {
+        public int mood;
+
+        public byte[] LateLandingDescribe() => new[] { (byte)mood };
+
+        public void LateLandingCatchUp(byte[] data) => mood = data[0] + 100;
     }
 
     public class LateLandingTests
@@ -341,6 +352,294 @@ namespace Tests
             JoinLate(1);
             Rebuild(1);
             Assert.Equal(new[] { 300000 }, heard);
+        }
+
+        private static T Spawned<T>(string name, Vector3 at = default) where T : Component
+        {
+            var made = new GameObject(name);
+            made.transform.position = at;
+            T component = made.AddComponent<T>();
+            made.AddComponent<NetworkObject>().Spawn();
+            return component;
+        }
+
+        private static Shovel Scrap(int value, Vector3 at)
+        {
+            Shovel item = Spawned<Shovel>("Bolt", at);
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.isScrap = true;
+            item.itemProperties.itemName = "Bolt";
+            item.SetScrapValue(value);
+            return item;
+        }
+
+        // The joiner's game, caught up to the round: it has said it is built, and the host answers.
+        private static void BuiltThenAnswered()
+        {
+            JoinLate(1);
+            Rebuild(1);
+            Deliver(0);
+        }
+
+        [Fact]
+        public void TheSnapshotGoesInPiecesOf1000Bytes24AFrameAndTheJoinerReassemblesIt()
+        {
+            GameScene.Land();
+            for (int i = 0; i < 400; i++)
+            {
+                Scrap(i, new Vector3(i, 0f, 0f));
+            }
+            Frames.Run(1);
+            BuiltThenAnswered();
+            Assert.Equal(24, Host.Messages.Outbox(1).Count);
+            Assert.All(Host.Messages.Outbox(1), piece => Assert.InRange(piece.Payload.Length, 1, 1000 + 12));
+            Frames.Run(1);
+            int pieces = Host.Messages.Outbox(1).Count;
+            Assert.InRange(pieces, 25, 48);
+            Deliver(1);
+            Assert.True(Logged("caught up with the round: 2 players, 0 monsters, 0 webs, 0 doors, 400 scrap."));
+            Assert.Equal(Prefix + "Ready", Host.Messages.Outbox(0).Single().Name);
+        }
+
+        [Fact]
+        public void TheSnapshotBringsTheJoinersMoonUpToDate()
+        {
+            PlayerControllerB walker = GameScene.Join(2);
+            PlayerControllerB fallen = GameScene.Join(3);
+            GameScene.Land();
+            walker.TeleportPlayer(new Vector3(5f, 0f, 5f));
+            fallen.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
+            var giant = Spawned<ForestGiantAI>("ForestGiant", new Vector3(10f, 0f, 10f));
+            var butler = Spawned<ButlerEnemyAI>("Butler");
+            var masked = Spawned<MaskedPlayerEnemy>("MaskedPlayerEnemy");
+            var zenvatro = ((NetworkObject)RoundManager.Instance.SpawnEnemyGameObject(Vector3.zero, 0f, -1, Zenvatro.Plugin.ZenvatroType)).GetComponent<ZenvatroAI>();
+            var spider = Spawned<SandSpiderAI>("SandSpider");
+            var door = Spawned<DoorLock>("Door");
+            door.gameObject.AddComponent<AnimatedObjectTrigger>();
+            var mine = Spawned<Landmine>("Landmine");
+            mine.mineAnimator = mine.gameObject.AddComponent<Animator>();
+            var breaker = Spawned<BreakerBox>("BreakerBox");
+            breaker.breakerSwitches = new[] { new GameObject("Switch").AddComponent<Animator>() };
+            breaker.breakerSwitches[0].gameObject.AddComponent<AnimatedObjectTrigger>();
+            Shovel bolt = Scrap(40, new Vector3(3f, 0f, 3f));
+            Frames.Run(2);
+            giant.enemyHP = 5;
+            giant.SwitchToBehaviourStateOnLocalClient(2);
+            giant.transform.eulerAngles = new Vector3(0f, 90f, 0f);
+            HarmonyLib.Traverse.Create(butler).Field("watchingPlayer").SetValue(walker);
+            masked.mimickingPlayer = walker;
+            zenvatro.isEnemyDead = true;
+            spider.SpawnWebTrapClientRpc(Vector3.zero, new Vector3(0f, 0f, 8f));
+            door.isLocked = false;
+            mine.hasExploded = true;
+            breaker.breakerSwitches[0].GetComponent<AnimatedObjectTrigger>().boolValue = true;
+            breaker.isPowerOn = false;
+            RoundManager.Instance.scrapCollectedInLevel = 7;
+            BuiltThenAnswered();
+
+            // This client's moon as it stood before the host's answer.
+            walker.transform.position = Vector3.zero;
+            fallen.isPlayerDead = false;
+            fallen.isPlayerControlled = true;
+            Object.Destroy(fallen.deadBody.gameObject);
+            fallen.deadBody = null;
+            giant.enemyHP = 1;
+            giant.SwitchToBehaviourStateOnLocalClient(0);
+            giant.transform.position = Vector3.zero;
+            HarmonyLib.Traverse.Create(butler).Field("watchingPlayer").SetValue(null);
+            masked.mimickingPlayer = null;
+            zenvatro.isEnemyDead = false;
+            Object.Destroy(spider.webTraps[0].transform.parent.gameObject);
+            spider.webTraps.Clear();
+            door.isLocked = true;
+            mine.hasExploded = false;
+            breaker.breakerSwitches[0].GetComponent<AnimatedObjectTrigger>().boolValue = false;
+            breaker.isPowerOn = true;
+            bolt.SetScrapValue(1);
+            bolt.transform.position = Vector3.zero;
+            RoundManager.Instance.scrapCollectedInLevel = 0;
+            Frames.Run(1);
+            Deliver(1);
+            Frames.Run(3);
+
+            Assert.Equal(new Vector3(5f, 0f, 5f), walker.transform.position);
+            Assert.True(fallen.isPlayerDead);
+            Assert.Equal(CauseOfDeath.Mauling, fallen.causeOfDeath);
+            Assert.NotNull(fallen.deadBody);
+            Assert.Equal((5, 2, new Vector3(10f, 0f, 10f)), (giant.enemyHP, giant.currentBehaviourStateIndex, giant.transform.position));
+            Assert.Equal(90f, giant.transform.eulerAngles.y, 3);
+            Assert.Same(walker, HarmonyLib.Traverse.Create(butler).Field("watchingPlayer").GetValue());
+            Assert.Same(walker, masked.mimickingPlayer);
+            Assert.True(zenvatro.isEnemyDead);
+            Assert.False(zenvatro.GetComponentInChildren<ScanNodeProperties>(true).gameObject.activeSelf);
+            Assert.Single(spider.webTraps);
+            Assert.False(door.isLocked);
+            Assert.True(mine.hasExploded);
+            Assert.True(breaker.breakerSwitches[0].GetComponent<AnimatedObjectTrigger>().boolValue);
+            Assert.False(breaker.isPowerOn);
+            Assert.Equal(40, bolt.scrapValue);
+            Assert.Equal(new Vector3(3f, 0f, 3f), bolt.transform.position);
+            Assert.Equal(7, RoundManager.Instance.scrapCollectedInLevel);
+            Host.RunSeconds(5f);
+            Assert.Null(Object.FindObjectOfType<ZenvatroBurst>());
+        }
+
+        [Fact]
+        public void ASnapshotSectionThatFailsIsLoggedAndTheRestApplies()
+        {
+            GameScene.Land();
+            var masked = Spawned<MaskedPlayerEnemy>("MaskedPlayerEnemy");
+            Frames.Run(1);
+            MoonSnapshot snapshot = MoonSnapshot.Take();
+            MoonSnapshot.EnemyState broken = snapshot.enemies[0];
+            broken.extra = new byte[] { 1 };
+            broken.hp = 9;
+            snapshot.enemies[0] = broken;
+            snapshot.scrapCollected = 12;
+            snapshot.Apply();
+            Assert.True(Logged("Skipped catching up"));
+            Assert.Equal(9, masked.enemyHP);
+            Assert.Equal(12, RoundManager.Instance.scrapCollectedInLevel);
+        }
+
+        [Fact]
+        public void TheSnapshotReadsBackAsWritten()
+        {
+            var snapshot = new MoonSnapshot { globalTime = 250f, hasBreaker = true, powerOn = true, leversOff = 2, switches = new[] { true, false }, scrapCollected = 3, valueFound = 4, totalScrapValue = 5.5f };
+            snapshot.players.Add(new MoonSnapshot.PlayerState { slot = 1, dead = true, hasBody = true, cause = 3, deathAnimation = 1, bodyAt = Vector3.one, position = Vector3.up, yaw = 45f, inShipRoom = true });
+            snapshot.enemies.Add(new MoonSnapshot.EnemyState { id = 8, hp = 2, state = 1, stun = 0.5f, yaw = 10f, position = Vector3.right, extra = new byte[] { 7, 8 } });
+            snapshot.enemies.Add(new MoonSnapshot.EnemyState { id = 9, dead = true });
+            snapshot.webs.Add(new MoonSnapshot.WebState { spider = 9, start = Vector3.left, end = Vector3.forward });
+            snapshot.doors.Add(new MoonSnapshot.DoorState { id = 10, locked = true, opened = true });
+            snapshot.entrances.Add(new MoonSnapshot.EntranceState { id = 11, behaviour = 2, entranceId = 3 });
+            snapshot.bigDoors.Add((12, true));
+            snapshot.turrets.Add((13, false));
+            snapshot.mines.Add((14, true, true));
+            snapshot.spikes.Add((15, true));
+            snapshot.scrap.Add(new MoonSnapshot.ScrapState { id = 16, value = 30, mesh = 1, material = 2, inFactory = true, persisted = true });
+            snapshot.loose.Add(new MoonSnapshot.LooseItem { id = 17, position = Vector3.down, rotation = Quaternion.Euler(0f, 90f, 0f), floorYRot = 90 });
+            using var writer = new FastBufferWriter(64, Allocator.Temp, 1 << 16);
+            snapshot.Write(writer);
+            using var reader = new FastBufferReader(writer.ToArray(), Allocator.Temp);
+            MoonSnapshot read = MoonSnapshot.Read(reader);
+            Assert.Equal((250f, true, true, 2, 3, 4, 5.5f), (read.globalTime, read.hasBreaker, read.powerOn, read.leversOff, read.scrapCollected, read.valueFound, read.totalScrapValue));
+            Assert.Equal(snapshot.switches, read.switches);
+            Assert.Equal(snapshot.players, read.players);
+            Assert.Equal(snapshot.enemies.Select(e => (e.id, e.dead, e.hp, e.state, e.stun, e.yaw, e.position)), read.enemies.Select(e => (e.id, e.dead, e.hp, e.state, e.stun, e.yaw, e.position)));
+            Assert.Equal(new[] { new byte[] { 7, 8 }, null }, read.enemies.Select(e => e.extra));
+            Assert.Equal(snapshot.webs, read.webs);
+            Assert.Equal(snapshot.doors, read.doors);
+            Assert.Equal(snapshot.entrances, read.entrances);
+            Assert.Equal(snapshot.bigDoors.Concat(snapshot.turrets).Concat(snapshot.spikes), read.bigDoors.Concat(read.turrets).Concat(read.spikes));
+            Assert.Equal(snapshot.mines, read.mines);
+            Assert.Equal(snapshot.scrap, read.scrap);
+            Assert.Equal(snapshot.loose, read.loose);
+        }
+
+        [Fact]
+        public void SnapshotPiecesAreJoinedInOrderAndAPieceZeroStartsOver()
+        {
+            GameScene.Land();
+            JoinLate(1);
+            Rebuild(1);
+            byte[] whole;
+            using (var writer = new FastBufferWriter(64, Allocator.Temp, 1 << 16))
+            {
+                new MoonSnapshot { scrapCollected = 21 }.Write(writer);
+                whole = writer.ToArray();
+            }
+            void Piece(int index, int count, byte[] bytes) => Host.Messages.Receive(Prefix + "Snapshot", 0, Host.Bytes(w =>
+            {
+                w.WriteValueSafe(index);
+                w.WriteValueSafe(count);
+                w.WriteValueSafe(bytes);
+            }));
+            int half = whole.Length / 2;
+            NetworkManager.Singleton.PlayAs(1);
+            Piece(1, 2, whole[half..]);
+            Piece(0, 3, new byte[] { 9, 9, 9 });
+            Piece(0, 2, whole[..half]);
+            Assert.True(LateJoiner.Waiting);
+            Piece(1, 2, whole[half..]);
+            Assert.False(LateJoiner.Waiting);
+            Assert.Equal(21, RoundManager.Instance.scrapCollectedInLevel);
+        }
+
+        [Fact]
+        public void MonstersPrivateStateIsDescribedAndAppliedInItsPass()
+        {
+            PlayerControllerB watched = GameScene.Join(2);
+            GameScene.Land();
+            byte[] Describe(EnemyAI enemy) => MonsterCatchUp.Describe(enemy);
+            var cave = Spawned<CaveDwellerAI>("CaveDweller");
+            cave.adultContainer = new GameObject("Adult");
+            cave.babyContainer = new GameObject("Baby");
+            cave.spine2 = new GameObject("Spine2").transform;
+            cave.propScript = cave.gameObject.AddComponent<Shovel>();
+            cave.agent = cave.gameObject.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            var bracken = Spawned<FlowermanAI>("Flowerman");
+            bracken.rightHandGrip = bracken.transform;
+            bracken.creatureAnimator = bracken.gameObject.AddComponent<Animator>();
+            Frames.Run(1);
+
+            cave.adultContainer.SetActive(true);
+            cave.leapSpeed = 30f;
+            byte[] adult = Describe(cave);
+            cave.adultContainer.SetActive(false);
+            cave.leapSpeed = 0f;
+            // The maneater's state goes in the early pass only.
+            MonsterCatchUp.Apply(cave, adult, early: false);
+            Assert.False(cave.adultContainer.activeSelf);
+            MonsterCatchUp.Apply(cave, adult, early: true);
+            Assert.True(cave.adultContainer.activeSelf);
+            Assert.False(cave.babyContainer.activeSelf);
+            Assert.Equal(30f, cave.leapSpeed);
+
+            watched.KillPlayer(Vector3.zero);
+            bracken.bodyBeingCarried = watched.deadBody;
+            bracken.carryingPlayerBody = true;
+            bracken.angerMeter = 3f;
+            byte[] carrying = Describe(bracken);
+            bracken.bodyBeingCarried = null;
+            bracken.carryingPlayerBody = false;
+            bracken.angerMeter = 0f;
+            MonsterCatchUp.Apply(bracken, carrying, early: false);
+            Assert.Same(watched.deadBody, bracken.bodyBeingCarried);
+            Assert.Same(bracken.rightHandGrip, watched.deadBody.attachedTo);
+            Assert.True(bracken.creatureAnimator.GetBool("carryingBody"));
+            Assert.Equal(3f, bracken.angerMeter);
+
+            // Another mod's enemy catches up through its own hooks.
+            var other = Spawned<OtherModEnemy>("OtherModEnemy");
+            other.mood = 4;
+            byte[] mood = Describe(other);
+            MonsterCatchUp.Apply(other, mood, early: true);
+            Assert.Equal(4, other.mood);
+            MonsterCatchUp.Apply(other, mood, early: false);
+            Assert.Equal(104, other.mood);
+            Assert.True(Logged("OtherModEnemy catches late joiners up itself."));
+        }
+
+        [Fact]
+        public void AQuietKillLeavesADeadButlerPoppedAndSilent()
+        {
+            GameScene.Land();
+            var butler = Spawned<ButlerEnemyAI>("Butler");
+            butler.creatureAnimator = butler.gameObject.AddComponent<Animator>();
+            butler.creatureSFX = butler.gameObject.AddComponent<AudioSource>();
+            butler.creatureSFX.clip = AudioClip.Create("Hum", 44100, 1, 44100, false);
+            butler.creatureSFX.Play();
+            Frames.Run(1);
+            MoonSnapshot snapshot = MoonSnapshot.Take();
+            MoonSnapshot.EnemyState dead = snapshot.enemies[0];
+            dead.dead = true;
+            snapshot.enemies[0] = dead;
+            snapshot.Apply();
+            Assert.True(butler.isEnemyDead);
+            Assert.True(HarmonyLib.Traverse.Create(butler).Field<bool>("startedButlerDeathAnimation").Value);
+            Assert.True(butler.creatureAnimator.IsTriggered("Popping"));
+            Assert.True(butler.creatureAnimator.GetBool("popFinish"));
+            Assert.False(butler.creatureSFX.isPlaying);
         }
     }
 }
