@@ -35,9 +35,9 @@ public class TerminalAccessibleObject : NetworkBehaviour
     public bool isBigDoor;
     public string objectCode;
     private bool isDoorOpen;
-    private bool initialized;
 
-    public void InitializeValues() => initialized = true;
+    // Sets the object's code up on the ship's map; the stand-in has no map to show it on.
+    public void InitializeValues() { }
 
     public void SetDoorOpen(bool open) => isDoorOpen = open;
 }

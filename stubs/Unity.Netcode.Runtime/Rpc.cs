@@ -44,10 +44,6 @@ namespace Unity.Netcode
     // An RPC's explicit target; Netcode's targets are its subclasses, told apart by their class names.
     public abstract class BaseRpcTarget { }
 
-    public class EveryoneRpcTarget : BaseRpcTarget { }
-
-    public class ServerRpcTarget : BaseRpcTarget { }
-
     public struct RpcSendParams
     {
         public BaseRpcTarget Target;
