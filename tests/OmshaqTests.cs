@@ -89,6 +89,32 @@ namespace Tests
         }
 
         [Fact]
+        public void HisOwnFootstepsNeitherStopHisRoamingNorDrownARealNoise()
+        {
+            var feet = omshaq.GetComponentInChildren<OmshaqAnimationEvents>();
+            float walked = 0f, closest = float.MaxValue;
+            Vector3 noise = Vector3.positiveInfinity;
+            void Walk(float seconds)
+            {
+                for (int strike = 0; strike < seconds * 2; strike++)
+                {
+                    Vector3 from = omshaq.transform.position;
+                    feet.Footstep();
+                    Host.RunSeconds(0.5f);
+                    walked += Vector3.Distance(from, omshaq.transform.position);
+                    closest = Mathf.Min(closest, Vector3.Distance(noise, omshaq.transform.position));
+                }
+            }
+            Walk(40f);
+            Assert.True(walked > 10f, $"walked {walked} m");
+
+            noise = omshaq.transform.position - omshaq.transform.forward * 10f;
+            RoundManager.Instance.PlayAudibleNoise(noise, 30f, 0.6f);
+            Walk(15f);
+            Assert.True(closest < 1.5f, $"came within {closest} m");
+        }
+
+        [Fact]
         public void SpotsAPlayerAndChasesInBurstsWithStamina()
         {
             PlayerInside(10f);

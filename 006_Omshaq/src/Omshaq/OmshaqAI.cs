@@ -1337,8 +1337,8 @@ namespace Omshaq
             source.Play();
             WalkieTalkie.TransmitOneShotAudio(source, clip, 0.55f);
             // Enemies hear steps from 25 m running and 18 m walking, under the same noise id that
-            // DetectNoise ignores for passing on.
-            RoundManager.Instance.PlayAudibleNoise(transform.position, running ? 25f : 18f, StepTailFade, 0, false, 5465);
+            // DetectNoise ignores for passing on, and from his own spot.
+            RoundManager.Instance.PlayAudibleNoise(transform.position, running ? 25f : 18f, StepTailFade, 0, false, OwnFootstepNoiseId);
 
             float shake = Quake(running ? 1f : 0.7f);
             if (!Plugin.BoundConfig.FootstepScreenShake.Value) { return; }
@@ -1606,8 +1606,9 @@ namespace Omshaq
         public override void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0)
         {
             base.DetectNoise(noisePosition, noiseLoudness, timesPlayedInOneSpot, noiseID);
-            // Anything past the configured hearing range is ignored before loudness is checked.
-            if (isEnemyDead || Vector3.Distance(transform.position, noisePosition) > Plugin.BoundConfig.HearingRange.Value)
+            // His own steps, and anything past the configured hearing range, are ignored before loudness is checked.
+            if (isEnemyDead || (noiseID == OwnFootstepNoiseId && noisePosition == transform.position)
+                || Vector3.Distance(transform.position, noisePosition) > Plugin.BoundConfig.HearingRange.Value)
             {
                 return;
             }
@@ -1618,7 +1619,7 @@ namespace Omshaq
             {
                 Hear(noisePosition);
             }
-            else if (noiseID != 7 && noiseID != 6 && Time.time - lastPassedOn > PassOnGap) // footsteps aren't passed on
+            else if (noiseID != FootstepNoiseId && noiseID != OwnFootstepNoiseId && Time.time - lastPassedOn > PassOnGap) // footsteps aren't passed on
             {
                 lastPassedOn = Time.time;
                 HeardNoiseServerRpc(noisePosition);
