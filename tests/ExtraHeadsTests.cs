@@ -481,6 +481,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ResultsOfASeatWithoutARowOfItsOwnShowAsAGrid()
+        {
+            Seat(7);
+            foreach (ulong id in new ulong[] { 1, 2, 4, 5, 6 })
+            {
+                NetworkManager.Singleton.DisconnectClient(id);
+            }
+            GameScene.Land();
+            Round.EndOfGameClientRpc(0, 0, 3, 0);
+            Transform grid = Hud.statsUIElements.playerNamesText[0].transform.parent.parent.Find("ExtraHeads Results");
+            Assert.Equal(new[] { "Player #0", "Player #3", "Player #7" },
+                grid.Cast<Transform>().Select(cell => cell.Find("Name").GetComponent<TextMeshProUGUI>().text));
+        }
+
+        [Fact]
         public void ResultsOfFourOrFewerStayInTheGamesRowsWithThoseWhoLeftMarked()
         {
             Seat(5);
@@ -546,6 +561,18 @@ namespace Tests
             pause.CloseQuickMenu();
             Frames.Run(1);
             Assert.Null(pause.transform.root.Find("ExtraHeads Cosmetics"));
+        }
+
+        [Fact]
+        public void TheMainMenusCosmeticsButtonStandsBetweenSettingsAndTheButtonBelowIt()
+        {
+            MenuManager menu = GameScene.Menu();
+            Frames.Run(1);
+            RectTransform Button(string name) => (RectTransform)menu.menuButtons.transform.Find(name);
+            RectTransform ours = Button("ExtraHeads Cosmetics Button");
+            float gapAbove = Button("SettingsButton").anchoredPosition.y - ours.anchoredPosition.y;
+            float gapBelow = ours.anchoredPosition.y - Button("QuitButton").anchoredPosition.y;
+            Assert.True(gapAbove >= ours.rect.height && gapBelow >= ours.rect.height, $"{gapAbove} above, {gapBelow} below");
         }
 
         [Fact]

@@ -17,7 +17,7 @@ public static partial class GameScene
         string[] buttons = { "> Host", "> Join a crew", "> Settings", "> Quit" };
         for (int i = 0; i < buttons.Length; i++)
         {
-            TextButton(menu.menuButtons.transform, buttons[i].Substring(2) + "Button", buttons[i], new Vector2(0f, 100f - i * 50f));
+            TextButton(menu.menuButtons.transform, buttons[i].Substring(2) + "Button", buttons[i], new Vector2(0f, 100f - i * 60f));
         }
 
         menu.HostSettingsScreen = UI(container, "LobbyHostSettings").gameObject;

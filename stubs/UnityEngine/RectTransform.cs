@@ -3,7 +3,12 @@ namespace UnityEngine
 {
     public class RectTransform : Transform
     {
-        public Vector2 anchoredPosition { get; set; }
+        // Its place within its parent: setting it moves the transform there.
+        public Vector2 anchoredPosition
+        {
+            get => localPosition;
+            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
+        }
 
         public Vector2 sizeDelta { get; set; }
 

@@ -49,10 +49,11 @@ static class ResultsGrid
         // Preview cells only pad the count up to Preview.Players; they never add to a larger real
         // crew.
         var cells = listed.Count + Preview.ExtraResults(listed.Count);
-        // Five or more cells switch to the grid; four or fewer stay in the game's slots.
-        var grid = cells > Columns;
+        // Five or more cells, or a listed seat with no row of its own, switch to the grid; four or
+        // fewer in the game's rows stay there.
+        var grid = cells > Columns || listed.Exists(seat => seat >= ui.playerNamesText.Length);
 
-        // Four or fewer, the game's own slots show them, and nothing here moves.
+        // Without the grid, the game's own slots show them, and nothing here moves.
         for (int i = 0; i < ui.playerNamesText.Length; i++)
             ui.playerNamesText[i].transform.parent.gameObject.SetActive(!grid);
 
