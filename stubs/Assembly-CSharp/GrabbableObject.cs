@@ -9,7 +9,6 @@ public abstract class GrabbableObject : NetworkBehaviour
     public Item itemProperties;
     public bool grabbable = true;
     public bool isHeld;
-    public bool isPocketed;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
     public int scrapValue;

@@ -10,8 +10,6 @@ public class EndOfGameStats
 public class PlayerStats
 {
     public List<string> playerNotes = new List<string>();
-    public int damageTaken;
-    public int stepsTaken;
 }
 
 // The radar's targets: each a transform with the name shown for it.

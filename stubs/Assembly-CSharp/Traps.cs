@@ -33,7 +33,6 @@ public class AnimatedObjectTrigger : NetworkBehaviour
 public class TerminalAccessibleObject : NetworkBehaviour
 {
     public bool isBigDoor;
-    public string objectCode;
     private bool isDoorOpen;
 
     // Sets the object's code up on the ship's map; the stand-in has no map to show it on.

@@ -80,7 +80,5 @@ namespace BepInEx
     {
         // Where each plug-in's <GUID>.cfg is kept; the host sets it before loading.
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-
-        public static string PluginPath { get; set; } = Directory.GetCurrentDirectory();
     }
 }

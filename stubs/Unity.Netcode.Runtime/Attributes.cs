@@ -6,8 +6,6 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class ClientRpcAttribute : Attribute
     {
-        public bool RequireOwnership;
-
         public RpcDelivery Delivery = RpcDelivery.Reliable;
     }
 

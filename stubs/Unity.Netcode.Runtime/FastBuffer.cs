@@ -23,14 +23,6 @@ namespace Unity.Netcode
             buffer = new Buffer { MaxCapacity = Math.Max(size, maxSize) };
         }
 
-        public int Length => buffer.Bytes.Count;
-
-        public int Capacity => Math.Max(buffer.MaxCapacity, Length);
-
-        public int MaxCapacity => buffer.MaxCapacity;
-
-        public bool IsInitialized => buffer != null;
-
         private void Put(ReadOnlySpan<byte> bytes)
         {
             if (buffer.Bytes.Count + bytes.Length > buffer.MaxCapacity)
@@ -42,8 +34,6 @@ namespace Unity.Netcode
                 buffer.Bytes.Add(b);
             }
         }
-
-        public bool TryBeginWrite(int bytes) => Length + bytes <= buffer.MaxCapacity;
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
@@ -101,14 +91,7 @@ namespace Unity.Netcode
             cursor = new Cursor { Bytes = copy };
         }
 
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset) { }
-
         public int Length => cursor.Bytes.Length;
-
-        public int Position => cursor.Position;
-
-        public bool IsInitialized => cursor != null;
 
         private ReadOnlySpan<byte> Take(int count)
         {
@@ -120,10 +103,6 @@ namespace Unity.Netcode
             cursor.Position += count;
             return span;
         }
-
-        public bool TryBeginRead(int bytes) => cursor.Position + bytes <= cursor.Bytes.Length;
-
-        public void Seek(int where) => cursor.Position = Math.Max(0, Math.Min(where, cursor.Bytes.Length));
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
@@ -162,13 +141,6 @@ namespace Unity.Netcode
             }
             s = text.ToString();
         }
-
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
-        {
-            Take(size).CopyTo(value.AsSpan(offset, size));
-        }
-
-        public byte[] ToArray() => (byte[])cursor.Bytes.Clone();
 
         public void Dispose() { }
     }

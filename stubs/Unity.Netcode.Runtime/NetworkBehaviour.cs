@@ -9,17 +9,11 @@ namespace Unity.Netcode
 
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
 
         public bool IsOwner => NetworkObject != null ? NetworkObject.IsOwner : IsServer;
 
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
 
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
@@ -101,8 +95,6 @@ namespace Unity.Netcode
         private readonly NetworkObject networkObject;
 
         public NetworkObjectReference(NetworkObject networkObject) { this.networkObject = networkObject; }
-
-        public ulong NetworkObjectId => networkObject != null ? networkObject.NetworkObjectId : 0;
 
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {

@@ -25,7 +25,6 @@ namespace Unity.Netcode
             public bool Approved;
             public bool CreatePlayerObject;
             public string Reason = "";
-            public bool Pending;
         }
 
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;

@@ -59,8 +59,6 @@ namespace Unity.Netcode
     {
         public struct RpcAttributeParams
         {
-            public RpcDelivery Delivery;
-            public bool RequireOwnership;
         }
 
         public RpcAttribute(SendTo target) { }
@@ -93,9 +91,6 @@ namespace Unity.Netcode
                 Receive(rpcMethodId, bufferWriter.ToArray());
             }
         }
-
-        protected FastBufferWriter __beginSendRpc(uint rpcMethodId, RpcParams rpcParams, RpcAttribute.RpcAttributeParams attributeParams, SendTo defaultTarget,
-            RpcDelivery rpcDelivery) => new FastBufferWriter(256, Allocator.Temp, 1 << 20);
 
         // A universal RPC from the host: every target but the server alone includes the host's own client.
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -8,8 +8,6 @@ namespace UnityEngine.AI
     {
         public Vector3 position { get; set; }
 
-        public float distance { get; set; }
-
         public bool hit { get; set; }
     }
 
@@ -71,14 +69,6 @@ namespace UnityEngine.AI
         public bool pathPending => false;
 
         public bool hasPath { get; private set; }
-
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, destinationValue) : 0f;
-
-        public Vector3 destination
-        {
-            get => destinationValue;
-            set => SetDestination(value);
-        }
 
         public bool SetDestination(Vector3 target)
         {

@@ -22,8 +22,6 @@ namespace UnityEngine
 
         public AnimatorCullingMode cullingMode { get; set; }
 
-        public float speed { get; set; } = 1f;
-
         public static int StringToHash(string name)
         {
             if (!hashes.TryGetValue(name, out int hash))
@@ -40,12 +38,6 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => floats[id] = value;
 
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-
-        public float GetFloat(int id) => floats.TryGetValue(id, out float v) ? v : 0f;
-
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-
         public void SetBool(int id, bool value) => bools[id] = value;
 
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
@@ -56,11 +48,7 @@ namespace UnityEngine
 
         public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
 
-        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out int v) ? v : 0;
-
         public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
-
-        public float GetLayerWeight(int layerIndex) => layerWeights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1f : 0f;
 
         // The state last played, jumped to at once.
         public string playing { get; private set; }
@@ -72,8 +60,6 @@ namespace UnityEngine
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
 
         public void ResetTrigger(int id) => triggers.Remove(id);
-
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
 
         // The state last crossfaded to.
         public int crossFadedTo { get; private set; }

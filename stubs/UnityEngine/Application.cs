@@ -9,19 +9,11 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
 
-        public static bool isEditor => false;
-
-        public static string version => "1.0";
-
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-
-        public static void LogWarning(object message) => Console.WriteLine(message);
-
         public static void LogError(object message) => Console.Error.WriteLine(message);
 
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);

@@ -81,10 +81,6 @@ namespace UnityEngine
             return asset;
         }
 
-        public string[] GetAllAssetNames() => entries.Keys.ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects) { }
-
         // The stand-in's own: the host fills in a blank asset of this name when it is loaded (the
         // bundle is at hand for the assets it refers to).
         public static void OnLoad(string assetName, Action<Object, AssetBundle> build) => builders[assetName] = build;
@@ -102,8 +98,6 @@ namespace UnityEngine
         internal TextAsset(byte[] data) { this.data = data; }
 
         public byte[] bytes => (byte[])data.Clone();
-
-        public string text => System.Text.Encoding.UTF8.GetString(data);
     }
 
     public class ScriptableObject : Object

@@ -154,22 +154,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
 
         public Keyframe[] keys { get; set; }
-
-        // Straight lines between the keys, held flat beyond the ends.
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time <= keys[i].time)
-                {
-                    float t = Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time);
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, t);
-                }
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public enum AudioReverbPreset
@@ -206,8 +190,6 @@ namespace UnityEngine
 
     public sealed class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency { get; set; } = 5000f;
-
         public float lowpassResonanceQ { get; set; } = 1f;
     }
 

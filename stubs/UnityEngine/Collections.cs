@@ -13,15 +13,8 @@ namespace Unity.Collections
 
 namespace Unity.Collections
 {
-    // A block of values; here a plain managed array.
+    // A block of values; here only the type, which the RPC send parameters name.
     public struct NativeArray<T> where T : struct
     {
-        private readonly T[] items;
-
-        public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
-
-        public int Length => items?.Length ?? 0;
-
-        public T this[int index] => items[index];
     }
 }

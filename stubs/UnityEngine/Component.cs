@@ -37,11 +37,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => owner.GetComponent<T>();
 
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
 
@@ -52,8 +48,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-
-        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>();
 
         // Awake: once, the first time the component's object is active.
         internal void Woken()
@@ -172,20 +166,12 @@ namespace UnityEngine
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var coroutine = new Coroutine(this, routine);
             coroutines.Add(coroutine);
             coroutine.Step();
             return coroutine;
-        }
-
-        public Coroutine StartCoroutine(string methodName)
-        {
-            MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)method.Invoke(this, null));
         }
 
         public void StopCoroutine(Coroutine routine)
@@ -196,32 +182,12 @@ namespace UnityEngine
             }
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.Where(c => c.Routine == routine).ToList())
-            {
-                c.Stop();
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines.ToList())
             {
                 c.Stop();
             }
-        }
-
-        public void Invoke(string methodName, float time)
-        {
-            MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            StartCoroutine(InvokeLater(method, time));
-        }
-
-        private IEnumerator InvokeLater(MethodInfo method, float time)
-        {
-            yield return new WaitForSeconds(time);
-            method.Invoke(this, null);
         }
 
         internal override void Disabled()
@@ -234,8 +200,6 @@ namespace UnityEngine
                 StopAllCoroutines();
             }
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     // The engine's message methods of a component type, found once by name as the engine does.
@@ -298,13 +262,5 @@ namespace UnityEngine
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeOnLoadMethodAttribute() { }
-
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
-    }
-
-    public enum RuntimeInitializeLoadType
-    {
-        AfterSceneLoad,
-        BeforeSceneLoad,
     }
 }

@@ -129,17 +129,9 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = Frames.DeltaTime;
 
-        public static float unscaledDeltaTime => Frames.DeltaTime;
-
-        public static float timeSinceLevelLoad => time;
-
         public static float realtimeSinceStartup => time;
 
-        public static float unscaledTime => time;
-
         public static int frameCount { get; private set; }
-
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
@@ -157,30 +149,7 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public sealed class WaitUntil : YieldInstruction
-    {
-        internal readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-    }
-
-    public sealed class WaitWhile : YieldInstruction
-    {
-        internal readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-    }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -221,12 +190,7 @@ namespace UnityEngine
                 case WaitForEndOfFrame _:
                     return stage == Wait.EndOfFrame;
                 case WaitForSeconds _:
-                case WaitForSecondsRealtime _:
                     return stage == Wait.Frame && Time.time + 1E-04f >= resumeAt;
-                case WaitUntil u:
-                    return stage == Wait.Frame && u.predicate();
-                case WaitWhile w:
-                    return stage == Wait.Frame && !w.predicate();
                 case Coroutine c:
                     return stage == Wait.Frame && c.Finished;
                 default:
@@ -269,7 +233,7 @@ namespace UnityEngine
                     continue;
                 }
                 waitingOn = yielded;
-                resumeAt = Time.time + (yielded is WaitForSeconds s ? s.seconds : yielded is WaitForSecondsRealtime r ? r.seconds : 0f);
+                resumeAt = Time.time + (yielded is WaitForSeconds s ? s.seconds : 0f);
                 return;
             }
         }

@@ -22,8 +22,6 @@ namespace UnityEngine.InputSystem
         internal readonly string path;
 
         public bool wasPressedThisFrame => Controls.Pressed(path);
-
-        public bool isPressed => Controls.Pressed(path);
     }
 
     // The controls the host pressed, by binding path, for the next frame.
@@ -68,10 +66,6 @@ namespace UnityEngine.InputSystem
 
     public class Mouse
     {
-        public static Mouse current { get; } = new Mouse();
-
-        public KeyControl leftButton { get; } = new KeyControl("<Mouse>/leftButton");
-
         // The stand-in's own: the host clicks the left button for the next frame.
         public static void PressLeftButton() => Controls.Press("<Mouse>/leftButton");
     }
@@ -107,8 +101,6 @@ namespace UnityEngine.InputSystem
         internal string Binding => binding;
 
         public void Enable() => enabled = true;
-
-        public void Disable() => enabled = false;
 
         // Fires from a press of the control its path names ("<Keyboard>/r", "<Mouse>/leftButton");
         // a path without a device names no control.

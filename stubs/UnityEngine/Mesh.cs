@@ -65,8 +65,6 @@ namespace UnityEngine
             }
         }
 
-        public int blendShapeCount => blendShapes.Count;
-
         public int GetBlendShapeIndex(string blendShapeName) => blendShapes.IndexOf(blendShapeName);
 
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
@@ -117,8 +115,6 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
 
         public void SetBlendShapeWeight(int index, float value) => weights[index] = value;
-
-        public float GetBlendShapeWeight(int index) => weights.TryGetValue(index, out float w) ? w : 0f;
 
         // The mesh as posed now: with nothing animated, the shared mesh itself.
         public void BakeMesh(Mesh mesh)

@@ -65,8 +65,6 @@ namespace UnityEngine.Networking
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
 
         public UnityWebRequest webRequest { get; }
-
-        public bool isDone => webRequest.isDone;
     }
 
     public abstract class DownloadHandler

@@ -33,8 +33,6 @@ namespace UnityEngine
 
         internal virtual bool Alive => !destroyed;
 
-        public int GetInstanceID() => id;
-
         public override string ToString() => $"{name} ({GetType().Name})";
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive;
@@ -53,8 +51,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-
-        public static implicit operator bool(Object exists) => exists != null;
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
 
@@ -77,8 +73,6 @@ namespace UnityEngine
             go?.transform.SetPositionAndRotation(position, rotation);
             return copy;
         }
-
-        public static Object Instantiate(Object original) => Clone(original, null);
 
         private static Object Clone(Object original, Transform parent)
         {
@@ -153,16 +147,10 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
             => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type, false).FirstOrDefault();
-
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
 
         private static Object[] FindObjectsOfType(Type type, bool includeInactive)
         {
@@ -219,8 +207,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
@@ -238,8 +224,6 @@ namespace UnityEngine
                 return activeSelfValue && (parent == null ? !asset : parent.gameObject.activeInHierarchy);
             }
         }
-
-        public bool isStatic { get; set; }
 
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
@@ -375,8 +359,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>() => components.Where(c => c is T).Cast<T>().ToArray();
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -415,36 +397,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                found.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return found.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            if (name.Contains("/"))
-            {
-                string[] parts = name.Split('/');
-                foreach (GameObject root in Live.Where(g => g.transform.parent == null && g.name == parts[0] && g.activeInHierarchy))
-                {
-                    Transform found = root.transform.Find(string.Join("/", parts.Skip(1)));
-                    if (found != null && found.gameObject.activeInHierarchy)
-                    {
-                        return found.gameObject;
-                    }
-                }
-                return null;
-            }
-            return Live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag) => Live.FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
 
         public static GameObject[] FindGameObjectsWithTag(string tag) => Live.Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
 

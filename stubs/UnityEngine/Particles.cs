@@ -14,8 +14,6 @@ namespace UnityEngine
     {
         public int value { get; set; }
 
-        public static implicit operator int(LayerMask mask) => mask.value;
-
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
@@ -31,8 +29,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public float constant { get; set; }
-
-            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve { constant = constant };
         }
 
         public struct Particle
@@ -90,8 +86,6 @@ namespace UnityEngine
 
         public uint randomSeed { get; set; }
 
-        public bool isPlaying => playing;
-
         public bool isEmitting => playing;
 
         public int particleCount => 0;
@@ -102,8 +96,6 @@ namespace UnityEngine
         public void Play() => Play(true);
 
         public void Play(bool withChildren) => playing = true;
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => playing = false;
 

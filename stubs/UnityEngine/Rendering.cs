@@ -45,19 +45,13 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
 
-        public float GetFloat(string name) => floats.TryGetValue(Shader.PropertyToID(name), out float v) ? v : 0f;
-
         public void SetTexture(string name, Texture2D value) => textures[Shader.PropertyToID(name)] = value;
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
 
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
 
         public Shader shader { get; set; }
 
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
-
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
 
@@ -73,8 +67,6 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : Color.clear;
 
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
 

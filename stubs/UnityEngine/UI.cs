@@ -64,8 +64,6 @@ namespace UnityEngine.UI
     public class Selectable : EventSystems.UIBehaviour
     {
         public Graphic targetGraphic { get; set; }
-
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
@@ -77,21 +75,6 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
-
-        private float valueSet;
-
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-
-        public float value
-        {
-            get => valueSet;
-            set
-            {
-                valueSet = value;
-                onValueChanged.Invoke(value);
-            }
-        }
     }
 
     public class ScrollRect : EventSystems.UIBehaviour
@@ -108,8 +91,6 @@ namespace UnityEngine.UI
         public RectTransform viewport { get; set; }
 
         public bool horizontal { get; set; } = true;
-
-        public bool vertical { get; set; } = true;
 
         public MovementType movementType { get; set; } = MovementType.Elastic;
 

@@ -38,7 +38,6 @@ namespace DunGen
         private Coroutine running;
 
         public int Seed;
-        public bool ShouldRandomizeSeed;
         public bool GenerateAsynchronously = true;
         public float MaxAsyncFrameMilliseconds = 10f;
 
