@@ -107,7 +107,7 @@ namespace Tests
                 Assert.Equal(2, Network.currentLobby.Value.MaxMembers);
                 Assert.Equal(4, Round.allPlayerScripts.Length);
                 Assert.NotNull(GameScene.Join(1));
-                Assert.Equal("Lobby is full!", Connect(2, "72,2,ExtraHeads:1.0.1:4").Reason);
+                Assert.Equal("No seat is free.", Connect(2, "1,2,ExtraHeads:1.0.1:4").Reason);
             });
             GameScene.Menu();
             Assert.True(Network.LobbyDataIsJoinable(Found(20, 1, "1.0.1")));
@@ -126,7 +126,7 @@ namespace Tests
             Assert.EndsWith(",ExtraHeads:1.0.1:12", Encoding.ASCII.GetString(NetworkManager.Singleton.NetworkConfig.ConnectionData));
 
             Assert.False(Network.LobbyDataIsJoinable(Found(6, 6, "1.0.1")));
-            Assert.Equal("The server is full!", menu.loadingText.text);
+            Assert.Equal("That lobby has no room.", menu.loadingText.text);
             Assert.False(Network.LobbyDataIsJoinable(Found(8, 1, null)));
             Assert.Equal("This lobby uses a different player-count mod, not Extra Heads.", menu.loadingText.text);
             Assert.False(Network.LobbyDataIsJoinable(Found(8, 1, "1.0.0")));
@@ -142,32 +142,32 @@ namespace Tests
         {
             Assert.Same(Round.allPlayerScripts[7], Seat(7));
             Assert.Null(GameScene.Join(8));
-            Assert.Equal("Lobby is full!", Connect(8, "72,8,ExtraHeads:1.0.1:8").Reason);
+            Assert.Equal("No seat is free.", Connect(8, "1,8,ExtraHeads:1.0.1:8").Reason);
         }
 
         [Fact]
         public void HostRefusesAnUntaggedMismatchedOrWrongSizedJoinerWithTheReason()
         {
-            Assert.Equal("This lobby holds 8 players and needs the Extra Heads mod.", Connect(1, "72,1").Reason);
-            Assert.Equal("ExtraCompany version mismatch: the host has 1.0.1, you have 0.9.", Connect(1, "72,1,ExtraHeads:0.9:8").Reason);
-            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "72,1,ExtraHeads:1.0.1:4").Reason);
-            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "72,1,ExtraHeads:1.0.1").Reason);
+            Assert.Equal("This lobby holds 8 players and needs the Extra Heads mod.", Connect(1, "1,1").Reason);
+            Assert.Equal("ExtraCompany version mismatch: the host has 1.0.1, you have 0.9.", Connect(1, "1,1,ExtraHeads:0.9:8").Reason);
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "1,1,ExtraHeads:1.0.1:4").Reason);
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(1, "1,1,ExtraHeads:1.0.1").Reason);
             // The game's own refusal stands as it gave it.
-            Assert.StartsWith("Game version mismatch!", Connect(1, "71,1,ExtraHeads:1.0.1:8").Reason);
-            Assert.True(Connect(1, "72,1,ExtraHeads:1.0.1:8").Approved);
+            Assert.StartsWith("Version 2 can't join", Connect(1, "2,1,ExtraHeads:1.0.1:8").Reason);
+            Assert.True(Connect(1, "1,1,ExtraHeads:1.0.1:8").Approved);
 
             // A joiner without the mod is welcome in a lobby of four.
             Host.With(Size, 4, () =>
             {
                 Host.NewRound();
-                Assert.True(Connect(1, "72,1").Approved);
+                Assert.True(Connect(1, "1,1").Approved);
             });
         }
 
         [Fact]
         public void JoinerToldTheHostsSizeTakesItAndJoinsAgainOnLanOrIsAskedToOnSteam()
         {
-            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(5, "72,5,ExtraHeads:1.0.1:4").Reason);
+            Assert.Equal("EXTRAHEADS_SIZE:8", Connect(5, "1,5,ExtraHeads:1.0.1:4").Reason);
             MenuManager menu = GameScene.Menu();
             Frames.Run(1);
             Network.LobbyDataIsJoinable(Found(4, 1, null));

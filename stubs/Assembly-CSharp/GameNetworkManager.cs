@@ -13,7 +13,7 @@ public class GameNetworkManager : MonoBehaviour
 {
     public static GameNetworkManager Instance { get; private set; }
 
-    public int gameVersionNum = 72;
+    public int gameVersionNum = 1;
     public int maxAllowedPlayers = 4;
     public bool disableSteam;
     public bool gameHasStarted;
@@ -75,15 +75,15 @@ public class GameNetworkManager : MonoBehaviour
         string why = null;
         if (lobby.GetData("vers") != gameVersionNum.ToString())
         {
-            why = $"The server host is playing on version {lobby.GetData("vers")} while you are on version {gameVersionNum}.";
+            why = $"That lobby is on version {lobby.GetData("vers")}; this game is on {gameVersionNum}.";
         }
         else if (lobby.GetData("joinable") == "false")
         {
-            why = "The server host has already landed their ship, or they are still loading in.";
+            why = "That lobby takes no one now.";
         }
         else if (lobby.MemberCount >= 4 || lobby.MemberCount < 1)
         {
-            why = "The server is full!";
+            why = "That lobby has no room.";
         }
         if (why != null)
         {
@@ -113,15 +113,15 @@ public class GameNetworkManager : MonoBehaviour
         string reason = "";
         if (data[0] != gameVersionNum.ToString())
         {
-            reason = $"Game version mismatch! Their version: {gameVersionNum}. Your version: {data[0]}";
+            reason = $"Version {data[0]} can't join version {gameVersionNum}.";
         }
         else if (gameHasStarted)
         {
-            reason = "Game has already started!";
+            reason = "The round is under way.";
         }
         else if (connectedPlayers >= 4)
         {
-            reason = "Lobby is full!";
+            reason = "No seat is free.";
         }
         response.Approved = reason.Length == 0;
         response.Reason = reason;

@@ -15,8 +15,8 @@ public static partial class GameScene
     {
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         var manager = new GameObject("RoundManager").AddComponent<RoundManager>();
-        round.levels = new[] { NewLevel("ExperimentationLevel", "41 Experimentation", 0, "Level1Experimentation"),
-            NewLevel("AssuranceLevel", "220 Assurance", 1, "Level2Assurance"), NewLevel("VowLevel", "56 Vow", 2, "Level3Vow") };
+        round.levels = new[] { NewLevel("Level1", "Moon 1", 0, "Moon1"), NewLevel("Level2", "Moon 2", 1, "Moon2"),
+            NewLevel("Level3", "Moon 3", 2, "Moon3") };
         round.currentLevel = round.levels[0];
         round.voiceChatModule = round.gameObject.AddComponent<DissonanceComms>();
         round.activeCamera = NewCamera("MainCamera", "MainCamera");
@@ -59,7 +59,7 @@ public static partial class GameScene
         round.playerRagdolls.Add(AssetBundle.NewPrefab("PlayerRagdoll"));
         var terminal = Part(ship, "Terminal", 1f, -2f).gameObject.AddComponent<Terminal>();
         terminal.itemSalesPercentages = round.allItemsList.itemsList.Select(item => 100).ToArray();
-        foreach (string decor in new[] { "Television", "Record player", "Plushie pajama man", "Romantic table" })
+        foreach (string decor in new[] { "Decor 1", "Decor 2", "Decor 3", "Decor 4" })
         {
             var node = ScriptableObject.CreateInstance<TerminalNode>();
             node.name = decor + "Node";

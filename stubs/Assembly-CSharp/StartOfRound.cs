@@ -27,7 +27,7 @@ public class StartOfRound : NetworkBehaviour
     public DissonanceComms voiceChatModule;
     public Camera activeCamera;
     public Camera spectateCamera;
-    public int collidersAndRoomMaskAndDefault = 2305;
+    public int collidersAndRoomMaskAndDefault = 1;
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
     public int currentLevelID;

@@ -12,13 +12,13 @@ namespace LethalLib.Modules
         public enum LevelTypes
         {
             None = 1 << 0,
-            ExperimentationLevel = 1 << 2,
-            AssuranceLevel = 1 << 3,
-            VowLevel = 1 << 4,
+            Level1 = 1 << 1,
+            Level2 = 1 << 2,
+            Level3 = 1 << 3,
             All = ~0,
         }
 
-        // A level named as a level type (ExperimentationLevel, ...) gets what was registered for it.
+        // A level named as a level type (Level1, ...) gets what was registered for it.
         private static bool Covers(LevelTypes types, SelectableLevel level)
             => types == LevelTypes.All || Enum.TryParse(level.name, out LevelTypes own) && types.HasFlag(own);
 
