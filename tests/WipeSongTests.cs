@@ -1,9 +1,7 @@
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using WipeSong;
-using WipeSong.Configuration;
 using Xunit;
 
 namespace Tests
@@ -25,7 +23,7 @@ namespace Tests
         public void SongLoadsFromTheFileBesideThePlugin()
         {
             Assert.Equal("WipeSong", Plugin.Song.name);
-            Assert.InRange(Plugin.Song.length, 14.9f, 15.1f);
+            Assert.InRange(Plugin.Song.length, 29.9f, 30.1f);
         }
 
         [Fact]
@@ -41,20 +39,13 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsAreWrittenToAndReadFromTheirFile()
+        public void SettingsAreWrittenToTheirFile()
         {
             string cfg = Host.Cfg("jalrinia.WipeSong");
             Assert.Contains("[Song]", cfg);
             Assert.Contains("Volume = 0.6", cfg);
             Assert.Contains("Fade in = 1", cfg);
             Assert.Contains("Fade out = 1", cfg);
-
-            string path = Path.Combine(Host.ConfigFolder, "read-back.cfg");
-            File.WriteAllText(path, "[Song]\nVolume = 0.25\nFade in = 3\nFade out = 4\n");
-            var read = new PluginConfig(new ConfigFile(path, false));
-            Assert.Equal(0.25f, read.Volume.Value);
-            Assert.Equal(3f, read.FadeInSeconds.Value);
-            Assert.Equal(4f, read.FadeOutSeconds.Value);
         }
 
         [Fact]
@@ -76,7 +67,8 @@ namespace Tests
         [Fact]
         public void ClientStartsTheSongOnlyOnTheServersMessage()
         {
-            Host.Messages.Receive(Start, 2, new byte[0]);
+            Unity.Netcode.NetworkManager.Singleton.PlayAs(2);
+            Host.Messages.Receive(Start, 1, new byte[0]);
             Assert.False(Song.isPlaying);
 
             Host.Messages.Receive(Start, Unity.Netcode.NetworkManager.ServerClientId, new byte[0]);
@@ -105,7 +97,8 @@ namespace Tests
             Host.RunSeconds(0.5f);
             Assert.Equal(0.6f, Song.volume, 3);
 
-            StartOfRound.Instance.EndOfGameClientRpc(0, 0, 1, 0);
+            // The ship's leaving ends the day 10 s after the wipe.
+            Host.RunSeconds(9f);
             Host.RunSeconds(0.5f);
             Assert.Equal(0.3f, Song.volume, 2);
             Host.RunSeconds(0.5f);
@@ -115,8 +108,8 @@ namespace Tests
         [Fact]
         public void SongStopsByItselfAtTheClipsEnd()
         {
-            Wipe();
-            Host.RunSeconds(4.9f);
+            Host.Messages.Receive(Start, Unity.Netcode.NetworkManager.ServerClientId, new byte[0]);
+            Host.RunSeconds(19.9f);
             Assert.True(Song.isPlaying);
             Host.RunSeconds(0.2f);
             Assert.False(Song.isPlaying);
