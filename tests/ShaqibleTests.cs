@@ -29,10 +29,10 @@ namespace Tests
 
         private static string Tip => HUDManager.Instance.tipsPanelBody.text;
 
-        // F5 spawns one beside the host, who picks it up.
+        // F8 spawns one beside the host, who picks it up.
         private ShaqibleItem Hold()
         {
-            Host.Press(Key.F5);
+            Host.Press(Key.F8);
             ShaqibleItem item = Object.FindObjectOfType<ShaqibleItem>();
             reviver.GrabObjectClientRpc(true, item.NetworkObject);
             return item;
@@ -64,9 +64,9 @@ namespace Tests
         }
 
         [Fact]
-        public void F5SpawnsOneBesideTheLocalPlayer()
+        public void F8SpawnsOneBesideTheLocalPlayer()
         {
-            Host.Press(Key.F5);
+            Host.Press(Key.F8);
             ShaqibleItem item = Object.FindObjectOfType<ShaqibleItem>();
             Assert.True(item.NetworkObject.IsSpawned);
             Assert.InRange(Vector3.Distance(item.transform.position, reviver.transform.position), 0.5f, 1.5f);

@@ -7,11 +7,11 @@ namespace Shaqible
 {
     /// <summary>
     /// A key that only exists while the Test keys setting is on; Plugin installs this object only
-    /// then. F5 (host) spawns a Shaqible beside you, so the revive can be tried.
+    /// then. F8 (host) spawns a Shaqible beside you, so the revive can be tried.
     /// </summary>
     internal class ShaqibleTestKeys : MonoBehaviour
     {
-        private const Key SpawnKey = Key.F5;
+        private const Key SpawnKey = Key.F8;
 
         public static void Install()
         {
@@ -19,7 +19,7 @@ namespace Shaqible
             holder.hideFlags = HideFlags.HideAndDontSave;
             DontDestroyOnLoad(holder);
             holder.AddComponent<ShaqibleTestKeys>();
-            Plugin.Logger.LogInfo("Test keys on (host): F5 spawns a Shaqible beside you.");
+            Plugin.Logger.LogInfo("Test keys on (host): F8 spawns a Shaqible beside you.");
         }
 
         private void Update()

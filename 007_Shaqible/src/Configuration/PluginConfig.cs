@@ -23,7 +23,7 @@ namespace Shaqible.Configuration
             MaxValue = cfg.Bind("General", "Max value", 70,
                 "Highest sell value of a Shaqible, as players see it.");
             TestKeys = cfg.Bind("Testing", "Test keys", false,
-                "For testing only. When on, the host can press F5 to spawn a Shaqible beside them, to try the revive.\nTakes effect after restarting the game.");
+                "For testing only. When on, the host can press F8 to spawn a Shaqible beside them, to try the revive.\nTakes effect after restarting the game.");
 
             ClearUnusedEntries(cfg);
         }
