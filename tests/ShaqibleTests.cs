@@ -108,6 +108,7 @@ namespace Tests
             Assert.True(body.canBeGrabbedBackByPlayers);
             Host.RunSeconds(1f);
             Assert.Null(Object.FindObjectOfType<ReviveCamera>());
+            Assert.Null(reviver.playerBodyAnimator.GetComponent<ReviveAnimation>());
             Assert.False(reviver.inSpecialInteractAnimation);
             Assert.True(eye == camera.localPosition);
         }

@@ -72,7 +72,7 @@ namespace Shaqible
         /// <summary>
         /// The reviver kneels at the spot and plays the clip with the body held by its chest; at
         /// Pour the player comes back, at Spank the body is let go, and at End the camera is handed
-        /// back.
+        /// back and the clip's animation removed.
         /// </summary>
         private IEnumerator Reviving(PlayerControllerB reviver, PlayerControllerB dead, Vector3 spot, float yaw)
         {
@@ -130,6 +130,7 @@ namespace Shaqible
             {
                 ReviveCamera.End();
             }
+            Destroy(animation);
             Destroy(frame.gameObject);
             reviving = null;
         }
