@@ -3,7 +3,7 @@ using BepInEx.Configuration;
 namespace LastWords.Configuration
 {
     /// <summary>
-    /// Binds all settings; the comments state which ones the host's value decides.
+    /// Binds the voice settings, each player's own, then clears entries no longer bound and saves the file.
     /// </summary>
     internal partial class PluginConfig
     {
