@@ -79,7 +79,8 @@ namespace Tests
             NetworkManager.Singleton.PlayAs(NetworkManager.ServerClientId);
             GameNetworkManager.Instance.localPlayerController = host;
             Host.Messages.Receive(request.Name, 1, request.Payload);
-            Assert.Equal((1, Sent(1, Start).second), Sent(1, Start));
+            Assert.Equal(1, Sent(1, Start).first);
+            Assert.InRange(Sent(1, Start).second, 2f, 5f);
 
             Die(host);
             Host.Press(Key.L);

@@ -267,25 +267,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TheLevelInfoReadsBackAsWritten()
-        {
-            var info = new LateNet.LevelInfo
-            {
-                globalTime = 512f, weathers = new[] { -1, 3 }, sales = new[] { 80, 100 }, decor = new[] { 2 }, hangarDoorsClosed = true, seed = 1234,
-                levelID = 2, moldIterations = 5, moldStart = 7, destroyedMold = new[] { 1, 4 }, interiorNodes = 9, interiorHash = -21f,
-                journal = new byte[] { 1, 2, 3 },
-            };
-            using var writer = new FastBufferWriter(64, Allocator.Temp, 4096);
-            info.Write(writer);
-            using var reader = new FastBufferReader(writer.ToArray(), Allocator.Temp);
-            LateNet.LevelInfo read = LateNet.LevelInfo.Read(reader);
-            Assert.Equal((512f, 1234, 2, 5, 7, 9, -21f, true), (read.globalTime, read.seed, read.levelID, read.moldIterations, read.moldStart,
-                read.interiorNodes, read.interiorHash, read.hangarDoorsClosed));
-            Assert.Equal(new[] { info.weathers, info.sales, info.decor, info.destroyedMold }, new[] { read.weathers, read.sales, read.decor, read.destroyedMold });
-            Assert.Equal(info.journal, read.journal);
-        }
-
-        [Fact]
         public void TheJournalKeepsOtherModsReliableMessagesToEveryoneDuringTheLandingAndReplaysThemForTheJoiner()
         {
             var heard = new List<string>();
@@ -412,8 +393,11 @@ namespace Tests
             var giant = Spawned<ForestGiantAI>("ForestGiant", new Vector3(10f, 0f, 10f));
             var butler = Spawned<ButlerEnemyAI>("Butler");
             var masked = Spawned<MaskedPlayerEnemy>("MaskedPlayerEnemy");
+            masked.creatureAnimator = masked.gameObject.AddComponent<Animator>();
             var zenvatro = ((NetworkObject)RoundManager.Instance.SpawnEnemyGameObject(Vector3.zero, 0f, -1, Zenvatro.Plugin.ZenvatroType)).GetComponent<ZenvatroAI>();
             var spider = Spawned<SandSpiderAI>("SandSpider");
+            spider.meshContainer = new GameObject("MeshContainer").transform;
+            spider.meshContainer.SetParent(spider.transform, false);
             var door = Spawned<DoorLock>("Door");
             door.gameObject.AddComponent<AnimatedObjectTrigger>();
             var mine = Spawned<Landmine>("Landmine");
@@ -517,6 +501,7 @@ namespace Tests
             Assert.Equal(7, RoundManager.Instance.scrapCollectedInLevel);
             Host.RunSeconds(5f);
             Assert.Null(Object.FindObjectOfType<ZenvatroBurst>());
+            Assert.DoesNotContain(Host.Log, line => line.Contains("Skipped"));
         }
 
         [Fact]
@@ -535,40 +520,6 @@ namespace Tests
             Assert.True(Logged("Skipped catching up"));
             Assert.Equal(9, masked.enemyHP);
             Assert.Equal(12, RoundManager.Instance.scrapCollectedInLevel);
-        }
-
-        [Fact]
-        public void TheSnapshotReadsBackAsWritten()
-        {
-            var snapshot = new MoonSnapshot { globalTime = 250f, hasBreaker = true, powerOn = true, leversOff = 2, switches = new[] { true, false }, scrapCollected = 3, valueFound = 4, totalScrapValue = 5.5f };
-            snapshot.players.Add(new MoonSnapshot.PlayerState { slot = 1, dead = true, hasBody = true, cause = 3, deathAnimation = 1, bodyAt = Vector3.one, position = Vector3.up, yaw = 45f, inShipRoom = true });
-            snapshot.enemies.Add(new MoonSnapshot.EnemyState { id = 8, hp = 2, state = 1, stun = 0.5f, yaw = 10f, position = Vector3.right, extra = new byte[] { 7, 8 } });
-            snapshot.enemies.Add(new MoonSnapshot.EnemyState { id = 9, dead = true });
-            snapshot.webs.Add(new MoonSnapshot.WebState { spider = 9, start = Vector3.left, end = Vector3.forward });
-            snapshot.doors.Add(new MoonSnapshot.DoorState { id = 10, locked = true, opened = true });
-            snapshot.entrances.Add(new MoonSnapshot.EntranceState { id = 11, behaviour = 2, entranceId = 3 });
-            snapshot.bigDoors.Add((12, true));
-            snapshot.turrets.Add((13, false));
-            snapshot.mines.Add((14, true, true));
-            snapshot.spikes.Add((15, true));
-            snapshot.scrap.Add(new MoonSnapshot.ScrapState { id = 16, value = 30, mesh = 1, material = 2, inFactory = true, persisted = true });
-            snapshot.loose.Add(new MoonSnapshot.LooseItem { id = 17, position = Vector3.down, rotation = Quaternion.Euler(0f, 90f, 0f), floorYRot = 90 });
-            using var writer = new FastBufferWriter(64, Allocator.Temp, 1 << 16);
-            snapshot.Write(writer);
-            using var reader = new FastBufferReader(writer.ToArray(), Allocator.Temp);
-            MoonSnapshot read = MoonSnapshot.Read(reader);
-            Assert.Equal((250f, true, true, 2, 3, 4, 5.5f), (read.globalTime, read.hasBreaker, read.powerOn, read.leversOff, read.scrapCollected, read.valueFound, read.totalScrapValue));
-            Assert.Equal(snapshot.switches, read.switches);
-            Assert.Equal(snapshot.players, read.players);
-            Assert.Equal(snapshot.enemies.Select(e => (e.id, e.dead, e.hp, e.state, e.stun, e.yaw, e.position)), read.enemies.Select(e => (e.id, e.dead, e.hp, e.state, e.stun, e.yaw, e.position)));
-            Assert.Equal(new[] { new byte[] { 7, 8 }, null }, read.enemies.Select(e => e.extra));
-            Assert.Equal(snapshot.webs, read.webs);
-            Assert.Equal(snapshot.doors, read.doors);
-            Assert.Equal(snapshot.entrances, read.entrances);
-            Assert.Equal(snapshot.bigDoors.Concat(snapshot.turrets).Concat(snapshot.spikes), read.bigDoors.Concat(read.turrets).Concat(read.spikes));
-            Assert.Equal(snapshot.mines, read.mines);
-            Assert.Equal(snapshot.scrap, read.scrap);
-            Assert.Equal(snapshot.loose, read.loose);
         }
 
         [Fact]

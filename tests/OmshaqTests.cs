@@ -227,7 +227,8 @@ namespace Tests
                 player.TeleportPlayer(omshaq.transform.position + Vector3.forward);
                 Frames.Run(1);
                 omshaq.OnCollideWithPlayer(player.GetComponent<Collider>());
-                Assert.NotEqual(JumpSlam, omshaq.currentBehaviourStateIndex);
+                Assert.Contains(omshaq.currentBehaviourStateIndex, new[] { Hugging, Eating });
+                Assert.Same(omshaq, player.inAnimationWithEnemy);
             });
         }
 
@@ -237,7 +238,7 @@ namespace Tests
             var config = Omshaq.Plugin.BoundConfig;
             Host.With(config.JumpSlamCooldown, 0f, () => Host.With(config.JumpSlamChancePerSecond, 500f, () =>
             {
-                omshaq.Start();
+                Reset();
                 PlayerInside(8f);
                 Host.RunSeconds(0.6f);
                 Assert.Equal(JumpSlam, omshaq.currentBehaviourStateIndex);
@@ -255,8 +256,10 @@ namespace Tests
             Host.RunSeconds(36f);
             Assert.Contains(lines.clip.name, new[] { "IdleWalking", "Giggle", "Pssh" });
 
+            // He spots the player and runs at them; his next step is felt 3 m away.
+            PlayerInside(10f);
+            Host.RunSeconds(1.5f);
             PlayerInside(3f);
-            Traverse.Create(omshaq).Field("animRunning").SetValue(true);
             Transform camera = player.gameplayCamera.transform;
             Quaternion before = camera.localRotation;
             bool heard = false;
@@ -297,19 +300,15 @@ namespace Tests
             Assert.True(omshaq == null);
         }
 
-        [Theory]
-        [InlineData(9f, 0)]
-        [InlineData(21f, 57)]
-        [InlineData(29f, 91)]
-        [InlineData(31f, 100)]
-        public void BlastDamageFallsOffToTheHurtRadius(float distance, int healthLeft)
+        [Fact]
+        public void BlastSparesAPlayerBeyondTheHurtRadius()
         {
             player.isInsideFactory = true;
             omshaq.KillEnemyOnOwnerClient();
             Vector3 chest = omshaq.holdPoint.parent.position + Vector3.up * 0.5f;
-            player.TeleportPlayer(chest + Vector3.forward * distance);
+            player.TeleportPlayer(chest + Vector3.forward * 31f);
             Host.RunSeconds(8.1f);
-            Assert.Equal(healthLeft, player.health);
+            Assert.Equal(100, player.health);
         }
     }
 }

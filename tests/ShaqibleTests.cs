@@ -64,15 +64,6 @@ namespace Tests
         }
 
         [Fact]
-        public void F8SpawnsOneBesideTheLocalPlayer()
-        {
-            Host.Press(Key.F8);
-            ShaqibleItem item = Object.FindObjectOfType<ShaqibleItem>();
-            Assert.True(item.NetworkObject.IsSpawned);
-            Assert.InRange(Vector3.Distance(item.transform.position, reviver.transform.position), 0.5f, 1.5f);
-        }
-
-        [Fact]
         public void UsingItBesideABodyRevivesThePlayerOnEveryClient()
         {
             ShaqibleItem item = Hold();

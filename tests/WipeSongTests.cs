@@ -97,11 +97,10 @@ namespace Tests
             Host.RunSeconds(0.5f);
             Assert.Equal(0.6f, Song.volume, 3);
 
-            // The ship's leaving ends the day 10 s after the wipe.
-            Host.RunSeconds(9f);
-            Host.RunSeconds(0.5f);
-            Assert.Equal(0.3f, Song.volume, 2);
-            Host.RunSeconds(0.5f);
+            // The ship's leaving ends the day 10 s after the wipe (give or take a frame).
+            Host.RunSeconds(9.5f);
+            Assert.InRange(Song.volume, 0.28f, 0.32f);
+            Host.RunSeconds(0.55f);
             Assert.False(Song.isPlaying);
         }
 

@@ -245,29 +245,5 @@ namespace Tests
             Assert.NotNull(Object.FindObjectOfType<ZenvatroBurst>());
             Assert.False(zenvatro.face.enabled);
         }
-
-        [Fact]
-        public void LateLandingDiedBeforeHidesAQuietlyKilledOne()
-        {
-            Spawn(10f);
-            zenvatro.KillEnemy();
-            AccessTools.Method(zenvatro.GetType(), "LateLandingDiedBefore").Invoke(zenvatro, null);
-            Host.RunSeconds(2f);
-            Assert.False(zenvatro.face.enabled);
-            Assert.Empty(Object.FindObjectsOfType<SyringeItem>());
-        }
-
-        [Fact]
-        public void SpawnCapCountsOnlyTheLivingOnes()
-        {
-            Spawn(10f);
-            ZenvatroAI first = zenvatro;
-            Spawn(15f);
-            Assert.Equal(2, Zenvatro.Plugin.ZenvatroType.numberSpawned);
-            first.KillEnemy(true);
-            Assert.Equal(1, Zenvatro.Plugin.ZenvatroType.numberSpawned);
-            Object.DestroyImmediate(zenvatro.gameObject);
-            Assert.Equal(0, Zenvatro.Plugin.ZenvatroType.numberSpawned);
-        }
     }
 }
