@@ -55,9 +55,9 @@ namespace UnityEngine
             }
         }
 
+        // The place within the parent is the transform's own, which Instantiate copies.
         internal void CopyRect(RectTransform other)
         {
-            anchoredPosition = other.anchoredPosition;
             sizeDelta = other.sizeDelta;
             anchorMin = other.anchorMin;
             anchorMax = other.anchorMax;
