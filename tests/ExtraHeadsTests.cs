@@ -255,6 +255,9 @@ namespace Tests
             Assert.Equal(GameScene.SteamIdOf(5), sixth.playerSteamId);
             QuickMenuManager menu = UnityEngine.Object.FindObjectOfType<QuickMenuManager>();
             Assert.True(menu.playerListSlots[5].isConnected);
+            GameScene.Join(6);
+            GameScene.Join(7);
+            Assert.True(menu.playerListSlots[7].isConnected);
 
             sixth.currentSuitID = 3;
             Assert.Equal(3, Sent<int[]>(typeof(StartOfRound), nameof(StartOfRound.SyncShipUnlockablesClientRpc), Round.SyncShipUnlockablesServerRpc)[5]);

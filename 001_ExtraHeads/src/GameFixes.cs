@@ -105,7 +105,7 @@ namespace ExtraHeads
                 {
                     new CodeInstruction(OpCodes.Ldarg_0),
                     new CodeInstruction(OpCodes.Call,
-                        AccessTools.Method(typeof(GameFixes), nameof(LastListRow))),
+                        AccessTools.Method(typeof(GameFixes), nameof(ListRowCount))),
                 });
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace ExtraHeads
         static bool OnlyListedRows(QuickMenuManager __instance, int playerObjectId)
             => playerObjectId >= 0 && playerObjectId < __instance.playerListSlots.Length;
 
-        public static int LastListRow(QuickMenuManager menu) => menu.playerListSlots.Length - 1;
+        public static int ListRowCount(QuickMenuManager menu) => menu.playerListSlots.Length;
 
         /// <summary>
         /// 3 is the last seat index in a four-seat lobby, so it becomes the lobby's last index and

@@ -46,7 +46,7 @@ public class QuickMenuManager : MonoBehaviour
     // A seat's row shows its player.
     public void AddUserToPlayerList(ulong steamId, string playerName, int playerObjectId)
     {
-        if (playerObjectId >= 0 && playerObjectId <= 4)
+        if (playerObjectId >= 0 && playerObjectId < 4)
         {
             PlayerListSlot row = playerListSlots[playerObjectId];
             row.KickUserButton.SetActive(NetworkManager.Singleton.IsServer);

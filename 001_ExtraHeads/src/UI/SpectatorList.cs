@@ -55,7 +55,11 @@ static class SpectatorList
         {
             // A slot with a real player already has a box from the game.
             if (players[slot].isPlayerControlled || players[slot].isPlayerDead)
-                continue; // the real game already made a box for it
+            {
+                if (previewBoxes.TryGetValue(slot, out var taken) && taken != null)
+                    Object.Destroy(taken.gameObject); // the real game already made a box for it
+                continue;
+            }
             // The null check also catches a cached box that Unity has destroyed, which is then
             // remade.
             if (!previewBoxes.TryGetValue(slot, out var box) || box == null)
