@@ -460,7 +460,7 @@ public class OmshaqNuke : MonoBehaviour
         var reach = ChunkSpread * Mathf.Sqrt(3f);
         // Chunks spread less when walls are close: at free distance reach the full spread is used,
         // at SpawnInset or less none.
-        var spread = ChunkSpread * Mathf.Clamp01((FreeAround(reach) - SpawnInset) / reach);
+        var spread = ChunkSpread * Mathf.Clamp01((FreeAround(reach) - SpawnInset) / (reach - SpawnInset));
         for (var i = 0; i < count; ++i)
         {
             var chunk = Instantiate(chunks[random.Next(chunks.Length)], Gore.transform);
