@@ -28,14 +28,8 @@ internal static class Prefabs
     // Omshaq: the enemy with its rig, voices, blood and the nuke he bursts into.
     private static void OmshaqEnemy(EnemyType type)
     {
-        type.enemyName = "Omshaq";
-        GameObject root = AssetBundle.NewPrefab("Omshaq");
-        type.enemyPrefab = root;
-        root.AddComponent<NetworkObject>();
-        var ai = root.AddComponent<OmshaqAI>();
-        ai.enemyType = type;
-        ai.agent = root.AddComponent<NavMeshAgent>();
-        ai.agent.speed = 0f;
+        var ai = Enemy<OmshaqAI>(type, "Omshaq");
+        GameObject root = ai.gameObject;
         ai.creatureVoice = Child(root, "CreatureVoice").AddComponent<AudioSource>();
         ai.creatureSFX = Child(root, "CreatureSFX").AddComponent<AudioSource>();
 
@@ -93,14 +87,8 @@ internal static class Prefabs
     // Zenvatro: a head on a tongue rig, with three syringes strung through it and the burst they fly out of.
     private static void ZenvatroEnemy(EnemyType type, AssetBundle bundle)
     {
-        type.enemyName = "Zenvatro";
-        GameObject root = AssetBundle.NewPrefab("Zenvatro");
-        type.enemyPrefab = root;
-        root.AddComponent<NetworkObject>();
-        var ai = root.AddComponent<ZenvatroAI>();
-        ai.enemyType = type;
-        ai.agent = root.AddComponent<NavMeshAgent>();
-        ai.agent.speed = 0f;
+        var ai = Enemy<ZenvatroAI>(type, "Zenvatro");
+        GameObject root = ai.gameObject;
         ai.creatureSFX = Child(root, "CreatureSFX").AddComponent<AudioSource>();
         Child(root, "ScanNode").AddComponent<ScanNodeProperties>().headerText = "Zenvatro";
 
@@ -282,6 +270,20 @@ internal static class Prefabs
         Glowing(Child(soul, "Wisp"));
         Glowing(Child(soul, "Halo"));
         Glowing(Child(spirit, "Thread"));
+    }
+
+    // An enemy's networked root, standing still until its AI moves it.
+    private static T Enemy<T>(EnemyType type, string name) where T : EnemyAI
+    {
+        type.enemyName = name;
+        GameObject root = AssetBundle.NewPrefab(name);
+        type.enemyPrefab = root;
+        root.AddComponent<NetworkObject>();
+        var ai = root.AddComponent<T>();
+        ai.enemyType = type;
+        ai.agent = root.AddComponent<NavMeshAgent>();
+        ai.agent.speed = 0f;
+        return ai;
     }
 
     private static GameObject Child(GameObject parent, string name)
