@@ -140,7 +140,7 @@ namespace ExtraHeads
                 return;
             var players = StartOfRound.Instance.allPlayerScripts;
             var text = new System.Text.StringBuilder(chatMessage);
-            for (int i = 4; i < players.Length; i++)
+            for (int i = LobbySize.Vanilla; i < players.Length; i++)
                 text.Replace(string.Format("[playerNum{0}]", i), players[i].playerUsername);
             chatMessage = text.ToString();
         }

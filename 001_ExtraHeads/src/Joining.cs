@@ -18,8 +18,7 @@ namespace ExtraHeads
     internal static class Joining
     {
         /// <summary>
-        /// This key and the version "1.0.1" must agree with TakeLobbySize, TagConnectionData and
-        /// JoinerProblem.
+        /// The lobby data the host stamps with its version, which TakeLobbySize and RoomOf read.
         /// </summary>
         internal const string LobbyKey = "extraheads";
         const string PayloadTag = "ExtraHeads";
@@ -48,7 +47,7 @@ namespace ExtraHeads
 
         [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.SteamMatchmaking_OnLobbyCreated))]
         [HarmonyPostfix]
-        static void MarkLobby(Lobby lobby) => lobby.SetData(LobbyKey, "1.0.1");
+        static void MarkLobby(Lobby lobby) => lobby.SetData(LobbyKey, Plugin.Version);
 
         /// <summary>
         /// ldarg.1 is the lobby argument, so a lobby counts as full at its own room, not at 4.
@@ -79,13 +78,13 @@ namespace ExtraHeads
             {
                 // An unmarked lobby of up to 4 is a normal lobby and is joined at 4; a larger one
                 // belongs to some other mod.
-                if (lobby.MaxMembers > 4)
+                if (lobby.MaxMembers > LobbySize.Vanilla)
                     __result = Refuse("This lobby uses a different player-count mod, not Extra Heads.");
                 else
-                    LobbySize.Set(4, "joining a normal lobby");
+                    LobbySize.Set(LobbySize.Vanilla, "joining a normal lobby");
             }
-            else if (version != "1.0.1")
-                __result = Refuse($"The host has Extra Heads {version}; you have 1.0.1.");
+            else if (version != Plugin.Version)
+                __result = Refuse($"The host has Extra Heads {version}; you have {Plugin.Version}.");
             else
                 LobbySize.Set(lobby.MaxMembers, "joining a Steam lobby");
         }
@@ -105,9 +104,8 @@ namespace ExtraHeads
             var config = NetworkManager.Singleton.NetworkConfig;
             // A field is appended after a comma, for example ",ExtraHeads:1.0.1:8", so the game's
             // own data in front is kept.
-            string current = Encoding.ASCII.GetString(config.ConnectionData)
-                + $",{PayloadTag}:1.0.1:{LobbySize.Slots}";
-            config.ConnectionData = Encoding.ASCII.GetBytes(current);
+            config.ConnectionData = Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(config.ConnectionData)
+                + $",{PayloadTag}:{Plugin.Version}:{LobbySize.Slots}");
         }
 
         /// <remarks>vanilla caps the lobby at 4</remarks>
@@ -124,13 +122,12 @@ namespace ExtraHeads
         [HarmonyPatch(typeof(GameNetworkManager), nameof(GameNetworkManager.ConnectionApproval))]
         [HarmonyPostfix]
         [HarmonyBefore("LateLanding")]
-        static void CheckJoiner(Unity.Netcode.NetworkManager.ConnectionApprovalRequest request, Unity.Netcode.NetworkManager.ConnectionApprovalResponse response)
+        static void CheckJoiner(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response)
         {
             // The host's own connection is not checked against itself.
             if (!response.Approved || request.ClientNetworkId == NetworkManager.Singleton.LocalClientId)
                 return;
-            string payload = Encoding.ASCII.GetString(request.Payload);
-            string why = JoinerProblem(payload);
+            string why = JoinerProblem(Encoding.ASCII.GetString(request.Payload));
             if (why != null)
             {
                 response.Approved = false;
@@ -141,7 +138,7 @@ namespace ExtraHeads
 
         static string JoinerProblem(string payload)
         {
-            string mine = payload.Split(',').FirstOrDefault(p => p.StartsWith("ExtraHeads:"));
+            string mine = payload.Split(',').FirstOrDefault(p => p.StartsWith(PayloadTag + ":"));
             // A joiner without the mod is refused only when the lobby is above 4.
             if (mine == null)
                 return LobbySize.Expanded
@@ -149,8 +146,8 @@ namespace ExtraHeads
                     : null;
             string[] parts = mine.Split(':');
             string version = parts.Length > 1 ? parts[1] : "?";
-            if (version != "1.0.1")
-                return "ExtraCompany version mismatch: the host has 1.0.1, you have " + version + ".";
+            if (version != Plugin.Version)
+                return "ExtraCompany version mismatch: the host has " + Plugin.Version + ", you have " + version + ".";
             // A missing or unreadable size is answered as a mismatch, so the joiner learns the
             // host's size.
             if (parts.Length < 3 || !int.TryParse(parts[2], out int size) || size != LobbySize.Slots)

@@ -45,7 +45,7 @@ internal static class LeftPlayers {
                 stats.playerNotesText[slot].text = "";
             } else if (HasLeft(players[slot])) {
                 stats.playerStates[slot].sprite = stats.missingIcon;
-                stats.playerNotesText[slot].text = "Notes: \n* Left the game\n";
+                stats.playerNotesText[slot].text = $"Notes: \n* {Note}\n";
             }
         }
     }

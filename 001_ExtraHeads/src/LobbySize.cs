@@ -36,7 +36,7 @@ internal static class LobbySize {
 
     // The size a lobby was hosted with. No stamp means an ordinary four-player session.
     public static int RoomOf(Steamworks.Data.Lobby lobby) {
-        string stamp = lobby.GetData("extraheads");
+        string stamp = lobby.GetData(Joining.LobbyKey);
         // A stamped lobby takes its size from MaxMembers, clamped to 1..16.
         return string.IsNullOrEmpty(stamp)
                 ? Vanilla

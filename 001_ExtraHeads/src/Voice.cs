@@ -67,10 +67,10 @@ internal static class Voice {
     /// Used in place of the allPlayerScripts length in SetPlayerVoiceFilters, so the walk stops at
     /// four. Ten players give 4; three give 3.
     /// </summary>
-    public static int MixerChannels(int players) => Mathf.Min(players, 4);
+    public static int MixerChannels(int players) => Mathf.Min(players, LobbySize.Vanilla);
 
     // Pitch is only set for the four real channels.
     [HarmonyPatch(typeof(SoundManager), nameof(SoundManager.SetPlayerPitch))]
     [HarmonyPrefix]
-    private static bool OnlyRealPitch(int playerObjNum) => playerObjNum < 4;
+    private static bool OnlyRealPitch(int playerObjNum) => playerObjNum < LobbySize.Vanilla;
 }

@@ -67,9 +67,9 @@ static class CosmeticLibrary
                 return;
             }
 
-            var materials = reader.ReadInt32();
+            var materialCount = reader.ReadInt32();
             // The order of materials here gives the ids that pieces refer to.
-            for (var i = 0; i < materials; i++)
+            for (var i = 0; i < materialCount; i++)
                 specs.Add(new MaterialSpec
                 {
                     Name = reader.ReadString(),

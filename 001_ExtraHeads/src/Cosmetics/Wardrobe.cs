@@ -147,10 +147,7 @@ namespace ExtraHeads.Cosmetics
             // Only messages about someone else's choice carry the client id; a client's own
             // announcement omits it.
             if (about.HasValue)
-            {
-                ulong client = about.Value;
-                writer.WriteValueSafe(client);
-            }
+                writer.WriteValueSafe(about.Value);
             writer.WriteValueSafe(worn);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(message, to, writer);
         }

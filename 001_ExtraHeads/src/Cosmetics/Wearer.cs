@@ -31,9 +31,9 @@ namespace ExtraHeads.Cosmetics
         internal static Wearer On(SkinnedMeshRenderer body)
         {
             // Reuses an existing Wearer, so calling this twice on a body never adds a second one.
-            Wearer worn = body.GetComponent<Wearer>() ?? body.gameObject.AddComponent<Wearer>();
-            worn.Body = body;
-            return worn;
+            Wearer wearer = body.GetComponent<Wearer>() ?? body.gameObject.AddComponent<Wearer>();
+            wearer.Body = body;
+            return wearer;
         }
 
         internal void Wear(string worn)
@@ -169,7 +169,7 @@ namespace ExtraHeads.Cosmetics
             light.transform.localScale = Vector3.one;
             Light instance = light.GetComponent<Light>();
             // Dimmer than the helmet light, at 0.35 times its intensity.
-            instance.intensity = lamp.intensity * 0.35f;
+            instance.intensity = lamp.intensity * LampBrightness;
             // Switched on even when the copied helmet light was off.
             instance.enabled = true;
             light.SetActive(true);
@@ -189,7 +189,7 @@ namespace ExtraHeads.Cosmetics
             TMP_FontAsset font = HUDManager.Instance?.clockNumber?.font;
             if (font != null)
                 clock.font = font;
-            clock.rectTransform.sizeDelta = new Vector2(size * 0.32f, size * 0.2f);
+            clock.rectTransform.sizeDelta = new Vector2(size * WatchTextWidth, size * WatchTextHeight);
             clock.enableAutoSizing = true;
             clock.fontSizeMin = 0.01f;
             clock.fontSizeMax = 50f;

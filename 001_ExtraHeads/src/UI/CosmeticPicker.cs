@@ -177,7 +177,7 @@ internal static class CosmeticPicker
         // The wearer's list is split into a set, so a duplicate id counts once and a click simply
         // toggles membership.
         HashSet<string> worn = new(Wardrobe.Split(Wardrobe.LocalWorn));
-        List<(string id, Image panel, Outline outline)> cells = new();
+        List<(string id, Image card, Outline outline)> cells = new();
         float top = height / 2 - h * HeaderShare - cell / 2;
 
         for (int i = 0; i < CosmeticLibrary.All.Count; i++)
@@ -233,12 +233,12 @@ internal static class CosmeticPicker
         TextButton(panel, "Done", style, h, new Vector2(width / 4, footer), Close);
     }
 
-    static void Paint(List<(string id, Image panel, Outline outline)> cells, HashSet<string> worn)
+    static void Paint(List<(string id, Image card, Outline outline)> cells, HashSet<string> worn)
     {
-        foreach (var (id, panel, outline) in cells)
+        foreach (var (id, card, outline) in cells)
         {
             bool on = worn.Contains(id);
-            panel.color = on ? CellWorn : Cell;
+            card.color = on ? CellWorn : Cell;
             outline.effectColor = on ? Orange : Color.clear;
         }
     }

@@ -71,7 +71,7 @@ internal static class LobbyPicker
 
         // Typed, like the server name above, with its range beside it.
         Text(row, "Label", "Lobby size:", title, LabelSize, LabelX, LabelWidth, TextAlignmentOptions.Right);
-        Text(row, "Range", string.Format("({0}-{1})", 1, 16), title, RangeSize, RangeX, RangeWidth, TextAlignmentOptions.Left);
+        Text(row, "Range", string.Format("({0}-{1})", LobbySize.Smallest, LobbySize.Ceiling), title, RangeSize, RangeX, RangeWidth, TextAlignmentOptions.Left);
         // Take writes back to this field, so it holds the one most recently built.
         field = NumberBox(row, nameField);
     }
@@ -101,7 +101,7 @@ internal static class LobbyPicker
         box.contentType = TMP_InputField.ContentType.IntegerNumber;
         box.characterLimit = Digits;
         box.textComponent.alignment = TextAlignmentOptions.Center;
-        if (box.placeholder is TMP_Text hint) { hint.text = 4.ToString(); hint.alignment = TextAlignmentOptions.Center; }
+        if (box.placeholder is TMP_Text hint) { hint.text = LobbySize.Vanilla.ToString(); hint.alignment = TextAlignmentOptions.Center; }
         // The box starts from the saved value, not from the placeholder.
         box.text = Plugin.BoundConfig.LobbySize.Value.ToString();
         box.onEndEdit.AddListener(Take);
@@ -117,7 +117,7 @@ internal static class LobbyPicker
         var size = Plugin.BoundConfig.LobbySize;
         // Text that is not a number leaves the value as it was. Numbers outside the range are
         // clamped, so 0 becomes 1 and 99 becomes 16.
-        if (int.TryParse(typed, out int number)) size.Value = Mathf.Clamp(number, 1, 16);
+        if (int.TryParse(typed, out int number)) size.Value = Mathf.Clamp(number, LobbySize.Smallest, LobbySize.Ceiling);
         // Without notify, the rewrite does not fire the box's change events again.
         if (field != null) field.SetTextWithoutNotify(size.Value.ToString());
     }

@@ -152,7 +152,6 @@ static class PlayerList
         var slots = __instance.playerListSlots;
 
         // Preview rows for slots that no connected player holds.
-        int visible;
         for (var slot = 0; slot < Preview.Players && slot < slots.Length; slot++)
         {
             // Preview names never overwrite a row held by a real player.
@@ -169,7 +168,7 @@ static class PlayerList
         if (rows == null)
             return;
         // Hidden rows leave no gap: the n-th shown row takes position n whatever its slot.
-        visible = 0;
+        var visible = 0;
         foreach (var row in slots)
         {
             if (row.slotContainer == null || !row.slotContainer.activeSelf)

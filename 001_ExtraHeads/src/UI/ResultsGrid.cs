@@ -96,7 +96,7 @@ static class ResultsGrid
                     ? (player.causeOfDeath == CauseOfDeath.Abandoned ? ui.missingIcon : ui.deceasedIcon)
                     : left ? ui.missingIcon : ui.aliveIcon;
                 // Only the first note is shown; a player who left gets a fixed note instead.
-                var note = left ? "Left the game" : notes.Count > 0 ? notes[0] : "";
+                var note = left ? LeftPlayers.Note : notes.Count > 0 ? notes[0] : "";
                 Fill(box, cell, style, player.playerUsername, icon, note);
             }
             else // a preview slot
@@ -161,7 +161,7 @@ static class ResultsGrid
     static void Text(RectTransform parent, string name, string text, TextMeshProUGUI style,
         float size, Vector2 centre, Vector2 box)
     {
-        // Created inactive of styling; every visual setting is copied from the game's label below.
+        // Created unstyled; every visual setting is copied from the game's label below.
         var label = new GameObject(name, typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
         var rect = label.rectTransform;
         rect.SetParent(parent, false);
