@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace LastWords;
 
-[BepInPlugin("jalrinia.LastWords", "LastWords", "1.0.0")]
+[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
 public class Plugin : BaseUnityPlugin
 {
     internal static ManualLogSource Logger = null!;
@@ -42,7 +42,7 @@ public class Plugin : BaseUnityPlugin
 
         // Only the Patches class is patched, so other Harmony attributes in the assembly stay
         // inert.
-        new Harmony("jalrinia.LastWords").PatchAll(typeof(Patches));
+        new Harmony(PluginInfo.PLUGIN_GUID).PatchAll(typeof(Patches));
 
         // Read once here; turning the setting on later has no effect until restart.
         if (BoundConfig.TestKeys.Value) LastWordsTestKeys.Install();

@@ -136,8 +136,7 @@ internal class SpiritGlow : MonoBehaviour
         transform.position = chest;                          // root follows the chest
         glowLight.position = chest + Vector3.up * LightHeight;
 
-        // Adds to LightHeight; SoulHeight is not used here.
-        soul.position = chest + Vector3.up * (LightHeight + BobHeight * Mathf.Sin(Time.time * BobSpeed));
+        soul.position = chest + Vector3.up * (SoulHeight + BobHeight * Mathf.Sin(Time.time * BobSpeed));
         soul.localScale = soulScale * (1f + SoulSwell * voice);
 
         // The breath, fading out as the voice comes in; both driven by the one factor.
@@ -163,10 +162,10 @@ internal class SpiritGlow : MonoBehaviour
             : Camera.main;
         if (activeCamera == null) return;   // no camera to face
 
-        var camera = activeCamera.transform.position;
+        var cameraPosition = activeCamera.transform.position;
 
         foreach (var part in soulSprites)
-            part.rotation = Quaternion.LookRotation(part.position - camera);   // pivots sit at the sprites
+            part.rotation = Quaternion.LookRotation(part.position - cameraPosition);   // pivots sit at the sprites
 
         // The thread turns about its own up axis (socket to soul) and faces the camera.
         var socket = chest + Vector3.up * ThreadStart;
@@ -176,7 +175,7 @@ internal class SpiritGlow : MonoBehaviour
         // by the length spans socket to soul.
         thread.position = socket + axis * 0.5f;             // halfway between socket and soul
 
-        var toCamera = Vector3.ProjectOnPlane(thread.position - camera, axis.normalized);
+        var toCamera = Vector3.ProjectOnPlane(thread.position - cameraPosition, axis.normalized);
         // Skipped when the camera lies on the thread's axis, where LookRotation has no direction.
         if (toCamera.sqrMagnitude > 0.000001f)
             thread.rotation = Quaternion.LookRotation(toCamera, axis);

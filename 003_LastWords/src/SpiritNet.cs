@@ -86,9 +86,9 @@ internal static class SpiritNet
         var messages = Messages;
         if (messages == null) return;
 
-        using var body = new FastBufferWriter(sizeof(int), Allocator.Temp);
-        body.WriteValueSafe(ref player);
-        messages.SendNamedMessage(RequestMessage, NetworkManager.ServerClientId, body,
+        using var writer = new FastBufferWriter(sizeof(int), Allocator.Temp);
+        writer.WriteValueSafe(ref player);
+        messages.SendNamedMessage(RequestMessage, NetworkManager.ServerClientId, writer,
             NetworkDelivery.Reliable);
     }
 
@@ -119,9 +119,9 @@ internal static class SpiritNet
 
         // Refusal reports the remaining wait, e.g. ended at 100 with a 30 s cooldown and asked at
         // 112 gives 18.
-        if (restingUntil.TryGetValue(player, out var rested) && Time.time < rested)
+        if (restingUntil.TryGetValue(player, out var restEnd) && Time.time < restEnd)
         {
-            Refuse(sender, Refusal.Resting, rested - Time.time);
+            Refuse(sender, Refusal.Resting, restEnd - Time.time);
             return;
         }
 
@@ -204,12 +204,12 @@ internal static class SpiritNet
 
         if (messages != null && everyone.Count > 0)
         {
-            using var body = new FastBufferWriter(sizeof(int) + sizeof(float), Allocator.Temp);
-            body.WriteValueSafe(ref player);
-            body.WriteValueSafe(ref value);
+            using var writer = new FastBufferWriter(sizeof(int) + sizeof(float), Allocator.Temp);
+            writer.WriteValueSafe(ref player);
+            writer.WriteValueSafe(ref value);
             // Reliable delivery so every client sees both start and end; a lost end would leave
             // the spirit to time out via LateEndGrace.
-            messages.SendNamedMessage(message, everyone, body, NetworkDelivery.Reliable);
+            messages.SendNamedMessage(message, everyone, writer, NetworkDelivery.Reliable);
         }
 
         // The host applies its own broadcast too.
@@ -225,11 +225,11 @@ internal static class SpiritNet
         var messages = Messages;
         if (messages == null) return;
 
-        using var body = new FastBufferWriter(sizeof(byte) + sizeof(float), Allocator.Temp);
+        using var writer = new FastBufferWriter(sizeof(byte) + sizeof(float), Allocator.Temp);
         var code = (byte)why;
-        body.WriteValueSafe(ref code);
-        body.WriteValueSafe(ref resting);
-        messages.SendNamedMessage(RefusedMessage, client, body, NetworkDelivery.Reliable);
+        writer.WriteValueSafe(ref code);
+        writer.WriteValueSafe(ref resting);
+        messages.SendNamedMessage(RefusedMessage, client, writer, NetworkDelivery.Reliable);
     }
 
     /// <summary>

@@ -107,12 +107,12 @@ namespace LastWords
             }
 
             // A dead player counts as having a body only while Spirit.BodyOf finds one.
-            var lesser = Spirit.BodyOf(me) != null;
+            var hasBody = Spirit.BodyOf(me) != null;
             // Non-negative once the cooldown has passed; e.g. restingUntil 40 at time 42 gives 2.
-            var againAt = Time.time - restingUntil;
+            var sinceRestEnded = Time.time - restingUntil;
             // The key is ignored while speaking, resting, bodiless, typing in chat or in the quick
             // menu.
-            if (speakingFrom == null && againAt >= 0f && lesser && speakKey!.WasPressedThisFrame()
+            if (speakingFrom == null && sinceRestEnded >= 0f && hasBody && speakKey!.WasPressedThisFrame()
                 && !me.isTypingChat && !me.quickMenuManager.isMenuOpen)
             {
                 SpiritNet.Ask((int)me.playerClientId);
@@ -124,7 +124,7 @@ namespace LastWords
                 Show(Shown.Speaking, Mathf.CeilToInt(Mathf.Max(0f, speakingUntil - Time.time)));
             else if (Time.time < refusalUntil && refusal != "")
                 Show(Shown.Refused);
-            else if (!lesser)
+            else if (!hasBody)
                 Show(Shown.NoBody);
             else if (Time.time < restingUntil)
                 Show(Shown.Resting, Mathf.CeilToInt(restingUntil - Time.time));
@@ -163,9 +163,9 @@ namespace LastWords
             if (speakingFrom == null || me == null || !me.isPlayerDead)
                 return;
             var pivot = me.spectateCameraPivot;
-            // The pivot sits just above body part 5, and the camera backs away along the pivot's
+            // The pivot sits just above the chest, and the camera backs away along the pivot's
             // reverse facing.
-            pivot.position = speakingFrom.bodyParts[5].position + Vector3.up * ViewHeight;
+            pivot.position = speakingFrom.bodyParts[Spirit.Chest].position + Vector3.up * ViewHeight;
             var eye = StartOfRound.Instance.spectateCamera.transform;
             var from = -pivot.forward;
             var distance = ViewDistance;
@@ -369,7 +369,7 @@ namespace LastWords
         internal void Place()
         {
             if (body != null && settings != null)
-                settings.transform.position = body.bodyParts[0].position;
+                settings.transform.position = body.bodyParts[Spirit.Head].position;
         }
 
         internal void Restore()
