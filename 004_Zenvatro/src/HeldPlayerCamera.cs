@@ -49,8 +49,7 @@ internal static class HeldPlayerCamera
         // turn.
         if (lookFrame != Time.frameCount) return;
         var player = GameNetworkManager.Instance?.localPlayerController;
-        if (player == null || ReferenceEquals(camera, player.gameplayCamera)
-            == false) return;
+        if (player == null || !ReferenceEquals(camera, player.gameplayCamera)) return;
         var transform = camera.transform;
         var direction = lookTarget - transform.position;
         // If the target sits almost on the camera, there is no direction to look, and nothing is

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Zenvatro
 {
-    [BepInPlugin("Zenvatro", "Zenvatro", "1.0.6")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     [BepInDependency("evaisa.lethallib")]
     public class Plugin : BaseUnityPlugin
     {

@@ -66,8 +66,7 @@ namespace Zenvatro
 		private const float SpinKeptOnBounce = 0.45f;
 
 		/// <summary>
-		/// Share of the path length over which the item levels out to its resting pose; the settle
-		/// loop in Simulate computes the same quarter as count * 0.75 rather than reading this.
+		/// Share of the path length over which the item levels out to its resting pose.
 		/// </summary>
 		private const float LandingShare = 0.25f;
 
@@ -424,7 +423,7 @@ namespace Zenvatro
 		/// and the resting spot on the floor, recording positions and rotations per <see cref="Step"/>.
 		/// </summary>
 		public static void Simulate(Vector3 from, Quaternion rotation, Vector3 velocity, Vector3 spin,
-			float rest, Vector3 restingRotation, List<Vector3> positions, List<Quaternion> rotations, List<Impact> impactsOut, float lieYaw = float.NaN)
+			float verticalOffset, Vector3 restingRotation, List<Vector3> positions, List<Quaternion> rotations, List<Impact> impactsOut, float lieYaw = float.NaN)
 		{
 			positions.Clear();
 			rotations.Clear();
@@ -434,7 +433,7 @@ namespace Zenvatro
 			Quaternion orientation = rotation;
 			// The clearance kept from surfaces is at least 2 cm, even when the resting offset is
 			// zero or less. The cast sphere's radius is half of that clearance.
-			float liftOff = Mathf.Max(0.02f, rest);
+			float clearance = Mathf.Max(0.02f, verticalOffset);
 			int landedAt = -1;
 
 			// The loop runs at most 6 s / (1/120 s) = 720 steps. The pose at each step is recorded
@@ -451,8 +450,8 @@ namespace Zenvatro
 
 				// What the sphere cast hits over this step: a wall or a floor.
 				float travel = motion.magnitude;
-				if (Physics.SphereCast(position, liftOff * 0.5f, motion.normalized, out RaycastHit hit,
-						travel + liftOff * 0.5f, FloorMask, QueryTriggerInteraction.Ignore))
+				if (Physics.SphereCast(position, clearance * 0.5f, motion.normalized, out RaycastHit hit,
+						travel + clearance * 0.5f, FloorMask, QueryTriggerInteraction.Ignore))
 				{
 					Vector3 normal = hit.normal;
 					// This is the speed into the surface. A hit while already moving away, where
@@ -469,7 +468,7 @@ namespace Zenvatro
 						// at 45% off floors or 30% off walls.
 						velocity = separated * Slide + normal * into * (floor ? Restitution : WallRestitution);
 						spin *= SpinKeptOnBounce;
-						position = hit.point + normal * liftOff;
+						position = hit.point + normal * clearance;
 						// A slow touch on a floor ends the flight. A slow touch on a wall does
 						// not.
 						if (floor && into < SettleSpeed) landedAt = i;
@@ -489,11 +488,11 @@ namespace Zenvatro
 			RaycastHit floorHit;
 			if (landed && Physics.Raycast(end + Vector3.up * 0.2f, Vector3.down, out floorHit, 3f, FloorMask, QueryTriggerInteraction.Ignore))
 			{
-				landing = floorHit.point + Vector3.up * rest;
+				landing = floorHit.point + Vector3.up * verticalOffset;
 			}
 			else if (Physics.Raycast(from + Vector3.up * 0.2f, Vector3.down, out floorHit, FallbackDrop, FloorMask, QueryTriggerInteraction.Ignore))
 			{
-				landing = floorHit.point + Vector3.up * rest;
+				landing = floorHit.point + Vector3.up * verticalOffset;
 			}
 
 			// A flight that never landed is cut short and eased down onto the floor.
@@ -507,13 +506,13 @@ namespace Zenvatro
 				impactsOut.RemoveAll(i => i.time >= keep * Step);
 
 				// keep is never zero here, since at least one pose is always recorded.
-				Vector3 from2 = positions[keep - 1];
+				Vector3 easeFrom = positions[keep - 1];
 				orientation = rotations[keep - 1];
 				// The ease takes 36 steps, which is 0.3 s, with a smooth start and stop.
 				int ease = Mathf.CeilToInt(NoLandingEase / Step);
 				for (int i = 1; i <= ease; i++)
 				{
-					positions.Add(Vector3.Lerp(from2, landing, Mathf.SmoothStep(0f, 1f, i / (float)ease)));
+					positions.Add(Vector3.Lerp(easeFrom, landing, Mathf.SmoothStep(0f, 1f, i / (float)ease)));
 					rotations.Add(orientation);
 				}
 			}
@@ -526,16 +525,16 @@ namespace Zenvatro
 			Vector3 restingForward = Vector3.ProjectOnPlane(orientation * Vector3.forward, Vector3.up);
 			// The chosen yaw is used if given. Otherwise the flattened forward direction is used,
 			// and if that is near vertical, the orientation's own yaw is used.
-			Quaternion terminalFloor = Quaternion.Euler(restingRotation.x, !float.IsNaN(lieYaw) ? lieYaw : (restingForward.sqrMagnitude > 0.001f
+			Quaternion restingPose = Quaternion.Euler(restingRotation.x, !float.IsNaN(lieYaw) ? lieYaw : (restingForward.sqrMagnitude > 0.001f
 				? Quaternion.LookRotation(restingForward).eulerAngles.y
 				: orientation.eulerAngles.y), restingRotation.z);
-			int settleAt = Mathf.FloorToInt(positions.Count * 0.75f);
+			int settleAt = Mathf.FloorToInt(positions.Count * (1f - LandingShare));
 			for (int i = settleAt; i < rotations.Count; i++)
 			{
 				// Blending starts just after the 3/4 mark and reaches the resting pose exactly on
 				// the last entry.
 				float t = Mathf.SmoothStep(0f, 1f, (i - settleAt + 1f) / (rotations.Count - settleAt));
-				rotations[i] = Quaternion.Slerp(rotations[i], terminalFloor, t);
+				rotations[i] = Quaternion.Slerp(rotations[i], restingPose, t);
 			}
 		}
 	}

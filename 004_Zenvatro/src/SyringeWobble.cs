@@ -40,7 +40,7 @@ namespace Zenvatro
 		/// This is the damping ratio, where below 1 the spring oscillates. It is turned into a
 		/// coefficient in Awake.
 		/// </summary>
-		private const float Damping = 0.22f;
+		private const float DampingRatio = 0.22f;
 
 		/// <summary>
 		/// Scales the push into the spring. The sign is flipped so the weight lags behind the
@@ -72,7 +72,7 @@ namespace Zenvatro
 		{
 			// Stiffness is (2π·5)² ≈ 987. Damping is 2·0.22·√987 ≈ 13.8.
 			stiffness = Mathf.Pow(2f * Mathf.PI * Frequency, 2);
-			damping = 2f * Damping * Mathf.Sqrt(stiffness);
+			damping = 2f * DampingRatio * Mathf.Sqrt(stiffness);
 
 			var list = new System.Collections.Generic.List<Spring>();
 			foreach (var name in BoneNames)

@@ -47,7 +47,7 @@ namespace Zenvatro
 
         private void Awake()
         {
-            var fullWrapFlight = new List<Transform>();
+            var tongueBones = new List<Transform>();
 
             for (int i = 1; ; i++)
             {
@@ -57,10 +57,10 @@ namespace Zenvatro
 					break;
 				}
 				
-                fullWrapFlight.Add(bone);
+                tongueBones.Add(bone);
             }
 
-            bones = fullWrapFlight.ToArray();
+            bones = tongueBones.ToArray();
             over = SyringeWobble.FindDeep(transform, "TongueOver");
 
             restLocalPosition = new Vector3[bones.Length];
@@ -139,7 +139,7 @@ namespace Zenvatro
             // When the centre is almost straight above or below the over end, the rig's forward is
             // used as the inward direction.
             Vector3 inward = axis.sqrMagnitude > 1e-4f ? axis.normalized : transform.forward;
-            Vector3 museumGround = Vector3.Cross(Vector3.up, inward);
+            Vector3 sideways = Vector3.Cross(Vector3.up, inward);
 
             // There are at least 8 samples. For example, 1.5 turns gives 96 samples.
             int steps = Mathf.Max(8, Mathf.RoundToInt(SpiralStepsPerTurn * wrapTurns));
@@ -148,12 +148,12 @@ namespace Zenvatro
                 // Starts 0.35 rad around and winds one way by 2π per turn, dropping linearly down
                 // to the full drop at the end.
                 float angle = 0.35f - (2f * Mathf.PI * wrapTurns * i / steps);
-                var bit = wrapCentre
-                          + museumGround * (wrapRadius * Mathf.Cos(angle))
+                var point = wrapCentre
+                          + sideways * (wrapRadius * Mathf.Cos(angle))
                           - inward * (wrapRadius * Mathf.Sin(angle))
                           + (Vector3.down * (wrapDrop * i / steps));
 
-                curve.Add(bit);
+                curve.Add(point);
             }
 
             float total = 0f;
@@ -206,7 +206,7 @@ namespace Zenvatro
             var spacing = Vector3.Distance(bones[bones.Length - 1].position, bones[bones.Length - 2].position);
             // The reach is the smaller of the requested length and the path length, but never less
             // than two segments.
-            var amount = Mathf.Max(Mathf.Min(Length, cumulative[cumulative.Count - 1]), spacing * 2f);
+            var reach = Mathf.Max(Mathf.Min(Length, cumulative[cumulative.Count - 1]), spacing * 2f);
 
             if (path.Length != bones.Length + 1)
             {
@@ -233,10 +233,10 @@ namespace Zenvatro
             {
                 // The remaining bones are spread evenly up to one spacing short of the reach, so
                 // the last segment ends at the reach.
-                path[InsideBones + i] = PointAlong((amount - spacing) * i / n);
+                path[InsideBones + i] = PointAlong((reach - spacing) * i / n);
             }
 
-            path[bones.Length] = PointAlong(amount);
+            path[bones.Length] = PointAlong(reach);
 
             var side = transform.right;
             for (int i = 0; i < bones.Length; i++)

@@ -139,10 +139,10 @@ public partial class ZenvatroAI : EnemyAI
     float liftTarget;
     float grin;
 
-    // --- Client motion (clones follow the host's words, never their own navmesh) ---
+    // --- Client motion (clones follow the host's messages, never their own navmesh) ---
 
     readonly ClientMotion motion = new();
-    float motionSentAt = -99f;                 // host: last position words
+    float motionSentAt = -99f;                 // host: last position message
     Vector3 motionSentPosition;
     float motionSentYaw;
     float smoothedSpeed;
@@ -319,7 +319,7 @@ public partial class ZenvatroAI : EnemyAI
         smoothedSpeed = Mathf.Lerp(smoothedSpeed, measured, 6f * dt);
 
         // The voice's mouthShare is 0.5 while rushing or dead, 0 during attacks, and 1 otherwise.
-        voice.mouthShare = isEnemyDead || currentBehaviourStateIndex == (int)State.Rushing ? 0.5f : InAttack ? 0f : 1f;
+        voice.mouthShare = isEnemyDead || currentBehaviourStateIndex == (int)State.Rushing ? OpenJawMouthShare : InAttack ? 0f : 1f;
 
         if (isEnemyDead)
         {
@@ -601,11 +601,11 @@ public partial class ZenvatroAI : EnemyAI
         float sinceSent = now - motionSentAt;
         // Sends at most every 1/15 s (about 0.067 s). When the creature has moved less than 1 cm
         // and turned less than 0.5°, it resends only every 0.5 s.
-        if (sinceSent < 1f / 15f) return;
+        if (sinceSent < ClientMotion.SendInterval) return;
 
         float yaw = transform.eulerAngles.y;
-        bool moved = Vector3.Distance(transform.position, motionSentPosition) > 0.01f || Mathf.Abs(Mathf.DeltaAngle(yaw, motionSentYaw)) > 0.5f;
-        if (!moved && sinceSent < 0.5f) return;
+        bool moved = Vector3.Distance(transform.position, motionSentPosition) > ClientMotion.MovedEnough || Mathf.Abs(Mathf.DeltaAngle(yaw, motionSentYaw)) > ClientMotion.TurnedEnough;
+        if (!moved && sinceSent < ClientMotion.StillInterval) return;
 
         motionSentAt = now;
         motionSentPosition = transform.position;
@@ -616,7 +616,7 @@ public partial class ZenvatroAI : EnemyAI
     [ClientRpc(Delivery = RpcDelivery.Unreliable)]
     public void MotionClientRpc(Vector3 position, float yaw, float hostTime)
     {
-        // The owner drives its own transform and ignores its own motion words.
+        // The owner drives its own transform and ignores its own motion messages.
         if (IsOwner) return;
 
         motion.Add(hostTime, position, yaw);

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// The bark: a short flash of light, a sound, and spit thrown out around him that lands on the
+/// The death burst: a short flash of light, a sound, and spit thrown out around him that lands on the
 /// floor and walls as decals. Expires on its own; the decals hang in the round's map props container.
 /// </summary>
 public class ZenvatroBurst : MonoBehaviour
@@ -52,19 +52,19 @@ public class ZenvatroBurst : MonoBehaviour
         WalkieTalkie.TransmitOneShotAudio(sound, sound.clip, 1f);
         flash.enabled = true;
         // The decals hang in the round's map props container.
-        Transform level = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null ? RoundManager.Instance.mapPropsContainer.transform : null;
+        Transform propsContainer = RoundManager.Instance != null && RoundManager.Instance.mapPropsContainer != null ? RoundManager.Instance.mapPropsContainer.transform : null;
         for (int i = 0; i < Splats; i++)
         {
             // Mostly the floor and the walls: a sphere of rays would put half of these on the ceiling.
-            float a = (float)rng.NextDouble() * Mathf.PI * 2f;
+            float angle = (float)rng.NextDouble() * Mathf.PI * 2f;
             // A downward component of 0.4 to 1.6 against a unit horizontal points every ray about
             // 22° to 58° below the horizon.
-            Vector3 dir = new Vector3(Mathf.Cos(a), -0.4f - (float)rng.NextDouble() * 1.2f, Mathf.Sin(a)).normalized;
+            Vector3 dir = new Vector3(Mathf.Cos(angle), -0.4f - (float)rng.NextDouble() * 1.2f, Mathf.Sin(angle)).normalized;
             if (Physics.Raycast(transform.position, dir, out RaycastHit hit, SplatReach, LevelMask, QueryTriggerInteraction.Ignore))
             {
                 // Facing the decal into the surface along the reversed normal, with a random roll
                 // so no two splats line up.
-                GameObject decal = Instantiate(splat, hit.point, Quaternion.LookRotation(-hit.normal) * Quaternion.Euler(0, 0, (float)rng.NextDouble() * 360f), level);
+                GameObject decal = Instantiate(splat, hit.point, Quaternion.LookRotation(-hit.normal) * Quaternion.Euler(0, 0, (float)rng.NextDouble() * 360f), propsContainer);
                 float size = Mathf.Lerp(SplatMin, SplatMax, (float)rng.NextDouble());
                 // Only width and height vary; depth stays 1.
                 decal.transform.localScale = new Vector3(size, size, 1f);

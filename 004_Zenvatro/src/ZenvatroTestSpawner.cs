@@ -84,28 +84,28 @@ internal partial class ZenvatroTestSpawner : MonoBehaviour
 
         // An inside AI node 10-20 m away, the one nearest to 15 m; failing that, whichever node
         // comes closest to 15 m. Then snapped to the navmesh.
-        Vector3 me_pos = me.transform.position;
+        Vector3 myPosition = me.transform.position;
         // The Vector3? cast makes an empty 10-20 m band give null instead of Vector3.zero, so the
         // fallback below can take over.
-        Vector3? near = rm.insideAINodes.Where(n => n != null).Select(n => (pos: n.transform.position, dist: Vector3.Distance(n.transform.position, me_pos)))
+        Vector3? near = rm.insideAINodes.Where(n => n != null).Select(n => (pos: n.transform.position, dist: Vector3.Distance(n.transform.position, myPosition)))
             .Where(n => n.dist >= MinDistance && n.dist <= MaxDistance).OrderBy(n => Mathf.Abs(n.dist - IdealDistance)).Select(n => (Vector3?)n.pos).FirstOrDefault();
         // The fallback scores by distance from 15 m alone. With nodes at 8 m and 25 m, the 8 m
         // node wins (7 off against 10).
-        Vector3 place = near ?? rm.insideAINodes.Where(n => n != null).OrderBy(n => Mathf.Abs(Vector3.Distance(n.transform.position, me_pos) - IdealDistance)).First().transform.position;
-        // Looks for navmesh within 3 m of the node, on every area (-1).
-        if (!UnityEngine.AI.NavMesh.SamplePosition(place, out UnityEngine.AI.NavMeshHit hit, 3f, -1)) { Tip("Couldn't find floor to spawn him on."); return; }
+        Vector3 place = near ?? rm.insideAINodes.Where(n => n != null).OrderBy(n => Mathf.Abs(Vector3.Distance(n.transform.position, myPosition) - IdealDistance)).First().transform.position;
+        // Looks for navmesh within 3 m of the node, on every area.
+        if (!UnityEngine.AI.NavMesh.SamplePosition(place, out UnityEngine.AI.NavMeshHit hit, 3f, UnityEngine.AI.NavMesh.AllAreas)) { Tip("Couldn't find floor to spawn him on."); return; }
 
-        Vector3 face = me_pos - hit.position;
+        Vector3 face = myPosition - hit.position;
         face.y = 0;
         // Below 0.1 m of horizontal offset there is no direction to face, so the yaw falls back to
         // 0.
         float yaw = face.sqrMagnitude > 0.01f ? Quaternion.LookRotation(face).eulerAngles.y : 0f;
 
-        NetworkObjectReference r = rm.SpawnEnemyGameObject(hit.position, yaw, 0, Plugin.ZenvatroType);
+        NetworkObjectReference spawned = rm.SpawnEnemyGameObject(hit.position, yaw, 0, Plugin.ZenvatroType);
         // The hearing target is only set when the reference resolves to his AI here; the spawn
         // itself stands either way.
-        if (r.TryGet(out NetworkObject nobj, null) && nobj.TryGetComponent(out ZenvatroAI ai)) ai.testHearPlayer = me;
-        Tip($"Spawned {Vector3.Distance(hit.position, me_pos):F0} m away - he heard you. Walk slowly...");
+        if (spawned.TryGet(out NetworkObject networkObject, null) && networkObject.TryGetComponent(out ZenvatroAI ai)) ai.testHearPlayer = me;
+        Tip($"Spawned {Vector3.Distance(hit.position, myPosition):F0} m away - he heard you. Walk slowly...");
     }
 
     static void DespawnAll()
