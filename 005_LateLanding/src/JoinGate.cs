@@ -172,7 +172,7 @@ namespace LateLanding
             }
             // The larger of the game's limit and the lobby's member cap is used. With 4 allowed
             // and a lobby cap of 8, the lobby stays open up to 8.
-            int max = Math.Max(gnm.maxAllowedPlayers, (int)gnm.currentLobby.Value.MaxMembers);
+            int max = Math.Max(gnm.maxAllowedPlayers, gnm.currentLobby.Value.MaxMembers);
             bool want = CanJoinNow && gnm.connectedPlayers < max;
             // SetLobbyJoinable is only called when the wanted state changes, not on every update.
             if (lobbyOpen != want)
@@ -215,7 +215,7 @@ namespace LateLanding
                 }
             }
             // This mod's own Harmony id is removed so only other owners are reported.
-            owners.Remove("LateLanding");
+            owners.Remove(PluginInfo.PLUGIN_GUID);
             if (owners.Count > 0)
             {
                 Plugin.Logger.LogWarning("Other mods also change who may join (" + string.Join(", ", owners) + "). If late joins misbehave, try without them; two late-join mods at once will clash.");

@@ -114,9 +114,9 @@ namespace LateLanding
             if (IsHost && generating && !Executing(__instance))
             {
                 generating = false;
-                // The setup phase lasts 9 s of Time.time after generation finishes; LandingPhase
-                // then returns null.
-                setupEndsAt = Time.time + 9f;
+                // The setup phase lasts LevelSetupSeconds (9 s) of Time.time after generation
+                // finishes; LandingPhase then returns null.
+                setupEndsAt = Time.time + MoonRebuild.LevelSetupSeconds;
             }
         }
 
@@ -194,7 +194,7 @@ namespace LateLanding
             {
                 // Outside the landing phases, only RPCs on objects spawned within
                 // SpawnSetupSeconds (3 s) are recorded.
-                if (!spawnedAt.TryGetValue(b.NetworkObjectId, out float spawnedNow) || Time.time - spawnedNow > SpawnSetupSeconds)
+                if (!spawnedAt.TryGetValue(b.NetworkObjectId, out float spawnTime) || Time.time - spawnTime > SpawnSetupSeconds)
                 {
                     return;
                 }
@@ -234,7 +234,7 @@ namespace LateLanding
             }
             // Every connected client other than the host (id 0) must be in the recipient list;
             // otherwise the message is skipped.
-            if (!NetworkManager.Singleton.ConnectedClientsIds.Where(id => id != 0ul).All(id => clientIds.Contains(id)))
+            if (!NetworkManager.Singleton.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId).All(id => clientIds.Contains(id)))
             {
                 return;
             }
@@ -391,14 +391,14 @@ namespace LateLanding
                         return null; // their mod isn't loaded here
                     }
                     // Sender id 0 is passed, so the handler sees the host as sender.
-                    InvokeNamed.Invoke(nm.CustomMessagingManager, new object[] { hash.Value, 0ul, reader, 0 });
+                    InvokeNamed.Invoke(nm.CustomMessagingManager, new object[] { hash.Value, NetworkManager.ServerClientId, reader, 0 });
                     return e.message;
                 }
-                if (!nm.SpawnManager.SpawnedObjects.TryGetValue(e.objectId, out NetworkObject on))
+                if (!nm.SpawnManager.SpawnedObjects.TryGetValue(e.objectId, out NetworkObject networkObject))
                 {
                     return null;
                 }
-                NetworkBehaviour b = on.GetNetworkBehaviourAtOrderIndex(e.behaviour);
+                NetworkBehaviour b = networkObject.GetNetworkBehaviourAtOrderIndex(e.behaviour);
                 Delegate handler = b != null ? Handler(b.GetType(), e.method) : null;
                 if (handler == null)
                 {

@@ -143,7 +143,7 @@ namespace LateLanding
             // Accepted while waiting, or once after giving up. Clearing the flag means only one
             // late snapshot is ever applied.
             if (!Waiting && !snapshotStillWelcome) return;   // a description from the round we left
-            bool stillJoining = !Waiting;
+            bool alreadyGaveUp = !Waiting;
             snapshotStillWelcome = false;
 
             snapshot.Apply();
@@ -151,7 +151,7 @@ namespace LateLanding
 
             // GiveUp has already hidden the loading screen and sent Ready(false). Only the state
             // is applied, and no second Ready is sent.
-            if (stillJoining) return;   // we already gave up and told the host
+            if (alreadyGaveUp) return;   // we already gave up and told the host
 
             Waiting = false;
             MoonRebuild.Done();

@@ -6,7 +6,7 @@ namespace LateLanding
     public class LateLandingTest : MonoBehaviour
     {
         /// <summary>
-        /// Read by MoonRebuild as a countdown of failures still to force.
+        /// Put into MoonRebuild.failChecks, its countdown of failures still to force.
         /// </summary>
         private const int ChecksToFail = 3;
 

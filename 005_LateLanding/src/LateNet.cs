@@ -157,7 +157,7 @@ namespace LateLanding
             helloLater.Clear();
         }
 
-        private static void SendLevelInfo(ulong sender)
+        private static void SendLevelInfo(ulong joiner)
         {
             var round = StartOfRound.Instance;
             var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
@@ -177,11 +177,11 @@ namespace LateLanding
             };
 
             // What the moon itself is made of.
-            MoonRebuild.Describe(info, sender);
+            MoonRebuild.Describe(info, joiner);
 
             // A single message; netcode's fragmented delivery splits it. Only the snapshot uses
             // the mod's own pieces.
-            SendTo(sender, LevelInfoMessage, info.Write);
+            SendTo(joiner, LevelInfoMessage, info.Write);
         }
 
         private static void OnBuilt(ulong sender, FastBufferReader reader)
@@ -275,12 +275,12 @@ namespace LateLanding
             reader.ReadValueSafe(out bool playing);
 
             // -1 when the sender has no player slot. The value is still forwarded.
-            int connectedIndex = StartOfRound.Instance.ClientPlayerList.TryGetValue(sender, out int value) ? value : -1;
+            int slot = StartOfRound.Instance.ClientPlayerList.TryGetValue(sender, out int value) ? value : -1;
 
             var messages = Messages;
             using (var writer = new FastBufferWriter(8, Allocator.Temp))
             {
-                writer.WriteValueSafe(in connectedIndex);
+                writer.WriteValueSafe(in slot);
                 writer.WriteValueSafe(in playing);
 
                 // Everyone but the host and the joiner.
@@ -293,7 +293,7 @@ namespace LateLanding
                     messages.SendNamedMessage(JoinedMessage, others, writer, NetworkDelivery.Reliable);
             }
 
-            LateRunner.AnnounceJoin(connectedIndex, playing);
+            LateRunner.AnnounceJoin(slot, playing);
             JoinMessageFix.RecountLiving(StartOfRound.Instance);
             // Frees JoinGate for the next joiner, but only if this sender held it.
             if (JoinGate.Preparing == sender) JoinGate.Preparing = null;
@@ -328,9 +328,9 @@ namespace LateLanding
         {
             if (sender != NetworkManager.ServerClientId) return;
 
-            reader.ReadValueSafe(out int playerClientId);
+            reader.ReadValueSafe(out int slot);
             reader.ReadValueSafe(out bool playing);
-            LateRunner.AnnounceJoin(playerClientId, playing);
+            LateRunner.AnnounceJoin(slot, playing);
         }
 
         // What the late joiner needs from the host about the ship and the moon.

@@ -463,12 +463,12 @@ internal static class MonsterCatchUp
     {
         if (handlers.TryGetValue(enemy.GetType(), out var handler))
         {
-            var bytes = new System.IO.MemoryStream();
-            using (var writer = new System.IO.BinaryWriter(bytes))
+            var stream = new System.IO.MemoryStream();
+            using (var writer = new System.IO.BinaryWriter(stream))
                 handler.describe(enemy, writer);
-            return bytes.ToArray();
+            return stream.ToArray();
         }
-        // Invoke is given no target, so this suits a hook declared static.
+        // Invoke is given no arguments, so the hook takes none.
         return Hooks(enemy.GetType()).Describe?.Invoke(enemy, null) as byte[];
     }
 
@@ -663,11 +663,11 @@ internal static class MonsterCatchUp
         var atPoint = r.ReadBoolean();
         var shells = r.ReadInt32();
         crackTraverse.Field<int>("randomSeedNumber").Value = r.ReadInt32();
-        var done = r.ReadInt32();
+        var inspections = r.ReadInt32();
         var seenPlayer = r.ReadInt32();
-        var gave = r.ReadBoolean();
+        var lostPlayerInChase = r.ReadBoolean();
         // The seed and inspection count are written before the gun is grabbed.
-        crackTraverse.Field<int>("timesDoingInspection").Value = done;
+        crackTraverse.Field<int>("timesDoingInspection").Value = inspections;
         // Marking the previous state as 1 keeps the joiner from replaying the switch into it.
         if (r.ReadBoolean())
             crackTraverse.Field<int>("previousBehaviourState").Value = 1;
@@ -697,7 +697,7 @@ internal static class MonsterCatchUp
         }
         if (seenPlayer >= 0 && seenPlayer < StartOfRound.Instance.allPlayerScripts.Length)
             AccessTools.Method(typeof(NutcrackerEnemyAI), "SwitchTargetToPlayer").Invoke(crack, [seenPlayer]);
-        crackTraverse.Field<bool>("lostPlayerInChase").Value = gave;
+        crackTraverse.Field<bool>("lostPlayerInChase").Value = lostPlayerInChase;
     }
 
     private static void DescribeHoardingBug(EnemyAI e, System.IO.BinaryWriter w)
@@ -706,13 +706,13 @@ internal static class MonsterCatchUp
         Write(w, bug.nestPosition);
         var heldObject = bug.heldItem?.itemGrabbableObject;
         WriteObject(w, heldObject);
-        var comingLoot = HoarderBugAI.HoarderBugItems
+        var nestLoot = HoarderBugAI.HoarderBugItems
             .Where(i => i != null && i.itemGrabbableObject != null && i.itemNestPosition == bug.nestPosition)
             .ToList();
         // The held item is sent apart and grabbed on apply, so it is kept out of the nest list.
-        if (bug.heldItem != null) comingLoot.Remove(bug.heldItem);
-        w.Write(comingLoot.Count);
-        foreach (var item in comingLoot)
+        if (bug.heldItem != null) nestLoot.Remove(bug.heldItem);
+        w.Write(nestLoot.Count);
+        foreach (var item in nestLoot)
         {
             WriteObject(w, item.itemGrabbableObject);
             w.Write((int)item.status);
@@ -815,9 +815,9 @@ internal static class MonsterCatchUp
             // Eggs are relabelled on the joiner's scan too.
             if (scan != null) scan.headerText = "Egg";
         }
-        var flung = ReadObject(r);
-        if (flung != null && flung.GetComponent<KiwiBabyItem>() != null)
-            AccessTools.Method(typeof(GiantKiwiAI), "GrabScrap").Invoke(kiwi, [flung]);
+        var carriedEgg = ReadObject(r);
+        if (carriedEgg != null && carriedEgg.GetComponent<KiwiBabyItem>() != null)
+            AccessTools.Method(typeof(GiantKiwiAI), "GrabScrap").Invoke(kiwi, [carriedEgg]);
         var traverse = Traverse.Create(e);
         var attacking = ReadObject(r);
         var watching = ReadObject(r);
@@ -862,7 +862,7 @@ internal static class MonsterCatchUp
     private static void ApplyManeater(EnemyAI e, System.IO.BinaryReader r)
     {
         var baby = (CaveDwellerAI)e;
-        var maneater = Traverse.Create(e);
+        var traverse = Traverse.Create(e);
         var adult = r.ReadBoolean();
         // Growing up is applied by hand only when this copy is still a baby, so an adult isn't set
         // up twice.
@@ -881,11 +881,11 @@ internal static class MonsterCatchUp
             baby.adultContainer.SetActive(true);
         }
         baby.leapSpeed = r.ReadSingle();
-        maneater.Field<Vector3>("caveHidingSpot").Value = ReadVector(r);
-        maneater.Field<bool>("isFakingBabyVoice").Value = r.ReadBoolean();
-        maneater.Field<bool>("clickingMandibles").Value = r.ReadBoolean();
+        traverse.Field<Vector3>("caveHidingSpot").Value = ReadVector(r);
+        traverse.Field<bool>("isFakingBabyVoice").Value = r.ReadBoolean();
+        traverse.Field<bool>("clickingMandibles").Value = r.ReadBoolean();
         var chasing = r.ReadBoolean();
-        maneater.Field<bool>("chasingAfterLeap").Value = chasing;
+        traverse.Field<bool>("chasingAfterLeap").Value = chasing;
         // A chase after a leap needs the faster sync rate.
         if (chasing)
             baby.syncMovementSpeed = 0.2f;
@@ -903,7 +903,7 @@ internal static class MonsterCatchUp
             if (rolledOver != baby.rolledOver)
                 AccessTools.Method(typeof(CaveDwellerAI), "SetRolledOverLocalClient")
                     .Invoke(baby, [rolledOver, false]);
-            maneater.Field<int>("scrapEaten").Value = scrapEaten;
+            traverse.Field<int>("scrapEaten").Value = scrapEaten;
             baby.spine2.localScale = spine2Scale;
             return;
         }
@@ -1085,21 +1085,21 @@ internal static class MonsterCatchUp
     {
         var rays = UnityEngine.Object.FindObjectsOfType<StingrayAI>();
         var lowest = rays.Min(s => s.NetworkObjectId);
-        var plants = e.NetworkObjectId == lowest
+        var slimeSpots = e.NetworkObjectId == lowest
             ? StartOfRound.Instance.slimeDecals.Where(d => d != null && d.activeSelf)
                 .Select(d => d.transform.position).ToList()
             : new List<Vector3>();
-        w.Write(plants.Count);
-        foreach (var p in plants) Write(w, p);
+        w.Write(slimeSpots.Count);
+        foreach (var p in slimeSpots) Write(w, p);
     }
 
     private static void ApplyStingray(EnemyAI e, System.IO.BinaryReader r)
     {
-        var plants = new Vector3[r.ReadInt32()];
-        for (var i = 0; i < plants.Length; i++) plants[i] = ReadVector(r);
-        if (plants.Length == 0) return;
+        var slimeSpots = new Vector3[r.ReadInt32()];
+        for (var i = 0; i < slimeSpots.Length; i++) slimeSpots[i] = ReadVector(r);
+        if (slimeSpots.Length == 0) return;
         AccessTools.Method(typeof(StingrayAI), "CreateSlime", [typeof(Vector3[])])
-            .Invoke(e, [plants]);
+            .Invoke(e, [slimeSpots]);
     }
 
     // runs an action a couple of frames later, once the monster's own state has started

@@ -127,7 +127,7 @@ using Object = global::UnityEngine.Object;
 				// Delegates compare by target and method, so a new delegate over the same private
 				// handler on rm removes the one the game registered on this generator.
 				dg.OnGenerationStatusChanged -= (GenerationStatusDelegate)Delegate.CreateDelegate(
-					typeof(GenerationStatusDelegate), rm, GameFinishedListener);
+					typeof(GenerationStatusDelegate), rm, GenerationStatusHandler);
 				dg.Clear(true);
 				// These are set through reflection; left as they are after Clear, the generator
 				// would still count as busy and a new build would not start.
@@ -273,7 +273,7 @@ using Object = global::UnityEngine.Object;
 
 			// Read the nodes again now they are here.
 			foreach (var c in Object.FindObjectsOfType<CaveDwellerAI>())
-				c.nodesTempArray = ((EnemyAI)c).allAINodes.ToArray();
+				c.nodesTempArray = c.allAINodes.ToArray();
 			// The entrance didn't exist on this body before the facility came back.
 			foreach (var masked in Object.FindObjectsOfType<MaskedPlayerEnemy>().Where(m => !m.isOutside))
 				Traverse.Create(masked).Field<Vector3>(MainEntranceField).Value = RoundManager.FindMainEntrancePosition(true);
@@ -301,7 +301,7 @@ using Object = global::UnityEngine.Object;
 		/// Reads as count/hash, e.g. "1/-9" for the single node above.
 		/// </summary>
 		static string Fingerprint(RoundManager rm) => $"{rm.insideAINodes?.Length ?? 0}/{Hash(rm):F0}";
-		static readonly MethodInfo GameFinishedListener = AccessTools.Method(typeof(RoundManager), "Generator_OnGenerationStatusChanged");
+		static readonly MethodInfo GenerationStatusHandler = AccessTools.Method(typeof(RoundManager), "Generator_OnGenerationStatusChanged");
 
 		/// <summary>
 		/// The hash sums whole numbers times 3, 7 and 11, so the 0.5 margin only absorbs float
@@ -316,16 +316,16 @@ using Object = global::UnityEngine.Object;
 		/// </summary>
 		internal static void Describe(LateNet.LevelInfo levelInfo, ulong joiner)
 		{
-			var sa = StartOfRound.Instance;
+			var round = StartOfRound.Instance;
 			var rm = RoundManager.Instance;
-			levelInfo.seed = sa.randomMapSeed;
-			levelInfo.levelID = sa.currentLevelID;
+			levelInfo.seed = round.randomMapSeed;
+			levelInfo.levelID = round.currentLevelID;
 			levelInfo.moldIterations = rm.currentLevel.moldSpreadIterations;
 			levelInfo.moldStart = rm.currentLevel.moldStartPosition;
 			var mold = Object.FindObjectOfType<MoldSpreadManager>();
 			// Empty when there is no mold manager or no mold spread; the joiner then passes null.
 			levelInfo.destroyedMold = mold != null && levelInfo.moldIterations > 0
-				? mold.planetMoldStates[sa.currentLevelID].destroyedMold.ToArray() : new int[0];
+				? mold.planetMoldStates[round.currentLevelID].destroyedMold.ToArray() : new int[0];
 			levelInfo.interiorNodes = rm.insideAINodes?.Length ?? 0;
 			levelInfo.interiorHash = Hash(rm);
 			levelInfo.journal = LandingJournal.Describe(joiner);

@@ -204,13 +204,13 @@ internal class MoonSnapshot
             });
         }
 
-        foreach (var elevator in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(Networked))
+        foreach (var entrance in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(Networked))
         {
             s.entrances.Add(new EntranceState
             {
-                id = elevator.NetworkObjectId,
-                behaviour = elevator.NetworkBehaviourId,
-                entranceId = elevator.entranceId
+                id = entrance.NetworkObjectId,
+                behaviour = entrance.NetworkBehaviourId,
+                entranceId = entrance.entranceId
             });
         }
 
@@ -350,13 +350,13 @@ internal class MoonSnapshot
                     if (ps.hasBody)
                     {
                         // The body is spawned at a temporary spot placed from the host's body position.
-                        var tmp = new GameObject("LateLandingBodySpot").transform;
+                        var bodySpot = new GameObject("LateLandingBodySpot").transform;
                         // The spawn point sits 1.32 units below the recorded body part. The
                         // temporary transform exists only for this call and is destroyed straight
                         // after it.
-                        tmp.position = ps.bodyAt + Vector3.down * 1.32f;
-                        player.SpawnDeadBody(ps.slot, Vector3.zero, ps.cause, player, ps.deathAnimation, null, tmp, default);
-                        UnityEngine.Object.Destroy(tmp.gameObject);
+                        bodySpot.position = ps.bodyAt + Vector3.down * 1.32f;
+                        player.SpawnDeadBody(ps.slot, Vector3.zero, ps.cause, player, ps.deathAnimation, null, bodySpot, default);
+                        UnityEngine.Object.Destroy(bodySpot.gameObject);
                     }
 
                     player.DisablePlayerModel(player.gameObject, false, false);
@@ -441,9 +441,9 @@ internal class MoonSnapshot
             // The lights are on only when there is no breaker or the breaker is on, and power is
             // not off permanently. For example, with a breaker, powerOn true and
             // powerOffPermanently true, the result is false.
-            var powerOn2 = (!hasBreaker || powerOn) && !powerOffPermanently;
-            rm.onPowerSwitch.Invoke(powerOn2);
-            rm.TurnOnAllLights(powerOn2);
+            var lightsOn = (!hasBreaker || powerOn) && !powerOffPermanently;
+            rm.onPowerSwitch.Invoke(lightsOn);
+            rm.TurnOnAllLights(lightsOn);
         });
 
         foreach (var ds in doors)
@@ -701,9 +701,8 @@ internal class MoonSnapshot
         w.WriteValueSafe(globalTime);
 
         w.WriteValueSafe(players.Count);
-        foreach (var player in players)
+        foreach (var p in players)
         {
-            var p = player;
             w.WriteValueSafe(p.slot);
             w.WriteValueSafe(p.dead);
             w.WriteValueSafe(p.insideFactory);
@@ -718,9 +717,8 @@ internal class MoonSnapshot
         }
 
         w.WriteValueSafe(enemies.Count);
-        foreach (var enemy in enemies)
+        foreach (var e in enemies)
         {
-            var e = enemy;
             w.WriteValueSafe(e.id);
             w.WriteValueSafe(e.dead);
             w.WriteValueSafe(e.hp);
@@ -736,27 +734,24 @@ internal class MoonSnapshot
         }
 
         w.WriteValueSafe(webs.Count);
-        foreach (var web in webs)
+        foreach (var x in webs)
         {
-            var x = web;
             w.WriteValueSafe(x.spider);
             w.WriteValueSafe(x.start);
             w.WriteValueSafe(x.end);
         }
 
         w.WriteValueSafe(doors.Count);
-        foreach (var door in doors)
+        foreach (var d in doors)
         {
-            var d = door;
             w.WriteValueSafe(d.id);
             w.WriteValueSafe(d.locked);
             w.WriteValueSafe(d.opened);
         }
 
         w.WriteValueSafe(entrances.Count);
-        foreach (var entrance in entrances)
+        foreach (var e in entrances)
         {
-            var e = entrance;
             w.WriteValueSafe(e.id);
             w.WriteValueSafe(e.behaviour);
             w.WriteValueSafe(e.entranceId);
@@ -782,9 +777,8 @@ internal class MoonSnapshot
         w.WriteValueSafe(switches);
 
         w.WriteValueSafe(scrap.Count);
-        foreach (var item in scrap)
+        foreach (var s in scrap)
         {
-            var s = item;
             w.WriteValueSafe(s.id);
             w.WriteValueSafe(s.value);
             w.WriteValueSafe(s.mesh);
@@ -795,9 +789,8 @@ internal class MoonSnapshot
             w.WriteValueSafe(s.persisted);
         }
         w.WriteValueSafe(loose.Count);
-        foreach (var item in loose)
+        foreach (var l in loose)
         {
-            var l = item;
             w.WriteValueSafe(l.id);
             w.WriteValueSafe(l.position);
             w.WriteValueSafe(l.rotation);
