@@ -153,8 +153,8 @@ namespace Omshaq
         private const float ChaseSightProximity = 4f;
         private const float ChaseLineGapMin = 1.5f, ChaseLineGapMax = 5f;
 
-        private System.Random enemyRandom;
-        private System.Random chewRandom;
+        private Random enemyRandom;
+        private Random chewRandom;
 
         private float timeSinceSawTarget;
         private float jumpCooldown;
@@ -206,7 +206,7 @@ namespace Omshaq
         private bool crouching;
         private bool loggedShip;
 
-        private float lastDoorTime = -3f; // same both ways: he'd bounce straight back through
+        private float lastDoorTime = -DoorCooldown; // same both ways: he'd bounce straight back through
         [Conditional("DEBUG")]
         private void LogIfDebugBuild(string text)
         {
@@ -242,9 +242,9 @@ namespace Omshaq
                 eyesShape = mesh.GetBlendShapeIndex("EyesWide");
             }
             // Blood that lands decorates: the corpse and the walls, like any other.
-            foreach (var burstEffect in new[] { bloodBurst, bloodDrip })
+            foreach (var blood in new[] { bloodBurst, bloodDrip })
             {
-                var collision = burstEffect.collision;
+                var collision = blood.collision;
                 collision.collidesWith = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
             }
             // Starts in Roaming (index 0) with a search around the spawn point.
@@ -267,8 +267,8 @@ namespace Omshaq
             var previousStep = stepSources[1 - stepSourceIndex];
             if (previousStep != null && previousStep.isPlaying)
             {
-                // Fades from full volume to silent in 0.6 s, the same length as StepTailFade.
-                previousStep.volume = Mathf.MoveTowards(previousStep.volume, 0f, Time.deltaTime / 0.6f);
+                // Fades from full volume to silent in StepTailFade (0.6 s).
+                previousStep.volume = Mathf.MoveTowards(previousStep.volume, 0f, Time.deltaTime / StepTailFade);
             }
 
             // The animation follows the speed the body actually moves at.
@@ -278,7 +278,7 @@ namespace Omshaq
             previousPosition = transform.position;
             // A lerp factor of 6·dt settles in roughly 1/6 s. For example, at 60 fps each frame
             // closes 10% of the gap.
-            smoothedSpeed = Mathf.Lerp(smoothedSpeed, measuredSpeed, SlowDownPerSecond * Time.deltaTime); // ~0.17 s
+            smoothedSpeed = Mathf.Lerp(smoothedSpeed, measuredSpeed, 6f * Time.deltaTime); // ~0.17 s
             // Starts running above 1.6 and keeps running down to 1.2, so a speed hovering near one
             // threshold does not flicker between walk and run.
             animRunning = smoothedSpeed > 1.6f || (animRunning && smoothedSpeed > 1.2f);                  // hysteresis
@@ -400,18 +400,18 @@ namespace Omshaq
             ApplyExpression();
             if (swellBone != null) { swellBone.localScale = Vector3.one * upperSwell; }
 
-            PlayerControllerB holder = null;
+            PlayerControllerB victim = null;
             if (inSpecialAnimationWithPlayer != null)
             {
-                holder = inSpecialAnimationWithPlayer;
+                victim = inSpecialAnimationWithPlayer;
                 // A victim who dies or disconnects is let go at once, and nothing more is moved
                 // this frame.
-                if (holder.isPlayerDead || !holder.isPlayerControlled) { ReleaseVictim(); return; }
+                if (victim.isPlayerDead || !victim.isPlayerControlled) { ReleaseVictim(); return; }
                 if (holdMode == Hold.Spine)
                 {
                     // A spine hold fixes the victim to the hold point every frame.
-                    holder.transform.position = holdPoint.position;
-                    holder.transform.rotation = holdPoint.rotation;
+                    victim.transform.position = holdPoint.position;
+                    victim.transform.rotation = holdPoint.rotation;
                 }
                 else
                 {
@@ -423,26 +423,26 @@ namespace Omshaq
                         : (leftHand.position + rightHand.position) * 0.5f + transform.forward * 0.25f;
                     if (holdMode == Hold.Hands) { target.y = facePoint.position.y; }
                     // Offset by the camera, so the victim's eyes end up at the target, facing him.
-                    Vector3 camOffset = holder.gameplayCamera.transform.position - holder.transform.position;
+                    Vector3 camOffset = victim.gameplayCamera.transform.position - victim.transform.position;
                     // The lift eases over EatGrab (0.4 s) and then holds at the target.
                     float t = Mathf.SmoothStep(0f, 1f, holdTime / EatGrab);
                     // holdFrom is where the grab found them, so the lift starts from their real
                     // position instead of snapping.
-                    holder.transform.position = Vector3.Lerp(holdFrom, target - camOffset, t);
-                    holder.transform.rotation = Quaternion.LookRotation(-transform.forward);
+                    victim.transform.position = Vector3.Lerp(holdFrom, target - camOffset, t);
+                    victim.transform.rotation = Quaternion.LookRotation(-transform.forward);
                 }
             }
             else if (pinnedPlayer != null)
             {
-                holder = pinnedPlayer;
-                if (holder.isPlayerDead || !holder.isPlayerControlled) { ReleaseVictim(); return; }
+                victim = pinnedPlayer;
+                if (victim.isPlayerDead || !victim.isPlayerControlled) { ReleaseVictim(); return; }
                 // This is held every frame so the player's own movement cannot carry them off the
                 // pound spot.
-                holder.transform.position = pinPosition; // pinned at the landing until the pound
+                victim.transform.position = pinPosition; // pinned at the landing until the pound
             }
 
             // A held local player looks him in the face.
-            if (holder != null && holder == GameNetworkManager.Instance.localPlayerController)
+            if (victim != null && victim == GameNetworkManager.Instance.localPlayerController)
             {
                 OmshaqCamera.LookAtThisFrame(facePoint.position);
             }
@@ -459,10 +459,10 @@ namespace Omshaq
         private void ApplyExpression()
         {
             if (skinnedMeshRenderers.Length == 0) { return; }
-            var smile = skinnedMeshRenderers[0];
+            var face = skinnedMeshRenderers[0];
             // Weights run 0–1 in code and 0–100 in Unity's blend-shape scale.
-            if (eyesShape >= 0) { smile.SetBlendShapeWeight(eyesShape, faceEyes * 100f); }
-            if (grinShape >= 0) { smile.SetBlendShapeWeight(grinShape, faceGrin * 100f); }
+            if (eyesShape >= 0) { face.SetBlendShapeWeight(eyesShape, faceEyes * 100f); }
+            if (grinShape >= 0) { face.SetBlendShapeWeight(grinShape, faceGrin * 100f); }
             // The teeth renderers are switched only when visibility actually changes, not every
             // frame.
             bool showMouth = faceGrin > 0.01f;
@@ -482,8 +482,7 @@ namespace Omshaq
             if (isEnemyDead || StartOfRound.Instance.allPlayersDead) { return; }
 
             // After stepping out of a door he stands still until the look-around ends.
-            bool shouldStop = lookAroundTimer > 0f;
-            if (shouldStop)
+            if (lookAroundTimer > 0f)
             {
                 agent.speed = 0f;
                 return;
@@ -787,10 +786,10 @@ namespace Omshaq
 
             Vector3 toPlayer = player.transform.position - transform.position;
             toPlayer.y = 0f;
-            // This is the yaw toward the player, despite its name. When they overlap (less than
+            // This is the yaw toward the player. When they overlap (less than
             // 0.1 m apart) he keeps his own heading, because LookRotation of a zero vector is
             // undefined.
-            float realtimeSinceStartup = toPlayer.sqrMagnitude > 0.01f
+            float yRot = toPlayer.sqrMagnitude > 0.01f
                 ? Quaternion.LookRotation(toPlayer).eulerAngles.y
                 : transform.eulerAngles.y;
             // The roll is 0–100 on the server only; the outcome reaches clients through the RPC.
@@ -804,21 +803,21 @@ namespace Omshaq
             // 50, and a hug otherwise.
             if (roll < groundPoundChance)
             {
-                Vector3 overTheirShoulder = transform.position + toPlayer.normalized * 0.4f;
+                Vector3 wantedLanding = transform.position + toPlayer.normalized * 0.4f;
                 // He lands 0.4 m toward the player. With no navmesh within 1 m he pounds where he
                 // stands.
-                Vector3 land = NavMesh.SamplePosition(overTheirShoulder, out NavMeshHit hit, 1f, NavMesh.AllAreas)
+                Vector3 land = NavMesh.SamplePosition(wantedLanding, out NavMeshHit hit, 1f, NavMesh.AllAreas)
                     ? hit.position
                     : transform.position;
                 JumpSlamClientRpc(playerId, transform.position, land, true);
             }
             else if (roll < groundPoundChance + Plugin.BoundConfig.EatChance.Value)
             {
-                EatClientRpc(playerId, transform.position, realtimeSinceStartup);
+                EatClientRpc(playerId, transform.position, yRot);
             }
             else
             {
-                HugClientRpc(playerId, transform.position, realtimeSinceStartup);
+                HugClientRpc(playerId, transform.position, yRot);
             }
         }
 
@@ -949,22 +948,22 @@ namespace Omshaq
             toPlayer.y = 0f;
             // The landing spot is 1.2 m short of the player, so he lands in front of them, not on
             // top.
-            Vector3 overTheirShoulder = player.transform.position - toPlayer.normalized * 1.2f;
-            if (!NavMesh.SamplePosition(overTheirShoulder, out NavMeshHit hit, 2f, NavMesh.AllAreas))
+            Vector3 wantedLanding = player.transform.position - toPlayer.normalized * 1.2f;
+            if (!NavMesh.SamplePosition(wantedLanding, out NavMeshHit hit, 2f, NavMesh.AllAreas))
             {
                 return; // no floor where he'd land
             }
-            Vector3 launchPoint = hit.position;
+            Vector3 landPoint = hit.position;
             // The line is aimed 1.5 m above the landing spot. Any wall or prop in between cancels
             // the leap before the cooldown starts.
-            if (Physics.Linecast(eye.position, launchPoint + Vector3.up * 1.5f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(eye.position, landPoint + Vector3.up * 1.5f, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
                 return; // he has to be able to see the spot, or he wouldn't have sprung
             }
             // The cooldown only starts once a leap really happens; failed attempts can retry on
             // the next interval.
             jumpCooldown = Plugin.BoundConfig.JumpSlamCooldown.Value;
-            JumpSlamClientRpc((int)player.playerClientId, transform.position, launchPoint, false);
+            JumpSlamClientRpc((int)player.playerClientId, transform.position, landPoint, false);
         }
 
         [ClientRpc]
@@ -976,11 +975,11 @@ namespace Omshaq
         private IEnumerator JumpSlamRoutine(PlayerControllerB player, Vector3 start, Vector3 land, bool caught)
         {
             SwitchToBehaviourStateOnLocalClient((int)State.JumpSlam);
-            Vector3 toPlayer = land - start;
-            toPlayer.y = 0f;
+            Vector3 leap = land - start;
+            leap.y = 0f;
             // He faces the leap's direction; a zero-length leap keeps his current heading.
-            float yRot = toPlayer.sqrMagnitude > 0.01f
-                ? Quaternion.LookRotation(toPlayer).eulerAngles.y
+            float yRot = leap.sqrMagnitude > 0.01f
+                ? Quaternion.LookRotation(leap).eulerAngles.y
                 : transform.eulerAngles.y;
             FreezeForSpecial(start, yRot);
             creatureAnimator.SetTrigger(JumpSlamId);
@@ -992,9 +991,9 @@ namespace Omshaq
                 t += Time.deltaTime;
 
                 // Horizontal travel between lift-off and touch-down; height is the animation's business.
-                float height = Mathf.Clamp01((t - JumpLiftOff) / (JumpTouchDown - JumpLiftOff));
-                height = height * height * (3f - 2f * height);
-                transform.position = Vector3.Lerp(start, land, height);
+                float travel = Mathf.Clamp01((t - JumpLiftOff) / (JumpTouchDown - JumpLiftOff));
+                travel = travel * travel * (3f - 2f * travel);
+                transform.position = Vector3.Lerp(start, land, travel);
 
                 // The grunt leads lift-off by 0.05 s.
                 if (!grunted && t >= JumpLiftOff - 0.05f)
@@ -1338,13 +1337,13 @@ namespace Omshaq
             WalkieTalkie.TransmitOneShotAudio(source, clip, 0.55f);
             // Enemies hear steps from 25 m running and 18 m walking, under the same noise id that
             // DetectNoise ignores for passing on, and from his own spot.
-            RoundManager.Instance.PlayAudibleNoise(transform.position, running ? 25f : 18f, StepTailFade, 0, false, OwnFootstepNoiseId);
+            RoundManager.Instance.PlayAudibleNoise(transform.position, running ? 25f : 18f, 0.6f, 0, false, OwnFootstepNoiseId);
 
-            float shake = Quake(running ? 1f : 0.7f);
+            float distance = Quake(running ? 1f : 0.7f);
             if (!Plugin.BoundConfig.FootstepScreenShake.Value) { return; }
             // Quake returns float.MaxValue when nothing is felt, so this only shakes a player on
             // his side of the doors and within 6 m.
-            if (running && shake < 6f) { HUDManager.Instance.ShakeCamera(ScreenShakeType.Small); }
+            if (running && distance < 6f) { HUDManager.Instance.ShakeCamera(ScreenShakeType.Small); }
         }
 
         // --- Net-visible reaction --------------------------------------------------------
@@ -1447,12 +1446,12 @@ namespace Omshaq
                     // can change without a jump.
                     phase += Time.deltaTime * Mathf.Lerp(PulseRateFrom, PulseRateTo, t * t) * Mathf.PI * 2f;
                     // A sin² glow, quickening and brightening as the swell grows.
-                    float pulse = Mathf.Pow(0.5f + 0.5f * Mathf.Sin(phase), 2f) * (BlastThroughCover + (1f - BlastThroughCover) * t);
+                    float pulse = Mathf.Pow(0.5f + 0.5f * Mathf.Sin(phase), 2f) * (0.3f + (1f - 0.3f) * t);
                     block.SetColor("_EmissiveColor", PulseColor * pulse);
                     block.SetFloat("_EmissiveExposureWeight", 0f); // he's the source, not lit by it
                     // The same property block goes on every skinned renderer, so the whole body
                     // glows together.
-                    foreach (var smile in skinnedMeshRenderers) { smile.SetPropertyBlock(block); }
+                    foreach (var bodyRenderer in skinnedMeshRenderers) { bodyRenderer.SetPropertyBlock(block); }
                 }
                 yield return null;
             }
@@ -1527,7 +1526,7 @@ namespace Omshaq
                     // At least 1 damage inside the hurt radius, however shielded.
                     int damage = Mathf.Max(1, Mathf.RoundToInt(wanted * shielded));
                     local.DamagePlayer(damage, true, true, CauseOfDeath.Blast, 0, false, away * 20f * (1f - t) * shielded);
-                    local.externalForceAutoFade += (away + Vector3.up * BlastThroughCover) * 18f * (1f - t) * shielded;
+                    local.externalForceAutoFade += (away + Vector3.up * 0.3f) * 18f * (1f - t) * shielded;
                 }
 
                 if (!local.isPlayerDead)
@@ -1547,7 +1546,7 @@ namespace Omshaq
                 // loop.
                 foreach (var enemy in RoundManager.Instance.SpawnedEnemies.ToArray())
                 {
-                    if (enemy == null || enemy == (EnemyAI)this || enemy.isEnemyDead) { continue; }
+                    if (enemy == null || enemy == this || enemy.isEnemyDead) { continue; }
                     float dist = Vector3.Distance(enemy.transform.position, chest);
                     if (dist >= hurtRadius) { continue; }
                     float exposure = Exposure(chest, enemy.transform.position + Vector3.up * 0.5f,

@@ -51,15 +51,15 @@ namespace Omshaq
             if (settled || collision.contactCount == 0) return;
 
             ContactPoint contact = collision.GetContact(0);
-            float intoIt = collision.relativeVelocity.magnitude;
+            float impactSpeed = collision.relativeVelocity.magnitude;
 
             if (nuke != null)
             {
                 // Every contact is reported, even soft ones too slow to splat.
-                nuke.Impact(contact.point, intoIt);
+                nuke.Impact(contact.point, impactSpeed);
             }
 
-            if (splats >= ImpactSplats || intoIt < SplatImpactSpeed) return;
+            if (splats >= ImpactSplats || impactSpeed < SplatImpactSpeed) return;
 
             splats++;
             OmshaqNuke.PlaceSplat(splat, holder, contact.point, contact.normal, splatSize * BounceSplat, NextYaw());

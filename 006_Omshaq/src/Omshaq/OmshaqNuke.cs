@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HDData = UnityEngine.Rendering.HighDefinition.HDAdditionalLightData;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Rendering.HighDefinition;
@@ -45,7 +44,7 @@ public class OmshaqNuke : MonoBehaviour
     const float SpawnInset = .08f;
     /// <summary>The smallest emitter radius left when the spawn point is crowded.</summary>
     const float MinSpawnRadius = .05f;
-    const float MinMove = .01f;
+    const float MinSize = .01f;
     /// <summary>How far a particle stopped at a surface is put back off it.</summary>
     const float KeepOff = .03f;
 
@@ -93,7 +92,7 @@ public class OmshaqNuke : MonoBehaviour
     float smokeRise = SmokeRise, fireballRise = FireballRise;
 
     Light flash;
-    HDData flashData;
+    HDAdditionalLightData flashData;
     float flashIntensity;
     Transform core;
     Transform fireball, shockwave, mist, smokeColumn, smokeCap;
@@ -153,7 +152,7 @@ public class OmshaqNuke : MonoBehaviour
     public void Init(int seed, bool playing)
     {
         flash = transform.Find("Flash").GetComponent<Light>();
-        flashData = flash.GetComponent<HDData>();
+        flashData = flash.GetComponent<HDAdditionalLightData>();
         flashIntensity = flashData != null ? flashData.intensity : flash.intensity;
         core = transform.Find("Core");
         fireball = transform.Find("Fireball");
@@ -268,8 +267,8 @@ public class OmshaqNuke : MonoBehaviour
         var smoke = Mathf.Clamp01(t / SmokeIn)
             * (t < SmokeIn + SmokeHold ? 1f : Mathf.Clamp01(1f - (t - SmokeIn - SmokeHold) / SmokeFade));
         wantAt[4] = Vector3.up * smokeRise * .45f * rise;
-        // MinMove keeps the column height above zero at the start.
-        wantSize[4] = new Vector2(SmokeSize * .35f, smokeRise * rise + MinMove);
+        // MinSize keeps the column height above zero at the start.
+        wantSize[4] = new Vector2(SmokeSize * .35f, smokeRise * rise + MinSize);
         Pulse(smokeColumn, 4, 0f, smoke);
         Want(5, Vector3.up * smokeRise * rise, SmokeSize * (.4f + .6f * rise));
         Pulse(smokeCap, 5, 0f, smoke);
@@ -302,27 +301,27 @@ public class OmshaqNuke : MonoBehaviour
         var rotation = Quaternion.LookRotation(toward.sqrMagnitude > 1e-4f ? toward : Vector3.forward);
         var right = rotation * Vector3.right;
         var half = size * .5f;
-        var up = half.y;
+        var halfHeight = half.y;
         // Vertical first: shrink the sprite to the gap between floor and ceiling, then move
         // it so it keeps its clearance from both.
-        var above = Room(at, Vector3.up, up);
-        var below = Room(at, Vector3.down, up);
+        var above = Room(at, Vector3.up, halfHeight);
+        var below = Room(at, Vector3.down, halfHeight);
         // Half the free gap minus the clearance leaves room for the sprite plus clearance on both
         // sides; the half-extent never drops below MinHalf even in a tight space.
-        up = Mathf.Max(MinHalf, Mathf.Min(up, (above + below) * .5f - Clearance));
+        halfHeight = Mathf.Max(MinHalf, Mathf.Min(halfHeight, (above + below) * .5f - Clearance));
         // The clamp's lower bound wins when both conflict, so a sprite in a gap narrower than
         // twice the clearance is pushed off the floor rather than the ceiling.
-        at.y += Mathf.Clamp(0f, up + Clearance - below, above - Clearance - up);
+        at.y += Mathf.Clamp(0f, halfHeight + Clearance - below, above - Clearance - halfHeight);
         // Then the same sideways, along the sprite's own right axis.
-        var size2 = half.x;
-        var right0 = Room(at, -right, size2);
-        var right1 = Room(at, right, size2);
-        size2 = Mathf.Max(MinHalf, Mathf.Min(size2, (right0 + right1) * .5f - Clearance));
+        var halfWidth = half.x;
+        var roomLeft = Room(at, -right, halfWidth);
+        var roomRight = Room(at, right, halfWidth);
+        halfWidth = Mathf.Max(MinHalf, Mathf.Min(halfWidth, (roomLeft + roomRight) * .5f - Clearance));
         // Same rule as the vertical fit: when both walls crowd it, the clamp's lower bound holds
         // it off the left wall first.
-        at += right * Mathf.Clamp(0f, size2 + Clearance - right0, right1 - Clearance - size2);
+        at += right * Mathf.Clamp(0f, halfWidth + Clearance - roomLeft, roomRight - Clearance - halfWidth);
         part.SetPositionAndRotation(at, rotation);
-        part.localScale = new Vector3(size2 * 2, up * 2, 1);
+        part.localScale = new Vector3(halfWidth * 2, halfHeight * 2, 1);
     }
 
     /// <summary>The free distance around the spawn point, up to <paramref name="reach"/>,
@@ -660,13 +659,13 @@ public class OmshaqNuke : MonoBehaviour
                     * Quaternion.AngleAxis(Range(random, 0f, 360f), Vector3.up);
                 var bounds = stump.GetComponent<MeshFilter>().sharedMesh.bounds;
                 stump.transform.localScale = Vector3.one
-                    * (2f * radius * StumpCover / Mathf.Max(bounds.size.x, bounds.size.z, MinMove));
+                    * (2f * radius * StumpCover / Mathf.Max(bounds.size.x, bounds.size.z, MinSize));
                 stump.transform.position = centre - axis * StumpSink;
             }
 
             var remains = new Leg
             {
-                t = leg.transform,
+                transform = leg.transform,
                 from = leg.transform.position,
                 pivot = new Vector3(foot.position.x, floor, foot.position.z),
                 fallTo = Quaternion.Euler(0f, Range(random, 0f, 360f), 0f) * Vector3.forward,
@@ -715,7 +714,7 @@ public class OmshaqNuke : MonoBehaviour
             // Lifts or drops the whole leg so its lowest sample sits at the floor height in every
             // pose.
             position.y += floorY - lowest;
-            leg.t.SetPositionAndRotation(position, rotation);
+            leg.transform.SetPositionAndRotation(position, rotation);
         }
     }
 
@@ -768,7 +767,7 @@ public class OmshaqNuke : MonoBehaviour
 
     class Leg
     {
-        public Transform t;
+        public Transform transform;
         public Vector3 from;
         public Vector3 pivot;
         public Vector3 fallTo;

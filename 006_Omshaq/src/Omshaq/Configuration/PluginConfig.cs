@@ -76,13 +76,13 @@ public class PluginConfig{
             4f,
             "Seconds he stands still catching his breath before carrying on with the chase.");
         
-        // The 4.5 and 11 are interpolated only into the description text. Interpolation uses the
+        // The jump distances are interpolated only into the description text. Interpolation uses the
         // current culture, so the decimal separator may print as a comma.
         JumpSlamChancePerSecond = cfg.Bind(
             "Behaviour",
             "Jump-slam chance per second",
             6f,
-            $"Percent chance, for each second of a chase at the right distance ({4.5f} to {11f} m, in sight), that Omshaq leaps at the player.");
+            $"Percent chance, for each second of a chase at the right distance ({OmshaqAI.JumpMinDistance} to {OmshaqAI.JumpMaxDistance} m, in sight), that Omshaq leaps at the player.");
         
         JumpSlamCooldown = cfg.Bind(
             "Behaviour",
@@ -142,12 +142,12 @@ public class PluginConfig{
             30f,
             "Beyond the kill radius and up to this many metres, the blast hurts: the closer, the worse.");
         
-        // The 5 is interpolated into the description text only, like the distances above.
+        // The edge damage is interpolated into the description text only, like the distances above.
         BlastMaxDamage = cfg.Bind(
             "Death",
             "Blast max damage",
             90,
-            $"Damage (out of 100 health) just outside the kill radius, fading to {5f} at the edge of the damage radius.");
+            $"Damage (out of 100 health) just outside the kill radius, fading to {OmshaqAI.BlastEdgeDamage} at the edge of the damage radius.");
         
         FootstepScreenShake = cfg.Bind("Effects", "Footstep screen shake", true, "Shake the camera when Omshaq stomps nearby.");
         

@@ -11,15 +11,15 @@ namespace System.Runtime.CompilerServices
 		/// </summary>
 		public readonly byte[] NullableFlags;
 
-		public NullableAttribute(byte A_0)
+		public NullableAttribute(byte flag)
 		{
-			NullableFlags = new byte[1] { A_0 };
+			NullableFlags = new byte[1] { flag };
 		}
 
-		public NullableAttribute(byte[] A_0)
+		public NullableAttribute(byte[] flags)
 		{
 			// The passed array is stored as given, not copied.
-			NullableFlags = A_0;
+			NullableFlags = flags;
 		}
 	}
 }

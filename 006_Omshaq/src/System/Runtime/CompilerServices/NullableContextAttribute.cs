@@ -11,9 +11,9 @@ namespace System.Runtime.CompilerServices
 		/// </summary>
 		public readonly byte Flag;
 
-		public NullableContextAttribute(byte A_0)
+		public NullableContextAttribute(byte flag)
 		{
-			Flag = A_0;
+			Flag = flag;
 		}
 	}
 }

@@ -11,9 +11,9 @@ namespace System.Runtime.CompilerServices
 		/// </summary>
 		public readonly int Version;
 
-		public RefSafetyRulesAttribute(int A_0)
+		public RefSafetyRulesAttribute(int version)
 		{
-			Version = A_0;
+			Version = version;
 		}
 	}
 }
