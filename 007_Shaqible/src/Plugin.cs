@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Shaqible
 {
     [BepInPlugin("jalrinia.Shaqible", "Shaqible", "1.0.3")]
-    [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(LethalLib.Plugin.ModGUID, BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
         internal static new ManualLogSource Logger;

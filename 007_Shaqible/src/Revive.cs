@@ -115,12 +115,13 @@ namespace Shaqible
             return best;
         }
 
+        private static readonly float[] SidesToTry = { 0f, 90f, -90f, 180f };
+
         /// <summary>
         /// Fix the reviver's world position with the chest landing next to the body: a yaw is chosen (facing
-        /// them if possible) rotating the body's chest-to-hips offset, then it's sampled onto the navmesh and
+        /// them if possible) rotating the reviver's origin-to-chest offset, then it's sampled onto the navmesh and
         /// linecast against level geometry. Returns false if no clear spot is near enough.
         /// </summary>
-        private static readonly float[] SidesToTry = { 0f, 90f, -90f, 180f };
 
         internal static bool FindKneelSpot(PlayerControllerB reviver, DeadBodyInfo body, out Vector3 spot, out float yaw)
         {
@@ -154,10 +155,10 @@ namespace Shaqible
             // The body's chest pose at clip frame 16 gives the offset, in the clip's frame, from
             // the reviver's origin to the chest. Rotated by yaw and subtracted from the chest, it
             // places the reviver.
-            Pose body = ReviveClip.Instance.BodyChest(16f);
-            Vector3 axis = body.position;
-            axis.y = 0f;
-            spot = chest - Quaternion.Euler(0f, yaw, 0f) * axis;
+            Pose chestPose = ReviveClip.Instance.BodyChest(16f);
+            Vector3 offset = chestPose.position;
+            offset.y = 0f;
+            spot = chest - Quaternion.Euler(0f, yaw, 0f) * offset;
 
             const float snap = 1f;
             if (!NavMesh.SamplePosition(spot, out NavMeshHit hit, snap, NavMesh.AllAreas)
@@ -181,7 +182,7 @@ namespace Shaqible
         internal const int Chest = 5;
         internal const int Hips = 6;
 
-        /// <summary>Everything PlayerControllerB.ReviveDeadPlayer does, minus the part naming a player/enemy cause of death.</summary>
+        /// <summary>Everything StartOfRound.ReviveDeadPlayers does for one player, minus the part naming a player/enemy cause of death.</summary>
         internal static void Bring(PlayerControllerB p, PlayerControllerB reviver, Vector3 position, int health)
         {
             StartOfRound round = StartOfRound.Instance;

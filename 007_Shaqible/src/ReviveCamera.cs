@@ -185,10 +185,10 @@ namespace Shaqible
             savedPosition = cam.localPosition;
             savedRotation = cam.localRotation;
             moved = true;
-            Vector3 target = this.frame.TransformPoint(LookAt);
+            Vector3 target = frame.TransformPoint(LookAt);
             // The orbit is measured in the revive frame's space, so a yaw of 35 turns with the
             // frame.
-            Vector3 want = target + this.frame.rotation * (Quaternion.Euler(pitch, yaw, 0f) * Vector3.back) * Distance;
+            Vector3 want = target + frame.rotation * (Quaternion.Euler(pitch, yaw, 0f) * Vector3.back) * Distance;
 
             Vector3 toWant = want - target;
             if (Physics.SphereCast(target, 0.2f, toWant.normalized, out RaycastHit hit,
